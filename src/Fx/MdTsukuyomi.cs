@@ -5,7 +5,6 @@ using UnityEngine;
 using Landfall.TABS;
 using Landfall.TABS.GameState;
 using NR.Hero;
-using NR.Inventory;
 
 
 namespace NR.Fx

@@ -1,4 +1,3 @@
-using NR.Ok;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine; 
 using NR.Hero;
-using NR.Spells;
 using Object = UnityEngine.Object;
 
 namespace NR.Fx {

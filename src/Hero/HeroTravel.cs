@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Landfall.TABS;
 using NR.Anim;
-using NR.Arena;
 using NR.Fx;
 
 namespace NR.Hero

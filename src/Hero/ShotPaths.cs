@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Landfall.TABS;
 using UnityEngine;
 using HarmonyLib;
 

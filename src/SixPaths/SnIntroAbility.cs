@@ -1,6 +1,6 @@
 using System.Collections;
 using Landfall.TABS;
-using NR.Battle;
+using NR.Anim;
 using NR.Fx;
 using NR.Hero;
 using UnityEngine;

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Linq;
+using Landfall.TABS;
 using UnityEngine;
 using NR;
 using NR.Anim;

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace CYDERA.Fx
+namespace NR.Fx
 {
     /// <summary>
     /// Carries no fields or methods, so adding it to an object changes nothing by itself.

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace CYDERA.Fx
+namespace NR.Fx
 {
     // part raises out of the ground and springs back, with slight overshoot
     public class CraterHeave : MonoBehaviour

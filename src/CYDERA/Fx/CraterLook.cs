@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace CYDERA.Fx
+namespace NR.Fx
 {
     // Shared colours and brightness for crater surfaces.
     public static class CraterLook

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace CYDERA.Fx {
+namespace NR.Fx {
 
 // What is under the hit, and is it the level or just something left on it.
 //   Ground — the level itself

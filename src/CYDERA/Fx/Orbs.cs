@@ -7,7 +7,7 @@ using UnityEngine.UI;
 using UnityEngine.Rendering.PostProcessing;
 using TMPro;
 
-namespace CYDERA.Fx
+namespace NR.Fx
 {
     public static class Orbs
     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace CYDERA.Fx
+namespace NR.Fx
 {
     /// <summary>
     /// Global juice for the fight: screen flashes, centre speed-lines, panel slashes,

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.Audio;
 using UnityEngine.UI;
 
-namespace CYDERA.Fx
+namespace NR.Fx
 {
     /// <summary>
     /// Gameplay sound system backed by the game's SoundBank.

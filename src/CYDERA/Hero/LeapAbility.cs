@@ -1,7 +1,7 @@
 using System.Collections;
 using UnityEngine;
 
-namespace CYDERA.Hero
+namespace NR.Hero
 {
     public class LeapAbility : HeroAbility
     {

@@ -9,7 +9,7 @@ using Landfall.TABS;
 using Unity.Entities;
 using TMPro;
 
-namespace CYDERA.Hero
+namespace NR.Hero
 {
     internal static class Geo
     {

@@ -2,13 +2,13 @@ using System;
 using System.Collections;
 using System.Linq;
 using Landfall.TABS;
-using CYDERA.Anim;
-using CYDERA.Fx;
-using CYDERA.Hero;
+using NR.Anim;
+using NR.Fx;
+using NR.Hero;
 using UnityEngine;
-using CYDERA.Selbezo;
+using NR.Selbezo;
 
-namespace CYDERA.SixPaths
+namespace NR.SixPaths
 {
 	public abstract class SasukeAbility : SelbezoAbility
 	{
@@ -17,7 +17,7 @@ namespace CYDERA.SixPaths
 		protected bool Keyed;
 
         private bool cam;
-        private CYDERA.Hero.ShotClear shots;
+        private NR.Hero.ShotClear shots;
 
         protected SsLook SL { get { return look as SsLook; } }
 
@@ -30,7 +30,7 @@ namespace CYDERA.SixPaths
             }
         }
 
-        protected CYDERA.Hero.BigAvatar Su
+        protected NR.Hero.BigAvatar Su
         {
             get
             {
@@ -41,9 +41,9 @@ namespace CYDERA.SixPaths
 
         protected virtual int PlainPhase { get { return 1; } }
 
-        protected override bool Owns(CYDERA.Hero.HeroLook l) { return l is SsLook; }
+        protected override bool Owns(NR.Hero.HeroLook l) { return l is SsLook; }
 
-        protected override CYDERA.Hero.HeroModel.Pack PlainPack { get { return SsContent.P1; } }
+        protected override NR.Hero.HeroModel.Pack PlainPack { get { return SsContent.P1; } }
 
         protected IEnumerator PlainSusanoo(int stage)
 		{
@@ -182,7 +182,7 @@ namespace CYDERA.SixPaths
 				// A small slack at both ends and a width widened by the target's scale let larger
 				// units at the edges still count.
 				if (along < -0.3f || along > length + 0.4f) continue;
-				if ((rel - dir * along).magnitude >= width + 0.25f * CYDERA.Abilities.Slashes.ScaleOf(e)) continue;
+				if ((rel - dir * along).magnitude >= width + 0.25f * NR.Abilities.Slashes.ScaleOf(e)) continue;
 				got.Add(e);
 			}
 			return got.OrderBy(e => Vector3.Dot(Combat.Pos(e) - from, dir)).ToList();
@@ -227,7 +227,7 @@ namespace CYDERA.SixPaths
 		protected IEnumerator Sheathe()
 		{
 			if (SL == null || !SL.SwordDrawn || Su || !A) yield break;
-            if (CYDERA.Hero.MoveAbility.Has("ss_sheathe"))
+            if (NR.Hero.MoveAbility.Has("ss_sheathe"))
 			{
                 // The event time is divided by the playback speed of 1.6, so 0.63 becomes about
                 // 0.394 s, and the sound starts about 0.074 s in.
@@ -241,7 +241,7 @@ namespace CYDERA.SixPaths
 		protected IEnumerator Unsheathe()
 		{
 			if (SL == null || SL.SwordDrawn || Su || !A) yield break;
-            if (CYDERA.Hero.MoveAbility.Has("ss_draw"))
+            if (NR.Hero.MoveAbility.Has("ss_draw"))
 			{
                 // At speed 1.4, 0.33 becomes about 0.236 s; the resulting delay is negative, so
                 // the sound begins about 0.094 s into its clip.

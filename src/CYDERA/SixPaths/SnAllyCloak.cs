@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using Landfall.TABS;
-using CYDERA.Abilities;
-using CYDERA.Hero;
+using NR.Abilities;
+using NR.Hero;
 using TFBGames;
 using UnityEngine;
 
-namespace CYDERA.SixPaths
+namespace NR.SixPaths
 {
     // A cloak on one ally for a few seconds - healing over time, a small heal up front and
     // a speed boost that is handed back when it ends.

@@ -1,13 +1,13 @@
 using HarmonyLib;
 using Landfall.TABS;
-using CYDERA.Abilities;
-using CYDERA.Anim;
-using CYDERA.Fx;
-using CYDERA.Hero;
+using NR.Abilities;
+using NR.Anim;
+using NR.Fx;
+using NR.Hero;
 using TFBGames;
 using UnityEngine;
 
-namespace CYDERA.SixPaths
+namespace NR.SixPaths
 {
     // A copy is a real unit on the owner's team. It lives until its time runs out, its
     // owner falls or the battle ends, and vanishes in smoke when it dies.

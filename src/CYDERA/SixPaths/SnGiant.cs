@@ -1,12 +1,12 @@
 using HarmonyLib;
 using Landfall.TABS;
-using CYDERA.Anim;
-using CYDERA.Fx;
-using CYDERA.Hero;
+using NR.Anim;
+using NR.Fx;
+using NR.Hero;
 using TFBGames;
 using UnityEngine;
 
-namespace CYDERA.SixPaths
+namespace NR.SixPaths
 {
     // A giant body standing on its own, NOT attached to the warrior, with its own skeleton
     // and its own animations. It grows in and fades out through its scale.

@@ -1,11 +1,11 @@
 using HarmonyLib;
 using Landfall.TABS;
-using CYDERA.Abilities;
-using CYDERA.Hero;
+using NR.Abilities;
+using NR.Hero;
 using TFBGames;
 using UnityEngine;
 
-namespace CYDERA.SixPaths
+namespace NR.SixPaths
 {
     // A held lock on a unit: whoever takes it holds it for a while, until it runs out, the
     // unit falls, or the holder gives it back. Being a `HeroAbility`, it goes through the

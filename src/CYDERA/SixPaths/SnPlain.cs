@@ -1,11 +1,12 @@
 using HarmonyLib;
 using Landfall.TABS;
-using CYDERA.Abilities;
-using CYDERA.Fx;
-using CYDERA.Hero;
+using NR.Abilities;
+using NR.Anim;
+using NR.Fx;
+using NR.Hero;
 using UnityEngine;
 
-namespace CYDERA.SixPaths
+namespace NR.SixPaths
 {
     // ============================================================ kurama plain form
     // The Kurama avatar, summoned from a PLAIN unit.

@@ -1,12 +1,12 @@
 using HarmonyLib;
 using Landfall.TABS;
-using CYDERA.Anim;
-using CYDERA.Fx;
-using CYDERA.Hero;
+using NR.Anim;
+using NR.Fx;
+using NR.Hero;
 using TFBGames;
 using UnityEngine;
 
-namespace CYDERA.SixPaths
+namespace NR.SixPaths
 {
     // A spare body in the owner's team material, standing alone and driven by its own
     // animations. It poofs away shortly after its owner falls.
