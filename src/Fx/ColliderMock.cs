@@ -17,5 +17,5 @@ namespace NR.Fx
     /// <summary>
     /// Crater shapes an impact can leave behind.
     /// </summary>
-    public enum CraterKind { Classic, Pit, Fragments, Gouge, ShockRing, Giant, Erase }
+    public enum CraterKind { Classic, Pit, Fragments, Gouge, ShockRing, Giant, Erase, Lava }
 }

@@ -253,7 +253,7 @@ namespace NR.Fx
                     // plane.
                     var local = (across * (x * ca - y * sa) + along * (x * sa + y * ca)) * radius;
                     var q = point + local;
-                    bool hit = c && c.Raycast(new Ray(q + normal * .5f, -normal), out var h, 1.2f);
+                    RaycastHit h = default; bool hit = c && c.Raycast(new Ray(q + normal * .5f, -normal), out h, 1.2f);
                     if (hit) q = h.point + h.normal * lift;
                     else q += normal * lift;
                     int vi = j * (SubN + 1) + i;

@@ -396,7 +396,7 @@ namespace NR.Fx
                     g.AddComponent<MeshFilter>().sharedMesh = mw;
                     MeshRenderer gr = g.AddComponent<MeshRenderer>();
                     Material gm = FxMat.Instance(FxMat.Get("crater_hole_glow.png", Blend.Additive,
-                            new Color(1.6f, 1.6f, 1.6f, 1f), alpha: true));
+                            new Color(1.6f, 1.6f, 1.6f, 1f), twoSided: true));
                     gm.mainTexture = JAssets.Tex("tex/crater_hole_glow.png");
                     gm.renderQueue = 2100;
                     gr.sharedMaterial = gm;

@@ -104,6 +104,7 @@ namespace NR.Fx
             {
                 case CraterKind.Pit:       return NrCrater.Spawn(pos, radius, power);
                 case CraterKind.Giant:     return MdCrater.Spawn(pos, radius, power, false);
+                case CraterKind.Lava:      return MdCrater.Spawn(pos, radius, power, true);
                 case CraterKind.Erase:     MdErase.Spawn(pos, radius); return null;
                 case CraterKind.Fragments: return CraterKinds.Fragments(pos, radius, power, dir);
                 case CraterKind.Gouge:     return CraterKinds.Gouge(pos, radius, power, dir);
@@ -293,7 +294,7 @@ namespace NR.Fx
                     beam.transform.SetParent(go.transform, false);
                     beam.transform.localPosition = new Vector3(0f, -holeR * 0.3f, 0f);
                     FxLight.Add(beam, new Color(1f, 0.45f, 0.15f),
-                        radius * 2.2f, intensity: 2.2f, fade: 9f,
+                        radius * 2.2f, peak: 2.2f, dur: 9f,
                         curve: new AnimationCurve(new Keyframe(0f, 1f),
                                                   new Keyframe(0.3f, 0.7f),
                                                   new Keyframe(1f, 0f)));
@@ -344,12 +345,12 @@ namespace NR.Fx
                 if (Sfx.Has("crater_break_0"))
                     Sfx.Play("crater_break_" + rnd.Next(0, 3), point,
                         Mathf.Clamp(0.5f + radius * 0.12f, 0.5f, 1f),
-                        1f, 8f, 220f, loop: false, next: null, maxSize: 0.75f,
-                        pitchJitter: 0.03f);
+                        1f, 8f, 220f, loop: false, follow: null, spatial: 0.75f,
+                        minInterval: 0.03f);
                 if (Sfx.Has("crater_wind_0"))
                     Sfx.Play("crater_wind_" + rnd.Next(0, 2), point,
-                        0.6f, 1f, 6f, 160f, loop: false, next: null, maxSize: 0.75f,
-                        pitchJitter: 0.03f);
+                        0.6f, 1f, 6f, 160f, loop: false, follow: null, spatial: 0.75f,
+                        minInterval: 0.03f);
             }
             return go;
         }

@@ -879,7 +879,7 @@ namespace NR.Fx
             NrK.Shake(near, 30f + crSize);
             NrK.Go(go, 3.5f);
             // Single named impact
-            NrUltimate.Impact(near, crSize * 0.45f, Earth);
+            NrUltimate.Impact(near, crSize * 0.45f, Earth, 3);
             Vector3 bgCore = Moon.position;
             foreach (var slab in slabs)
                 if (slab.t)

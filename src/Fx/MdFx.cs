@@ -376,7 +376,7 @@ namespace NR.Fx
             Transform tr = root.transform;
             MdK.GroundRing(tr, Vector3.zero, 2.8f, 0.25f, t, 1.3f);
             MdK.Dust(tr, Vector3.zero, 0.2f, 3.5f, 7, 0.28f, 0.7f);
-            NrCrater.CrackFan(surf, n, UnityEngine.Random.onUnitSphere, 180f, 0.1f, 0.9f);
+            NrCrater.CrackFan(surf, n, UnityEngine.Random.onUnitSphere, 180f, 0.1f, 0.9f, 4, 10f);
             NrK.Shake(surf, 2.5f); NrK.Go(root, 1.2f);
         }
 

@@ -322,7 +322,7 @@ namespace NR.Fx
             if (trail != null) foreach (var p in trail)
             { if (p) { p.transform.SetParent(transform, true); p.Stop(false, ParticleSystemStopBehavior.StopEmitting); } }
             float R = 15f * size;
-            MdCrater.Spawn(g, R, 3.6f, emissive: true);
+            MdCrater.Spawn(g, R, 3.6f, hot: true);
             Burst(g, n, R);
             Pieces(g, n);
             Rock.gameObject.SetActive(false);

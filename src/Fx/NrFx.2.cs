@@ -47,17 +47,18 @@ namespace NR.Fx
       r.sharedMaterial = NrMat.Flat(1.8f);
     }
 
-    static MinMaxCurve MM(float a, float b) => a == b ? new MinMaxCurve(a) : new MinMaxCurve(a, b);
+    // A missing b (NaN) means the fixed value a.
+    static MinMaxCurve MM(float a, float b) => a == b || float.IsNaN(b) ? new MinMaxCurve(a) : new MinMaxCurve(a, b);
 
-    public NrP Life(float a, float b) { var m = ps.main; m.startLifetime = MM(a, b); return this; }
+    public NrP Life(float a, float b = float.NaN) { var m = ps.main; m.startLifetime = MM(a, b); return this; }
     public NrP Speed(float a, float b) { var m = ps.main; m.startSpeed = MM(a, b); return this; }
-    public NrP Size(float a, float b) { var m = ps.main; m.startSize = MM(a, b); return this; }
+    public NrP Size(float a, float b = float.NaN) { var m = ps.main; m.startSize = MM(a, b); return this; }
     public NrP Size3(Vector3 a) { var m = ps.main; m.startSize3D = true; m.startSizeX = a.x; m.startSizeY = a.y; m.startSizeZ = a.z; return this; }
     public NrP Color(Color c) { var m = ps.main; m.startColor = c; return this; }
     public NrP Color(Color a, Color b) { var m = ps.main; m.startColor = new MinMaxGradient(a, b); return this; }
     public NrP Gravity(float g) { var m = ps.main; m.gravityModifier = g; return this; }
     public NrP Delay(float d) { var m = ps.main; m.startDelay = d; return this; }
-    public NrP Loop(float duration) { var m = ps.main; m.loop = true; m.duration = duration; return this; }
+    public NrP Loop(float duration = 1f) { var m = ps.main; m.loop = true; m.duration = duration; return this; }
     public NrP Duration(float d) { var m = ps.main; m.duration = Mathf.Max(0.05f, d); return this; }
     public NrP Max(int n) { var m = ps.main; m.maxParticles = n; return this; }
     public NrP Local() { var m = ps.main; m.simulationSpace = ParticleSystemSimulationSpace.Local; return this; }
@@ -68,7 +69,7 @@ namespace NR.Fx
     { var m = ps.main; m.startRotation3D = true; m.startRotationX = new MinMaxCurve(0f, (float)(Math.PI * 2.0));
       m.startRotationY = new MinMaxCurve(0f, (float)(Math.PI * 2.0)); m.startRotationZ = new MinMaxCurve(0f, (float)(Math.PI * 2.0)); return this; }
 
-    public NrP Burst(int n, float t = 0f)
+    public NrP Burst(int n = 1, float t = 0f)
     {
       var em = ps.emission;
       // Bursts are appended: the existing ones are copied into an array one longer and the new
@@ -116,7 +117,7 @@ namespace NR.Fx
     public NrP Vel(Vector3 v, bool local = false)
     { var m = ps.velocityOverLifetime; m.enabled = true; m.x = v.x; m.y = v.y; m.z = v.z;
       m.space = local ? ParticleSystemSimulationSpace.Local : ParticleSystemSimulationSpace.World; return this; }
-    public NrP Orbit(float x, float y, float z, float radial = 0f)
+    public NrP Orbit(float x, float y, float z = 0f, float radial = 0f)
     { var m = ps.velocityOverLifetime; if (!m.enabled) { m.enabled = true; m.x = Zero; m.y = Zero; m.z = Zero; }
       m.orbitalX = x; m.orbitalY = y; m.orbitalZ = z; m.radial = radial; return this; }
     public NrP Force(Vector3 f)
@@ -261,6 +262,8 @@ namespace NR.Fx
       return g;
     }
 
+    public static GameObject Root(string name, Vector3 pos) => Root(name, pos, Quaternion.identity);
+
     public static GameObject Root(string name, Vector3 pos, Quaternion rot)
     {
       var go = new GameObject(Prefix + name);
@@ -344,14 +347,15 @@ namespace NR.Fx
   /// the rim in its own sub-mesh. While held, it is redrawn every <see cref="drawEvery"/> seconds.</summary>
   public class NrArc : MonoBehaviour
   {
-    public static NrArc Make(Transform parent, string name, float hdr, float rimHdr)
+    // Without rimHdr the rim is two thirds as bright as the body, as most callers set it.
+    public static NrArc Make(Transform parent, string name, float hdr, float rimHdr = float.NaN)
     {
       var go = new GameObject(name);
       go.layer = 2;
       go.transform.SetParent(parent, false);
       go.AddComponent<MeshFilter>();
       var mr = go.AddComponent<MeshRenderer>();
-      mr.sharedMaterials = new[] { NrMat.Flat(hdr), NrMat.Flat(rimHdr) };
+      mr.sharedMaterials = new[] { NrMat.Flat(hdr), NrMat.Flat(float.IsNaN(rimHdr) ? hdr * 2f / 3f : rimHdr) };
       mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
       mr.receiveShadows = false;
       mr.motionVectorGenerationMode = MotionVectorGenerationMode.ForceNoMotion;

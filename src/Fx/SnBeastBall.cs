@@ -82,7 +82,7 @@ namespace NR.Fx
         }
 
         /// Fly to 'to' (launch). On arrival the hit fires once, then it fades out.
-        public void Fire(Vector3 to, float speed, Action<Vector3> onHit)
+        public void Fire(Vector3 to, float speed, Action<Vector3> onHit = null)
         {
             if (flying || arrived) return;
             // Forcing progress to 1 puts Apply into its past-swallow branch. With growDur at -1,

@@ -237,7 +237,7 @@ namespace NR.Fx
             float rr = r * 0.72f;
             if (SnFx.DomeCrater)
                 if (lava)
-                    try { if (MdCrater.Spawn(transform.position, Mathf.Max(2.2f, rr), 2.2f) == null) SnK.Crater(transform.position, rr, 2f); }
+                    try { if (MdCrater.Spawn(transform.position, Mathf.Max(2.2f, rr), 2.2f, true) == null) SnK.Crater(transform.position, rr, 2f); }
                     catch (System.Exception ex) { NRPlugin.Log.LogWarning("sn lava crater: " + ex.Message); }
                 else
                     SnK.Make(CraterKind.ShockRing, transform.position, rr, 2.2f, Vector3.down);

@@ -333,7 +333,7 @@ namespace NR.Fx
             k = Mathf.Max(.4f, a.Scale / 5.5f); // the avatar's size factor
             gameObject.layer = 2; // ghosts, glows and waves are effect-only bodies
             // The avatar's see-through warrior look.
-            ghostMat = SnMat.See(SnTones.AvatarFill);
+            ghostMat = SnMat.See(SnTones.AvatarFill, SnAvatarLook.FillHdr, SnAvatarLook.FillAlpha, (int)CullMode.Back, true, 3000);
             var t0 = SnTones.Gold;
             // Flattened to the horizontal plane; if the avatar faces straight up or down, world
             // axes are used instead of a zero vector.
@@ -448,9 +448,9 @@ namespace NR.Fx
             // 5) the ground reacts to the merge: an outward wave, a lingering kicked-up ring, pebbles raining down, cracks
             SnK.GroundRing(r, Vector3.zero, 80 * k, .8f, t0, 1.8f);
             SnK.GroundRing(r, Vector3.up * .03f, 36 * k, .55f, SnTones.Dust, 1.1f, false);
-            SnK.DustRing(r, 4 * k, 26 * k);
+            SnK.DustRing(r, 4 * k, 26 * k, 46, 0.85f, 1.8f);
             SnK.Pebbles(r, 26, 16 * k, .25f * k);
-            SnK.Cracks(gp, 3 * k, 16 * k);
+            SnK.Cracks(gp, 3 * k, 16 * k, 12, 25f);
             SnDebris.Throw(gp, 8 * k, 22, 15, 9, .32f, 1.6f * Mathf.Sqrt(k));
             NrK.Shake(gp, 34);
             NrK.Go(d, 3f);

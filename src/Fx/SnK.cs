@@ -193,8 +193,8 @@ namespace NR.Fx
 		// A crater whose kind is picked from the radius
 		public static GameObject Crater(Vector3 pos, float radius, float power)
 		{
-			// Radius above 8.5 gives Continental, below 1.4 Micro, otherwise Meso.
-			return Make(radius > 8.5f ? CraterKind.Continental : radius < 1.4f ? CraterKind.Micro : CraterKind.Meso,
+			// Radius above 8.5 gives Giant, below 1.4 Classic, otherwise Pit.
+			return Make(radius > 8.5f ? CraterKind.Giant : radius < 1.4f ? CraterKind.Classic : CraterKind.Pit,
 				pos, radius, power, Vector3.down);
 		}
 

@@ -114,7 +114,7 @@ namespace NR.Fx
                 // while another formation is in charge or the orb is not resting in the ring, only
                 // record where it actually is, so taking over later starts from there instead of
                 // jumping.
-                if (!SnFx.OwnFormation || o.orb.state != MdOrb.State.Ring)
+                if (!SnFx.OwnFormation || o.orb.state != MdOrb.State.Home)
                 {
                     o.pos = t.position;
                     o.has = true;

@@ -30,7 +30,7 @@ namespace NR.Fx
         public Vector3 Position => transform.position;
 
         // The shuriken is a child of the hand, so the weapon is born with it.
-        public static SnShuriken Make(Transform hand, Vector3 local, float size, bool lava)
+        public static SnShuriken Make(Transform hand, Vector3 local, float size, bool lava = false)
         {
             var go = new GameObject("JJK_snfx_shuriken");
             // The object stays inactive until Build and SetLayer finish, so Update and the

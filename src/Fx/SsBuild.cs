@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.Rendering;
 using System.Collections.Generic;
-namespace NR.Fx{public class SsBuild{public readonly List<Vector3> v=new List<Vector3>(),c=new List<Color>(),uv=new List<Vector2>();public readonly List<int> t=new List<int>();public void Tri(Vector3 a,Vector3 b,Vector3 cc,Color col){int s=v.Count;Vector2 ul=SsPal.Uv(col);v.Add(a);v.Add(b);v.Add(cc);for(int i=0;i<3;i++)c.Add(Color.white);for(int i=0;i<3;i++)uv.Add(ul);t.Add(s);t.Add(s+1);t.Add(s+2);}
+namespace NR.Fx{public class SsBuild{public readonly List<Vector3> v=new List<Vector3>();public readonly List<Color> c=new List<Color>();public readonly List<Vector2> uv=new List<Vector2>();public readonly List<int> t=new List<int>();public void Tri(Vector3 a,Vector3 b,Vector3 cc,Color col){int s=v.Count;Vector2 ul=SsPal.Uv(col);v.Add(a);v.Add(b);v.Add(cc);for(int i=0;i<3;i++)c.Add(Color.white);for(int i=0;i<3;i++)uv.Add(ul);t.Add(s);t.Add(s+1);t.Add(s+2);}
 /// <summary>A tube along an ordered centre line with per-point radius; twist phase-shifts each ring so a spiral stays smooth.</summary>
 public void Tube(IList<Vector3> centre,IList<float> radius,int sides,float twist,Color col,bool inside,float phase=0,IList<float> squash=null){
  // Ring i holds `sides` points around centre i; every tube face is stitched from these rings, so

@@ -105,7 +105,7 @@ public class SsChidori : MonoBehaviour
 			.Color(tone.core, tone.body)
 			.SizeOver(NrCurves.Shrink)
 			.Drag(0.2f, 0f, 0f)
-			.Trail(0.35f, NrCurves.Taper, NrMat.Flat(2f, true), emitRibbon: true, 0.1f)
+			.Trail(0.35f, NrCurves.Taper, NrMat.Flat(2f, true), shrinkOverLife: true, 0.1f)
 			.Max(200)
 			.ps;
 		pull = new NrP(transform, "pull").Local().Duration(GatherTime)

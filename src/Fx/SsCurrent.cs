@@ -69,8 +69,8 @@ public class SsCurrent : MonoBehaviour {
     lastStep = step;
     if (!burst) {
       // Thrown around the body while it gathers. Most end mid-air, not in the ground.
-      int n = 2 + Mathf.RoundToInt(5f * t / Build);
-      for (int i = 0; i < n; i++) {
+      int many = 2 + Mathf.RoundToInt(5f * t / Build);
+      for (int i = 0; i < many; i++) {
         Vector3 a = c + Vector3.Scale(Random.insideUnitSphere, new Vector3(0.35f, Tall, 0.35f));
         Vector3 b = a + Random.insideUnitSphere * 0.5f;
         bolts.Add(new SsBolts.Bolt { a = a, b = b, width = 0.04f, life = 1f / 6f, jag = 0.35f, seg = 0.08f });

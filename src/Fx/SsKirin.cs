@@ -55,7 +55,7 @@ namespace NR.Fx
             body.autoDestroy = false; body.coreShare = .4f; body.bodyShare = .7f;
 
             // bright eye anchor — scaled on its own so it visibly pops while charging
-            var egGo = SsK.Obj("eye_glow", transform, NrMesh.Ball, NrMat.Tint(tn.core, radiance: 3));
+            var egGo = SsK.Obj("eye_glow", transform, NrMesh.Ball, NrMat.Tint(tn.core, hdr: 3));
             glow = egGo.transform;
             glow.position = sky; glow.localScale = Vector3.zero;
 
@@ -71,7 +71,7 @@ namespace NR.Fx
             mark = SsK.Root("kirin_mark", ground, Quaternion.identity);
             var m = mark.transform;
             // site effect — faint static rising around the strike point while the cloud charges
-            new NrP(m, "static").Loop(1).Rate(40).Life(.15f, .35f).Speed(1, 4).Size(.03f, .06f).Circle(2.5f * size, 1, true).ShapeRot(new Vector3(-90, 0, 0)).At(Vector3.up * .1f).Vel(Vector3.up * 3, false).Stretch(NrMat.Cut(NrTex.Dot, 0.5f, 2.4f), pin: 0, max: 0).Color(tn.core, tn.body).SizeOver(NrCurves.Shrink).Max(120);
+            new NrP(m, "static").Loop(1).Rate(40).Life(.15f, .35f).Speed(1, 4).Size(.03f, .06f).Circle(2.5f * size, 1, true).ShapeRot(new Vector3(-90, 0, 0)).At(Vector3.up * .1f).Vel(Vector3.up * 3, false).Stretch(NrMat.Cut(NrTex.Dot, 0.5f, 2.4f), length: 0, velocity: 0).Color(tn.core, tn.body).SizeOver(NrCurves.Shrink).Max(120);
             new NrP(m, "ring0").Delay(0 * .15f).Life(charge * .7f, charge * .7f).Size3(new Vector3(9f * size, 1, 9f * size)).Burst(1, 0).Point().At(Vector3.up * .08f).Mesh(NrMat.Flat(1.8f), NrMesh.BandThin).Steps((0f, tn.dark), (.4f, tn.body), (.8f, tn.core)).SizeOver(NrCurves.C(0, 1, 1, .08f));
             new NrP(m, "ring1").Delay(1 * .15f).Life(charge * .7f, charge * .7f).Size3(new Vector3(9f * size, 1, 9f * size)).Burst(1, 0).Point().At(Vector3.up * .08f).Mesh(NrMat.Flat(1.8f), NrMesh.BandThin).Steps((0f, tn.dark), (.4f, tn.body), (.8f, tn.core)).SizeOver(NrCurves.C(0, 1, 1, .08f));
             NrK.Go(mark, charge + Dive + .2f);
@@ -240,11 +240,11 @@ namespace NR.Fx
             var tn = SsTones.Kirin; var S = size;
             // A throwing callback is logged and does not stop the strike effects.
             try { onStrike?.Invoke(); } catch (Exception e) { NRPlugin.Log.LogWarning("kirin strike: " + e.Message); }
-            if (blind) SsK.Blind(ground, 80, new Color(.92f, .96f, 1, 1));
+            if (blind) SsK.Blind(ground, 80, new Color(.92f, .96f, 1, 1), .06f, .25f);
 
             var go = SsK.Root("kirin_strike", ground, Quaternion.identity);
             var t = go.transform;
-            SsK.Star(t, Vector3.up * 2f * S, 16f * S, .12f, tn.core, 3.5f, roll: 0);
+            SsK.Star(t, Vector3.up * 2f * S, 16f * S, .12f, tn.core, 3.5f);
             new NrP(t, "core").Life(.16f, .16f).Size(6f * S, 6f * S).Burst(1, 0).Point().At(Vector3.up * 1.5f * S).Rot3D().Mesh(NrMat.Flat(3.2f, true), NrMesh.Ball).Color(tn.core).SizeOver(NrCurves.C(0, 1, .4f, .8f, 1, 0));
             new NrP(t, "disc").Life(.12f, .12f).Size3(new Vector3(10 * S, 1, 10 * S)).Burst(1, 0).Point().At(Vector3.up * .1f).Mesh(NrMat.Flat(3f, true), NrMesh.Band).Color(tn.core).SizeOver(NrCurves.C(0, .6f, 1, 1.1f));
             SsK.Shell(t, Vector3.up * 1.5f * S, 15 * S, .45f, tn.body, 1.5f); SsK.Shell(t, Vector3.up * 1.5f * S, 9 * S, .3f, tn.core, 1.8f);
@@ -263,7 +263,7 @@ namespace NR.Fx
             }
             NrK.Go(go, 3);
 
-            if (SsFx.Craters) SsK.Crater(CraterKind.ShockRing, ground, 6.5f * S, 3);
+            if (SsFx.Craters) SsK.Crater(CraterKind.ShockRing, ground, 6.5f * S, 3, Vector3.down);
             if (storm && storm.Rise) storm.Rise.Blast(ground, 18f * S);
             // Resets the cloud charge and keeps it only briefly after the strike.
             if (storm) { storm.Charge = 0; storm.Hold(.6f); }

@@ -66,7 +66,7 @@ namespace NR.Fx
             }
 
             // Dust and pebbles thrown out at the struck point.
-            NrFx.DustRing(F, 0.5f * size, 9f * size, 16, 0.55f * size);
+            NrFx.DustRing(F, 0.5f * size, 9f * size, 16, 0.55f * size, 0.9f);
             NrFx.Pebbles(F, 8, 7f * size, 0.14f * size);
 
             // The sky flash gets its own root because the strike root sits at the ground; it lasts

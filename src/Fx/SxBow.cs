@@ -104,7 +104,7 @@ namespace NR.Fx {
 			// The pull emitter outlives any draw, up to the 15 s auto-loose plus a margin.
 			SxK.Go(ps, draw + 20f);
 			var spark = SxK.Root("bow_spark", from);
-			SxK.Star(spark.transform, Vector3.zero, 3, 0.1f, tone.core, 3f, partFx: true);
+			SxK.Star(spark.transform, Vector3.zero, 3, 0.1f, tone.core, 3f, eight: true);
 			SxK.Go(spark, 0.4f);
 		}
 		// Releases the arrow toward the target over the given seconds.
@@ -135,7 +135,7 @@ namespace NR.Fx {
 			if (Loosed) return;
 			var c = (core.a + core.b) * 0.5f;
 			var bk = SxK.Root("bow_break", c);
-			SsK.Glints(bk.transform, "sparks", 30, 14f, 0.12f, SxTones.Ixrora, shock: 0.5f);
+			SsK.Glints(bk.transform, "sparks", 30, 14f, 0.12f, SxTones.Ixrora, life: 0.5f);
 			SxK.Star(bk.transform, bk.transform.InverseTransformPoint(Head), 6, 0.08f, SxTones.Ixrora.core, 2.8f);
 			SxK.Go(bk, 0.8f);
 			if (pull) pull.Stop(false, ParticleSystemStopBehavior.StopEmitting);
@@ -247,7 +247,7 @@ namespace NR.Fx {
 		void Pop(Vector3 tip) {
 			NrTone tone = SxTones.Ixrora;
 			var go = SxK.Root("bow_head", tip, SsK.Look(dir));
-			SxK.Star(go.transform, Vector3.zero, 7, 0.09f, tone.core, 3.2f, partFx: true);
+			SxK.Star(go.transform, Vector3.zero, 7, 0.09f, tone.core, 3.2f, eight: true);
 			new NrP(go.transform, "ring").Life(0.25f, 0.25f).Size(8f, 8f).Burst(1).Point().LocalAlign().At(Vector3.zero, new Vector3(90, 0, 0))
 				.Mesh(NrMat.Flat(1.8f, true), NrMesh.BandThin)
 				.Steps(new[] { (0f, tone.core), (0.3f, tone.body), (0.7f, tone.dark) }).SizeOver(NrCurves.Shock);

@@ -192,9 +192,9 @@ namespace NR.Fx
                 GameObject go = SxK.Root("cross_ground", g0, Quaternion.FromToRotation(Vector3.up, gn));
                 SxK.GroundRing(go.transform, Vector3.zero, 14f * z, 0.4f, new NrTone { core = Color.white, body = SxTones.Gold.core, dark = SxTones.Gold.body, glow = 1.7f }, 1.7f, true);
                 SxK.GroundRing(go.transform, Vector3.up * 0.04f, 9f * z, 0.34f, SxTones.Purple, 1.4f, true);
-                SnK.DustRing(go.transform, 1f, 13f * z, 30);
+                SnK.DustRing(go.transform, 1f, 13f * z, 30, 0.8f, 1.5f);
                 NrFx.Pebbles(go.transform, 12, 9f * z, 0.18f);
-                SnDebris.Throw(g0, 2.5f * z, 8);
+                SnDebris.Throw(g0, 2.5f * z, 8, 9f, 4f, 0.22f);
                 SxK.Go(go, 2f);
             }
             SxK.Shake(at, 14f * z);

@@ -237,7 +237,7 @@ namespace NR.Fx
             SxFinalCharge charge = SxFinalCharge.Near((ballFrom + arrowFrom) * 0.5f, 60f);
             GameObject root = SxK.Root("final_shots", (ballFrom + arrowFrom) * 0.5f);
             Transform ft = root.transform;
-            SxK.Blind((ballFrom + arrowFrom) * 0.5f, 150f, Color.white);
+            SxK.Blind((ballFrom + arrowFrom) * 0.5f, 150f, Color.white, .06f, .25f);
 
             // take over the charge's ball and arrow
             SnBeastBall ball = charge ? charge.Ball : null;

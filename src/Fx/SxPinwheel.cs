@@ -37,7 +37,7 @@ namespace NR.Fx
             var p = go.AddComponent<SxPinwheel>();
             // Radius is kept between 1 and 12, so every size derived from it stays in that range.
             p.radius = Mathf.Clamp(radius, 1f, 12f);
-            p.fwd = SxK.Flat(dir);
+            p.fwd = SxK.Flat(dir, Vector3.forward);
             p.lastPos = at;
             p.Build();
             FxUtil.SetLayer(go);
@@ -111,7 +111,7 @@ namespace NR.Fx
             SxK.Black(haloT, "halo", true,
                 p => p.Loop(1f).Rate(70f * kr).Life(0.22f, 0.4f).Speed(0.5f, 1.5f)
                     .Size(0.45f * kr, 0.9f * kr)
-                    .Circle(r * 1.1f, 0.1f, parabolic: true)
+                    .Circle(r * 1.1f, 0.1f, flat: true)
                     .SizeOver(NrCurves.C(0f, 0, 0.1f, 1, 0.3f, 0.72f, 0.5f, 0.9f, 1, 0))
                     .Force(Vector3.up * 4f)
                     .Max(400));
@@ -143,7 +143,7 @@ namespace NR.Fx
             groundAt.SetParent(fxT, false);
             plough = new NrP(groundAt, "plough")
                 .Loop(1f).Rate(0f).Life(0.5f, 0.9f).Speed(6f, 12f).Size(0.5f, 1.1f)
-                .Circle(r * 0.5f, 0.3f, parabolic: true)
+                .Circle(r * 0.5f, 0.3f, flat: true)
                 .Rot3D()
                 .Vel(Vector3.up * 4f, false)
                 .Mesh(NrMat.Dust(NrTones.Dust), NrMesh.Blobs)
@@ -153,7 +153,7 @@ namespace NR.Fx
                 .Max(260).ps;
             chunks = new NrP(groundAt, "chunks")
                 .Loop(1f).Rate(0f).Life(0.8f, 1.3f).Speed(5f, 11f)
-                .Size(0.12f, 0.35f).Circle(r * 0.45f, 0.3f, parabolic: true)
+                .Size(0.12f, 0.35f).Circle(r * 0.45f, 0.3f, flat: true)
                 .Rot3D()
                 .Vel(Vector3.up * 6f, false)
                 .Gravity(2.4f)
@@ -167,7 +167,7 @@ namespace NR.Fx
             var bs = SxK.Black(burnT, "burn", true,
                 p => p.Loop(1f).Rate(0f).Life(0.5f, 0.9f).Speed(0f, 0.4f)
                     .Size(0.7f, 1.5f)
-                    .Circle(r * 0.35f, 1f, parabolic: true)
+                    .Circle(r * 0.35f, 1f, flat: true)
                     .SizeOver(NrCurves.C(0f, 0, 0.1f, 1, 0.3f, 0.7f, 0.55f, 0.85f, 1, 0))
                     .Force(Vector3.up * 3f)
                     .Max(300));
@@ -263,7 +263,7 @@ namespace NR.Fx
             if (rolling && travelled > 7f)
             {
                 travelled = 0f;
-                SnDebris.Throw(SxK.Ground(p), radius * 0.6f, 3, speed: 9f, up: 5f);
+                SnDebris.Throw(SxK.Ground(p), radius * 0.6f, 3, outward: 9f, up: 5f, hang: 0.22f);
             }
         }
 

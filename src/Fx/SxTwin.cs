@@ -162,7 +162,7 @@ namespace NR.Fx
         {
             var pos = transform.position;
             if (build) Destroy(build);
-            SxK.ImpactFrame(pos);
+            SxK.ImpactFrame(pos, 140f);
             // The blast sits on the nearest ground when there is any
             // (effect rotated so 'up' is the ground's normal), otherwise in the air.
             var g = SxK.Ground(pos, out var nrm);
@@ -214,7 +214,7 @@ namespace NR.Fx
                 SxK.GroundRing(root, new Vector3(0f, 0.04f, 0f), 20f, 0.42f, SxTones.Bolt, 1.8f);   // bolt ring just inside (NOTES 06)
                 SnK.DustRing(root, 2f, 20f, 48, 0.85f, 1.7f);
                 MdK.Dust(root, Vector3.zero, 2f, 14f, 26, 1.1f, 1.2f);
-                NrFx.Pebbles(root, 20, 14f);
+                NrFx.Pebbles(root, 20, 14f, 0.2f);
                 // slow-rising smoke where the ground erupted (NOTES 17 — piling on, not replacing, the dust)
                 new NrP(root, "smoke").Delay(0.3f).Life(1f, 1.6f).Speed(2f, 5f).Size(1.1f, 2f).Burst(16).Hemi(3f, 1f).Rot3D()
                     .Mesh(NrMat.Lit(NrTones.SmokeLight), NrMesh.Blobs).SizeOver(NrCurves.PopLate).Drag(0.1f).Force(Vector3.up * 1.6f).Spin3D(20f);

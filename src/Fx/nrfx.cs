@@ -65,8 +65,8 @@ namespace NR.Fx
                 .Steps((0f, tone.core), (0.2f, tone.body), (0.72f, red ? NrTones.Ember : tone.dark))
                 .SizeOver(NrCurves.C(0f, 0.3f, 0.1f, 1f, 1f, 0f)).Force(Vector3.up * 7f).Drag(0.12f).Spin3D(140f);
             new NrP(tr, "streams").Life(0.6f, 0.95f).Speed(3f * s, 6f * s).Size(0.22f * s, 0.36f * s).Burst(12).Cone(30f, 0.45f * s, true)
-                .At(Vector3.up * 0.15f).Color(tone.body, tone.dark).Orbit(omega: 5f).Noise(1f, 0.4f, amp: 0.5f).Drag(0.12f, amp: 0.5f).TrailsOnly()
-                .Trail(0.4f, NrCurves.Stroke, NrMat.Flat(1.45f, trans: true), emit: 0.1f);
+                .At(Vector3.up * 0.15f).Color(tone.body, tone.dark).Orbit(0f, 5f).Noise(1f, 0.4f, scroll: 0.5f).Drag(0.12f, limit: 0.5f).TrailsOnly()
+                .Trail(0.4f, NrCurves.Stroke, NrMat.Flat(1.45f, twoSided: true), minDist: 0.1f);
             // Bubbles sit at 0.9·s above the root, the same height as the shell, so both read as
             // one flare.
             Bubbles(tr, tone, 12, 0.7f * s, Vector3.up * 0.9f * s, 0.06f * s, 0.15f * s, 1.5f * s);
@@ -107,7 +107,7 @@ namespace NR.Fx
             // than quadrupling it.
             new NrP(tr, "sparks").Duration(dur).Rate(110f * Mathf.Sqrt(s)).Life(0.16f, 0.32f).Speed(8f * s, 16f * s).Size(0.05f * s, 0.09f * s)
                 .Circle(0.28f * s, 0f, false, 360f).Orbit(0f, 0f, 14f, 0f).Gravity(0.6f).Stretch(NrMat.Cut(NrTex.Dot, 0.5f, tone.glow)).Color(tone.core, tone.body)
-                .SizeOver(NrCurves.Shrink).Drag(0.2f).Trail(0.3f, NrCurves.Taper, NrMat.Flat(tone.glow * 0.85f), emit: 0.1f);
+                .SizeOver(NrCurves.Shrink).Drag(0.2f).Trail(0.3f, NrCurves.Taper, NrMat.Flat(tone.glow * 0.85f), minDist: 0.1f);
             if (!wall)
             {
                 new NrP(tr, "burst_ring").Delay(dur).Life(0.32f).Size(4.6f * s).Burst(1).Point().LocalAlign().At(Vector3.forward * 0.3f * s, new Vector3(90f, 0f, 0f))
@@ -159,7 +159,7 @@ namespace NR.Fx
             // Glint count is 6 + 4·pw, rounded: pw 0.3 gives 7, pw 2 gives 14.
             new NrP(tr, "glints").Life(0.18f, 0.35f).Speed(8f * pw, 16f * pw).Size(0.05f * pw, 0.09f * pw).Burst(Mathf.RoundToInt(6 + 4 * pw), 0f).Cone(40f, 0.05f)
                 .Gravity(1f).Stretch(NrMat.Cut(NrTex.Dot, 0.5f, 2.2f)).Color(tone.core, tone.body).SizeOver(NrCurves.Shrink).Drag(0.3f)
-                .Trail(0.25f, NrCurves.Taper, NrMat.Flat(1.8f), emit: 0.1f);
+                .Trail(0.25f, NrCurves.Taper, NrMat.Flat(1.8f), minDist: 0.1f);
             // Smoke is added only for hits at or above 0.8 power. Weaker hits get just the star,
             // ring and glints.
             if (pw >= 0.8f) new NrP(tr, "puff").Life(0.3f, 0.5f).Speed(2f * pw, 4.5f * pw).Size(0.25f * pw, 0.45f * pw).Burst(6).Cone(35f, 0.1f)
@@ -213,8 +213,8 @@ namespace NR.Fx
                 .Rot3D().Mesh(NrMat.Flat(1.45f), NrMesh.Blobs).Steps((0f, tone.core), (0.2f, tone.body), (0.72f, NrTones.Ember))
                 .SizeOver(NrCurves.Pop).Drag(0.16f).Force(Vector3.up * 3f).Spin3D(90f);
             new NrP(tr, "streams").Life(0.7f, 1.1f).Speed(9f * s, 16f * s).Size(0.4f * s, 0.7f * s).Burst(18).Hemi(0.6f * s, 1f).At(Vector3.up * 0.3f)
-                .Color(tone.body, tone.dark).Orbit(omega: 2.5f).Noise(1.2f, 0.35f, amp: 0.5f).Drag(0.18f, amp: 0.5f).TrailsOnly()
-                .Trail(0.3f, NrCurves.Stroke, NrMat.Flat(1.45f, trans: true), emit: 0.1f);
+                .Color(tone.body, tone.dark).Orbit(0f, 2.5f).Noise(1.2f, 0.35f, scroll: 0.5f).Drag(0.18f, limit: 0.5f).TrailsOnly()
+                .Trail(0.3f, NrCurves.Stroke, NrMat.Flat(1.45f, twoSided: true), minDist: 0.1f);
             new NrP(tr, "shell").Life(0.45f).Size(5.6f * s).Burst(1).Point().At(at).Color(tone.body)
                 .Mesh(NrMat.Erode(1.3f), NrMesh.Sphere).SizeOver(NrCurves.Shock).Alpha((0f, 0.5f), (0.3f, 0.4f), (1f, 0.2f));
             GroundRing(tr, 14f * s, 0.45f, tone, 1.4f, true);
@@ -309,7 +309,7 @@ namespace NR.Fx
             new NrP(tr, "star").Delay(0.03f).Life(0.07f).Size(1.1f * s).Burst(1).Point().Roll().At(tip).Billboard(NrMat.Cut(NrTex.Star, 0.5f, 3f)).Color(tone.core);
             new NrP(tr, "glints").Delay(0.03f).Life(0.2f, 0.4f).Speed(9f * s, 18f * s).Size(0.05f * s, 0.09f * s).Burst(8).Cone(35f, 0.05f)
                 .At(tip, new Vector3(0f, 90f, 0f)).Gravity(1f).Stretch(NrMat.Cut(NrTex.Dot, 0.5f, 2f)).Color(tone.core, tone.body).SizeOver(NrCurves.Shrink).Drag(0.3f)
-                .Trail(0.25f, NrCurves.Taper, NrMat.Flat(1.8f), emit: 0.1f);
+                .Trail(0.25f, NrCurves.Taper, NrMat.Flat(1.8f), minDist: 0.1f);
             new NrP(tr, "bits").Delay(0.03f).Life(0.25f, 0.45f).Speed(4f * s, 9f * s).Size(0.1f * s, 0.2f * s).Burst(6).Cone(50f, 0.1f)
                 .At(tip, new Vector3(0f, 90f, 0f)).Rot3D().Mesh(NrMat.Flat(1.45f), NrMesh.Blobs).Steps((0f, tone.core), (0.25f, tone.body), (0.72f, NrTones.Ember)).SizeOver(NrCurves.Pop).Drag(0.2f);
             return NrK.Go(root, 0.6f);
@@ -329,7 +329,7 @@ namespace NR.Fx
             tr.widthMultiplier = 0.05f;
             // Width tapers from full at the head to zero at the tail.
             tr.widthCurve = new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(1f, 0f));
-            tr.sharedMaterial = NrMat.Flat(1.7f, trans: true);
+            tr.sharedMaterial = NrMat.Flat(1.7f, twoSided: true);
             tr.startColor = Color.white;
             tr.endColor = new Color(0.75f, 0.8f, 0.9f);
             tr.numCapVertices = 0;

@@ -141,7 +141,7 @@ namespace NR.Hero
             // An unknown texture name falls back to a soft glow. Each quad gets its own material
             // instance, which FxQuad destroys.
             Material m = FxMat.Instance(FxMat.Get((FxLib.H(tex) ? tex : "glow_soft.png"),
-                additive ? Blend.Add : Blend.Alpha, c, true, 45, false));
+                additive ? Blend.Additive : Blend.Alpha, c, true, 45, false));
             GameObject g = FxMesh.MeshObj("JJK_v7_quad", FxMesh.Quad, m, null);
             g.transform.position = at;
             g.transform.localScale = Vector3.one * size;

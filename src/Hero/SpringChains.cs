@@ -1,3 +1,4 @@
+using Landfall.TABS;
 using UnityEngine;
 
 namespace NR.Hero;

@@ -219,6 +219,92 @@ namespace NR.Hero
             }
         }
 
+        // Scratch for Show: the followed and the wanted local rotations of the six limb bones.
+        // Shared, so Show is not reentrant.
+        static readonly Quaternion[] followed = new Quaternion[6], wanted = new Quaternion[6];
+
+        // Records the striking pose as Bend left it: the hip, the chest, the reach from the hip to
+        // the blade, and the world rotations of the six limb bones (Bone order, parents first).
+        public void Keep(HeroAvatar a, StrikeContact sc)
+        {
+            hasKept = false;
+            if (!a || sc == null || !a.B[HeroAvatar.Hip]) return;
+            keptHip = a.B[HeroAvatar.Hip].position;
+            keptChest = a.B[HeroAvatar.Torso] ? a.B[HeroAvatar.Torso].rotation : Quaternion.identity;
+            // keptHip + keptFacing is the mark the blade was on; its flat part is the way the
+            // strike faces.
+            keptFacing = Point(a, sc) - keptHip;
+            for (int i = 0; i < 6; i++)
+            {
+                int b = Bone(sc, i);
+                kept[i] = b >= 0 && a.B[b] ? a.B[b].rotation : Quaternion.identity;
+            }
+            hasKept = true;
+        }
+
+        // Puts the kept strike back over the pose the ragdoll follow gave the body. The kept pose
+        // is turned about the vertical to face its mark from where the hip is now (at most MaxTwist,
+        // MaxTwistLeg for a leg strike), and the blade is drawn ShowShift of the way back to the
+        // mark, at most ShowMax scaled by the unit. Each joint (chest and limb bones) then turns
+        // from its followed local rotation toward that pose by at most MaxTwist, MaxTwistLeg for
+        // leg bones, so the shown strike never breaks away from the body that carries it; a
+        // forearm followed 100° off the strike is shown 60° toward it.
+        public void Show(HeroAvatar a)
+        {
+            var sc = Contact;
+            if (!hasKept || sc == null || !a || !a.B[HeroAvatar.Hip]) return;
+            Transform chest = a.B[HeroAvatar.Torso];
+            float limit = IsLeg(sc.End) ? MaxTwistLeg : MaxTwist;
+            Vector3 mark = keptHip + keptFacing;
+            Vector3 was = keptFacing; was.y = 0f;
+            Vector3 now = mark - a.B[HeroAvatar.Hip].position; now.y = 0f;
+            // Below 5 cm the flat direction is not stable, so the pose is not turned.
+            float yaw = was.sqrMagnitude > 0.0025f && now.sqrMagnitude > 0.0025f
+                ? Mathf.Clamp(Vector3.SignedAngle(was, now, Vector3.up), -limit, limit) : 0f;
+            Quaternion turn = Quaternion.AngleAxis(yaw, Vector3.up);
+
+            Quaternion chestFollowed = chest ? chest.localRotation : Quaternion.identity;
+            for (int i = 0; i < 6; i++)
+            {
+                int b = Bone(sc, i);
+                if (b >= 0 && a.B[b]) followed[i] = a.B[b].localRotation;
+            }
+            // The strike as kept, turned, parents first.
+            if (chest) chest.rotation = turn * keptChest;
+            for (int i = 0; i < 6; i++)
+            {
+                int b = Bone(sc, i);
+                if (b >= 0 && a.B[b]) a.B[b].rotation = turn * kept[i];
+            }
+            if (sc.HasLimb)
+            {
+                Vector3 p = Point(a, sc);
+                Solve(a, sc.Upper, sc.Mid, sc.End, sc.Local, sc.Hinge,
+                    p + Vector3.ClampMagnitude((mark - p) * ShowShift, ShowMax * a.transform.lossyScale.x));
+                // The second hand goes back where Bend held it on the weapon.
+                if (partner && sc.End2 >= 0 && a.B[sc.End])
+                    Solve(a, sc.Upper2, sc.Mid2, sc.End2, Vector3.zero, sc.Hinge2, a.B[sc.End].TransformPoint(partnerLocal));
+            }
+            // Local rotations are set, so the order no longer matters and each joint is limited
+            // on its own.
+            Quaternion chestWanted = chest ? chest.localRotation : Quaternion.identity;
+            for (int i = 0; i < 6; i++)
+            {
+                int b = Bone(sc, i);
+                if (b >= 0 && a.B[b]) wanted[i] = a.B[b].localRotation;
+            }
+            if (chest) chest.localRotation = Quaternion.RotateTowards(chestFollowed, chestWanted, MaxTwist);
+            for (int i = 0; i < 6; i++)
+            {
+                int b = Bone(sc, i);
+                if (b >= 0 && a.B[b])
+                    a.B[b].localRotation = Quaternion.RotateTowards(followed[i], wanted[i], IsLeg(b) ? MaxTwistLeg : MaxTwist);
+            }
+            ShownPoint = Point(a, sc);
+            ShownMiss = (mark - ShownPoint).magnitude;
+            HasShown = true;
+        }
+
         public Vector3 ShownPoint { get; private set; }
         public bool HasShown { get; private set; }
         internal void AfterPose(HeroAvatar a)

@@ -8,5 +8,5 @@ namespace NR.Hero
     /// <summary>
     /// Ways a unit can travel.
     /// </summary>
-    public enum TravelMode { Walk, Run, Fly, Swap }
+    public enum TravelMode { Walk, Run, Fly, Swap, None }
 }

@@ -468,7 +468,7 @@ namespace NR.Madara
             if (unit.data.Dead) { Vanish(); return; }
             // Killing the unit does not remove it directly. On a later frame the Dead check calls
             // Vanish.
-            if (Time.time > Until || !Combat.Alive(Owner) || !NRAbility.InBattle) Combat.Kill(unit);
+            if (Time.time > Until || !Combat.Alive(Owner) || !NRAbility.InBattle) Combat.Kill(unit, null);
         }
 
         /// Vanish with the limbo strike effect, then hide the body and stop its physics.

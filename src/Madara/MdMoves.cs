@@ -196,8 +196,8 @@ namespace NR.Madara {
             look.Emote("disdain", 1.5f);
             // The first time, the orbs are formed and a beat is waited before firing. Afterwards
             // they are only refilled.
-            if (Plain && !PL.OrbsNow) { PL.Orbs(9, 8); HeroSfx.Pick(A.ChestPos, 0.9f, new[] { "md_orb_form" }); yield return Wait(0.55f); }
-            else if (Plain) PL.Orbs(9, 8);
+            if (Plain && !PL.OrbsNow) { PL.Orbs(9, 8, null); HeroSfx.Pick(A.ChestPos, 0.9f, new[] { "md_orb_form" }); yield return Wait(0.55f); }
+            else if (Plain) PL.Orbs(9, 8, null);
             var targets = Combat.EnemiesIn(unit, Combat.Pos(t), 8).Where(Combat.Alive)
                 .OrderBy(e => (Combat.Pos(e) - Combat.Pos(t)).sqrMagnitude).Take(5).ToList();
             if (!targets.Contains(t)) targets.Insert(0, t);

@@ -109,7 +109,7 @@ namespace NR.Madara {
             // late.
             events.Sort((a, b) => a.t.CompareTo(b.t));
 
-            look.Act(c != null ? "mg_god_tree" : MoveAbility.Pick("nk_transform", "nr_idle"), 1f, fade: 0.1f);
+            look.Act(c != null ? "mg_god_tree" : MoveAbility.Pick("nk_transform", "nr_idle"), 1f, crossfade: 0.1f);
 
             float t = 0f;
             int next = 0;
@@ -207,7 +207,7 @@ namespace NR.Madara {
             HeroSfx.Pick(p, 1f, "md_regen");
             HeroSfx.Pick(p, 0.9f, "nr_transform_burst");
             NrFx.TransformBurst(p, 1.2f);
-            Weight(p, 0.1f, 20f, grounded: true, full: false);
+            Weight(p, 0.1f, 20f);
             NrCombat.Blast(unit, p, 9f, 30f, 12f, 300f);
             // Heals 30% of max health, capped at max. Example: 40 of 100 becomes 70.
             data.health = Mathf.Min(data.maxHealth, data.health + data.maxHealth * 0.3f);

@@ -111,7 +111,7 @@ namespace NR.Madara {
             if (events.Count == 0) events.AddRange(fallback);
             events.Sort((a, b) => a.t.CompareTo(b.t));
 
-            look.Act(c != null ? "mg_tsukuyomi" : MoveAbility.Pick("md_float", "nr_idle"), 1f, fade: 0.15f);
+            look.Act(c != null ? "mg_tsukuyomi" : MoveAbility.Pick("md_float", "nr_idle"), 1f, crossfade: 0.15f);
             look.Emote("disdain", 2f);
 
             // The rise, scaled with him: the clip's carry curve when it has one, otherwise

@@ -200,7 +200,7 @@ namespace NR.Selbezo
         {
             if (!A) return;
             var f = NrFace.Get(name, false);
-            A.SetFace(f.eye, f.brow, f.mouth, f.cyber);
+            A.SetFace(f.eye, f.brow, f.mouth, f.cyber, 0);
         }
 
         private Transform Root { get { return A ? A.transform : (copy ? copy.transform : null); } }

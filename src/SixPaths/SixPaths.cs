@@ -145,7 +145,7 @@ namespace NR.SixPaths
                 Vector3 at = SxKit.G(impact);
                 SxKit.Weight(impact, 0.08f, 26f, false, 45f);
                 SxSfx.Pick(at, 0.6f, "nr_crater_l");
-                SxKit.Crater(CraterKind.Colossal, at, 6.0f, 2.5f, default);
+                SxKit.Crater(CraterKind.Giant, at, 6.0f, 2.5f, default);
                 // The target takes the full hit and is thrown away from both of them.
                 if (Combat.Alive(T))
                 {

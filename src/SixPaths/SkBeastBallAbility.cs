@@ -138,7 +138,7 @@ namespace NR.SixPaths
                 }
                 else if(e=="fire"||e=="roar"||e=="release")
                     release();
-            },1f,events:new[]{"fire"},postDelay:0.5f);
+            },1f,fallback:new[]{"fire"},fallbackSeconds:0.5f);
             // Fires after the act in case the clip had no release event; the fired flag keeps it
             // single.
             release();
@@ -157,7 +157,7 @@ namespace NR.SixPaths
             HeroRunner.Delay(0.8f,delegate{HeroSfx.Pick(g,1f,"nr_debris");});
             SnAbility.Crater(g,9f,3.5f,CraterKind.Giant);
             // Damage needs a live owner; the visuals play either way.
-            if(self)NrCombat.Blast(self,g,17f,44f,20f,2600f,shockR:4f);
+            if(self)NrCombat.Blast(self,g,17f,44f,20f,2600f,burst:4f);
             ScreenFx.Shake(g,34f);
             Finale.Hold(3f);
         }

@@ -149,14 +149,14 @@ namespace NR.SixPaths
                         sh.Hold();
                     else if(e=="throw")
                         release();
-                },1f,events:new[]{"form","throw"},postDelay:2.0f);
+                },1f,fallback:new[]{"form","throw"},fallbackSeconds:2.0f);
             }
             else
             {
                 // Here the form clip only shapes and holds; the throw comes from a second clip.
-                yield return AvatarAct(form,delegate(string e){if(e=="form")shape();else if(e=="full"&&sh)sh.Hold();},1f,events:new[]{"form","full"},postDelay:2f);
+                yield return AvatarAct(form,delegate(string e){if(e=="form")shape();else if(e=="full"&&sh)sh.Hold();},1f,fallback:new[]{"form","full"},fallbackSeconds:2f);
                 shape();
-                yield return AvatarAct(SnAbility.Clip("ka_throw","nr_rshuriken_throw"),delegate(string e){if(e=="throw")release();},1f,events:new[]{"throw"},postDelay:0.45f);
+                yield return AvatarAct(SnAbility.Clip("ka_throw","nr_rshuriken_throw"),delegate(string e){if(e=="throw")release();},1f,fallback:new[]{"throw"},fallbackSeconds:0.45f);
             }
             // Fallback throw if no event did it; the thrown flag keeps it single.
             release();

@@ -118,9 +118,9 @@ namespace NR.SixPaths {
 			}
 			yield return Wait(0.35f);
 			for (int i = 0; i < spots.Length; i++) {
-				var g = SnGiant.Make(spots[i], yaw);
+				var g = SnGiant.Make(spots[i], yaw, 0.6f);
 				if (!g) continue;
-				SnFx.AvatarForm(g.Body);
+				SnFx.AvatarForm(g.Body, 0.6f);
 				giants.Add(g);
 			}
 			if (HeroSfx.Has("sn_avatar_form")) HeroSfx.Exact(me, 0.85f, "sn_avatar_form");

@@ -104,7 +104,7 @@ namespace NR.SixPaths
                     if(tremor!=null)StopCoroutine(tremor);
                     Smash(clip);
                 }
-            },1f,events:new[]{"anticipate","impact"},postDelay:1.2f);
+            },1f,fallback:new[]{"anticipate","impact"},fallbackSeconds:1.2f);
             // If the clip never sent an impact event, the smash still happens once after the act.
             if(!hit)Smash(clip);
             Settle();
@@ -131,10 +131,10 @@ namespace NR.SixPaths
             {
                 if(!Combat.Alive(u))
                     continue;
-                Hurt(u,1600f,Vector3.down,Combat.Chest(u),wound:0,mob:false);
+                Hurt(u,1600f,Vector3.down,Combat.Chest(u),goreStyle:0);
             }
-            NrCombat.Blast(unit,ground,13f,40f,16f,1000f,shockR:3.5f);
-            Weight(ground,0.14f,32f,land:true,wind:false);
+            NrCombat.Blast(unit,ground,13f,40f,16f,1000f,burst:3.5f);
+            Weight(ground,0.14f,32f);
             Flash(ground,SnAbility.GoldFlash);
             CamDirector.Shake(0.5f,0.7f);
         }

@@ -80,7 +80,7 @@ namespace NR.SixPaths
             {
                 if(e=="hit"||e=="impact")
                     Sweep(clip,hits++,hit);
-            },0.95f,events:new[]{"sweep","hit"},postDelay:0.6f);
+            },0.95f,fallback:new[]{"sweep","hit"},fallbackSeconds:0.6f);
             if(hits==0)
                 Sweep(clip,0,hit);
             // A final sweep with radius 5.5 around the body; the shared set keeps earlier victims
@@ -121,7 +121,7 @@ namespace NR.SixPaths
                 HitSound(Combat.Chest(u));
             }
             if(got>0)
-                Weight(p,0.05f,Range,land:true,wind:false);
+                Weight(p,0.05f,Range);
         }
 
         /// <summary>Each hit thwacks its victim, staggered ~50ms and capped at three, so a crowded sweep reads as

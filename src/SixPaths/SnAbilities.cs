@@ -104,7 +104,7 @@ namespace NR.SixPaths {
                 if (!self) return;
                 // Knockback is horizontal only; each rock hits enemies within 1.7 for 110 and
                 // applies burn.
-                foreach (var v in Combat.EnemiesIn(self, rock, 1.7f)) if (Combat.Alive(v)) { var dir = Combat.Pos(v) - rock; dir.y = 0f; Combat.Damage(v, 110f, dir, self, false); SnBurn.Apply(v, self); }
+                foreach (var v in Combat.EnemiesIn(self, rock, 1.7f)) if (Combat.Alive(v)) { var dir = Combat.Pos(v) - rock; dir.y = 0f; Combat.Damage(v, 110f, dir, self, false); SnBurn.Apply(v, self, 3f, 110f * 0.25f); }
             });
         }
     }
@@ -221,7 +221,7 @@ namespace NR.SixPaths {
             if (!A) return;
             var contact = orb ? orb.Position : Combat.Chest(v); var dir = FlatTo(Combat.Pos(v));
             NR.Hero.HeroSfx.Pick(contact, 1f, "sn_rasengan_hit", "nr_rasengan_hit");
-            NR.Fx.NrFx.RasenganHit(contact, dir, 0.9f);
+            NR.Fx.NrFx.RasenganHit(contact, dir, 0.9f, false);
             Weight(contact, 0.05f, 8f);
             // Hit effects play even on a dead target; damage, crater and knockback need it alive.
             if (!Combat.Alive(v)) return;

@@ -59,7 +59,7 @@ namespace NR.SixPaths {
                 // radius times 0.3, held to 1 to 4.
                 Crater(g, crater > 0f ? crater : radius * 0.55f,
                     Mathf.Clamp(radius * 0.3f, 1f, 4f),
-                    lava ? CraterKind.Lava : CraterKind.Blast);
+                    lava ? CraterKind.Lava : CraterKind.Giant);
                 if (loud) {
                     HeroSfx.Pick(g, 0.7f, "nr_crater_l");
                     // Debris follows half a second later, only for domes of radius 14 or more.

@@ -22,12 +22,12 @@ namespace NR.SixPaths {
 			{ "wince", new HeroFace(FaceSheet.Wince, Eye.Angry, Mouth.Open) },
 			{ "closed", new HeroFace(FaceSheet.Closed, 0, 0) },
 			{ "blink", new HeroFace(FaceSheet.Blink, 0, 0) },
-			{ "dead", new HeroFace(FaceSheet.Dead, 0, Mouth.Slack, flavor: 3) },
+			{ "dead", new HeroFace(FaceSheet.Dead, 0, Mouth.Slack, cyber: 3) },
 			{ "surprised", new HeroFace(FaceSheet.Surprised, Eye.Wide, Mouth.Wide) },
 			{ "calm", new HeroFace(FaceSheet.Calm, 0, Mouth.Shut) },
 			{ "yell", new HeroFace(FaceSheet.Attack, Eye.Angry, Mouth.Yell) },
 			{ "shocked", new HeroFace(FaceSheet.Shocked, Eye.Wide, Mouth.Open) },
-			{ "rage", new HeroFace(FaceSheet.Angry, Eye.Angry, Mouth.Determined, flavor: 2) },
+			{ "rage", new HeroFace(FaceSheet.Angry, Eye.Angry, Mouth.Determined, cyber: 2) },
 		};
 
 		public static HeroFace Get(string name) {

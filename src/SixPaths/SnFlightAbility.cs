@@ -71,7 +71,7 @@ namespace NR.SixPaths
             if (!A) yield break;
             SnFx.LiftOff(start);
             HeroSfx.Pick(start, 0.8f, "md_lift_off");
-            look.Act(Clip("sn_fly", "md_fly", "nr_jump_air"), 1f, clearAfter: 0.15f);     // holds until the arc is done
+            look.Act(Clip("sn_fly", "md_fly", "nr_jump_air"), 1f, crossfade: 0.15f);     // holds until the arc is done
             SnFx.FlightTrail(A.transform, 1.5f);
             Vector3 d = end - start; d.y = 0;
             float gap = d.magnitude;
@@ -110,7 +110,7 @@ namespace NR.SixPaths
             A.Place(end, look.AvatarYaw);
             FxLib.Spawn("dust_ring", end, 0.7f);
             HeroSfx.Pick(end, 0.6f, "nr_body_land");
-            if (!landing) look.Act(land, 1.2f, clearAfter: 0.05f);            // the move ran out first — still plant
+            if (!landing) look.Act(land, 1.2f, crossfade: 0.05f);            // the move ran out first — still plant
             float e0 = Now;
             while (A && look.Acting && Now - e0 < 0.3f) yield return null;     // hold the lockout on the touchdown itself
         }

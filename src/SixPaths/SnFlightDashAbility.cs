@@ -46,8 +46,8 @@ namespace NR.SixPaths
             // fist lands on "hit" while he covers the remaining gap to the foe; without the clip a
             // plain flight loop carries him there.
             var clip = AnimClip.Get("sn_dash_punch");
-            float breakAt = HeroAbility.MoveAbility.EventTime("sn_dash_punch", "takeoff", 0.27f);
-            float hitAt = HeroAbility.MoveAbility.EventTime("sn_dash_punch", "hit", 0.47f);
+            float breakAt = EventTime("sn_dash_punch", "takeoff", 0.27f);
+            float hitAt = EventTime("sn_dash_punch", "hit", 0.47f);
             float reach = clip != null ? Reach("sn_dash_punch") : 1.2f * s;
             if (clip != null) A.Player.Play(clip, 0.06f, 1f, true);
             else look.Act(Clip("md_takeoff", "nr_jump_up"));               // boosts up first
@@ -74,7 +74,7 @@ namespace NR.SixPaths
                 // the lunge.
                 A.Player.Speed = Mathf.Clamp((hitAt - breakAt) / wait, 0.12f, 2f);
             }
-            else look.Act(Clip("sn_fly", "md_fly", "nr_rasengan_run"), 1f, clearAfter: 0.05f);    // forward-leaned flight pose from here on
+            else look.Act(Clip("sn_fly", "md_fly", "nr_rasengan_run"), 1f, crossfade: 0.05f);    // forward-leaned flight pose from here on
             var swept = new HashSet<Unit>(); bool punched = false; float t0 = Now;
             while (A && Now - t0 < 1.6f)
             {
@@ -148,7 +148,7 @@ namespace NR.SixPaths
             // the fist digs a shallow gouge where it lands.
             HeroSfx.Pick(p, 1f, "sn_fist_finisher", "nr_punch_h");
             SnFx.Impact(p, dir, 1.8f);
-            Weight(p, .09f, 12f, bullets: false);
+            Weight(p, .09f, 12f);
             Flash(p, GoldFlash, .04f, .25f);
             NrCombat.Spray(t, p, dir, 1.6f);
             // The throw is applied only when Hurt returns false.

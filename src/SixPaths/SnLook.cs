@@ -60,7 +60,7 @@ namespace NR.SixPaths
             shieldReady = Time.time + Random.Range(1f, 2.5f);
             if (IsClone && AnimClip.Has("sn_clone_appear"))
             {
-                Act("sn_clone_appear", 1f, null as string, 0f);
+                Act("sn_clone_appear", 1f, null, 0f);
             }
         }
 
@@ -974,7 +974,7 @@ namespace NR.SixPaths
             SnFx.ShieldBlock(c, away, 1f);
             if (!Control && AnimClip.Has("sn_shield"))
             {
-                Act("sn_shield", 1.1f, null as string, 0.04f);
+                Act("sn_shield", 1.1f, null, 0.04f);
             }
             HeroSfx.Pick(c, 0.9f, "sn_orb_shield", "md_orb_shield");
             HeroDodge.MakeImmune(Unit, 0.35f);

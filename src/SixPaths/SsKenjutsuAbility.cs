@@ -119,7 +119,7 @@ namespace NR.SixPaths
             // slash roll per clip
             var roll = clip.Contains("_2") ? 30f : clip.Contains("_3") ? 80f : clip.Contains("thrust") ? 0f : clip.Contains("reverse") ? 150f : -30f;
             SsFx.Slash(p, Quaternion.LookRotation(to, Vector3.up) * Quaternion.Euler(0, 0, roll), last ? 1.3f : 0.8f,
-                last ? SsSlashLook.Gleam : SsSlashLook.Plain);
+                last ? SsSlashLook.Lightning : SsSlashLook.Steel);
             HeroSfx.Pick(p, last ? 1f : 0.85f, "ss_sword_hit", "md_staff_hit");
             // the heavy slash cracks the ground where the blade lands
             if (clip.Contains("ss_slash_3") || clip == "md_staff_smash")

@@ -86,7 +86,7 @@ namespace NR.SixPaths
                     Combat.Damage(v, 2400f * size, d, by, false);
                     // Killed units get the kill effect; survivors are paralysed for one second
                     // instead.
-                    if (!Combat.Alive(v)) HeroKills.Kill(v, Combat.Chest(v), d + Vector3.up, by);
+                    if (!Combat.Alive(v)) HeroKills.Kill(v, Combat.Chest(v), d + Vector3.up, by, 0);
                     else Numb(v, 1f);
                 }
                 // The blast runs only when there is an attacker to credit it to.
@@ -262,7 +262,7 @@ namespace NR.SixPaths
             if (NRAbility.Running(u) is HeroAbility ha) ha.CutShort();
             look.StopAct();
             look.Control = false;
-            HeroDodge.MakeImmune(u);
+            HeroDodge.MakeImmune(u, .75f);
             Count++;
 
             // The hero faces the attacker after landing, or back against the hit direction when

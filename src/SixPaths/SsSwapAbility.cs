@@ -67,7 +67,7 @@ namespace NR.SixPaths
             if (Combat.Flat(Combat.Pos(t) - A.transform.position) > Reach(cut) + 0.4f)
                 yield return DashTo(t, Reach(cut), 12f, look.RunClip, 0.4f);
             var wpn = A ? A.PropTransform("sword") : null;
-            NR.Fx.SsFx.SwordTrail(wpn ? wpn : HandR);
+            NR.Fx.SsFx.SwordTrail(wpn ? wpn : HandR, 0.7f, false);
             bool iai = cut.Contains("draw_cut");
             OnSwing = cl => SoundIn(NR.Hero.MoveAbility.EventTime(cl, "hit", 0.3f) / 1.25f - 0.07f,
                 () => A ? A.ChestPos : Center, iai ? "ss_iai_cut" : "ss_sword_slash", "md_staff_swing", 0.9f);
@@ -116,7 +116,7 @@ namespace NR.SixPaths
             Vector3 b = Combat.Chest(v), d = FlatTo(Combat.Pos(v));
             NR.Fx.SsFx.Slash(b, Quaternion.LookRotation(d, Vector3.up) * Quaternion.Euler(0, 0, -25f), 1.4f);
             NR.Hero.HeroSfx.Pick(b, 1f, "ss_sword_hit", "md_staff_hit");
-            Weight(b, 0.07f, 5f, fullArc: true);
+            Weight(b, 0.07f, 5f);
             // A kill ends the cut there. A survivor is numbed and thrown.
             if (Hurt(v, 680f, d, b, 3)) return;
             SsJutsu.Numb(v, 0.4f);   // a brief numbing
@@ -255,17 +255,17 @@ namespace NR.SixPaths
             bool first = true;
             // The sword goes through them in a row; the first takes the heavy blow.
             NR.Hero.HeroSfx.Pick(tip, 1f, "ss_sword_hit", "md_staff_hit");
-            Weight(tip, 0.09f, 9f, fullArc: true);
+            Weight(tip, 0.09f, 9f);
             foreach (var v in victims)
             {
                 if (!Combat.Alive(v)) continue;
                 Vector3 b = Combat.Chest(v), d = FlatTo(Combat.Pos(v));
                 NR.Fx.SsFx.Slash(b, Quaternion.LookRotation(d, Vector3.up), first ? 1.4f : 1f);
-                NR.Selbezo.NrCombat.Spray(v, b, d);
+                NR.Selbezo.NrCombat.Spray(v, b, d, 1.4f);
                 // Only the first victim, the one at the front of the line, takes the 950 blow.
                 // Each of the rest takes 450. Survivors are thrown, and the first one is thrown
                 // harder.
-                if (!Hurt(v, first ? 950f : 450f, d, b, first ? 0 : 3, lethal: true)) Throw(v, d, first ? 24f : 18f, 7f, 12f);
+                if (!Hurt(v, first ? 950f : 450f, d, b, first ? 0 : 3, own: true)) Throw(v, d, first ? 24f : 18f, 7f, 12f);
                 first = false;
             }
         }
@@ -419,7 +419,7 @@ namespace NR.SixPaths
         void Smite(Unit self, Vector3 g)
         {
             Strikes++;
-            SsJutsu.KirinStrike(self, g, 1f, blind: false, paralysis: 2);
+            SsJutsu.KirinStrike(self, g, 1f, sound: false, ult: 2);
             if (HasCamera) NR.Fx.CamDirector.Shake(0.5f, 1f);
             // Releases the camera 1.6 s after each strike. It runs on the plugin so the hand-off
             // still happens after this ability has finished.
@@ -492,7 +492,7 @@ namespace NR.SixPaths
                 // at 0.6 seconds. A target 20 units away moving at 5 units per second is aimed 2
                 // units ahead.
                 if (v.data && v.data.mainRig) aim += v.data.mainRig.velocity * Mathf.Clamp((aim - hand).magnitude / 50f, 0f, 0.6f);
-                SsShuriken.Throw(hand, aim + Random.insideUnitSphere * 0.2f, unit, speed: 150f);
+                SsShuriken.Throw(hand, aim + Random.insideUnitSphere * 0.2f, unit, damage: 150f);
             }
         }
     }

@@ -646,7 +646,7 @@ namespace NR.SixPaths
         public static void Stone(Vector3 at, Vector3 dir)
         {
             var d = dir; d.y = 0f;
-            var c = GroundColor.Sample(Combat.Ground(at + Vector3.up), Vector3.up);
+            var c = GroundColor.Sample(Combat.Ground(at + Vector3.up), Vector3.up, 1f);
             // With no flat direction the chunk only rises.
             Cracks.Chunk(at, (d.sqrMagnitude > 1e-4f ? d.normalized : Vector3.zero) * 3f + Vector3.up * 1.5f,
                 0.42f, c * 0.85f);

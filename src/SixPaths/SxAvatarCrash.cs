@@ -148,7 +148,7 @@ namespace NR.SixPaths
                 }
                 // Outer-ring damage is credited to the Susanoo's unit, or to Selbezo's when it is
                 // gone.
-                var owner = r.NU, sowner = r.SU ? r.SU : r.NU;
+                var owner = r.NU; var sowner = r.SU ? r.SU : r.NU;
                 SxSfx.Big(r, at, 0.85f, "sn_avatar_slam", false, "md_dive_impact");
                 SxSfx.Pick(at, 0.6f, "nr_crater_l");
                 SxKit.Weight(at, 0.15f, 34f, false, 90f);

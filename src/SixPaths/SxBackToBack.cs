@@ -42,7 +42,7 @@ namespace NR.SixPaths
             var foes = r.P.Foes.Where(e => Combat.Alive(e)
                 && SxKit.Flat(center, Combat.Pos(e)) < Radius + 1f).ToList();
             var threat = Vector3.zero;
-            foreach (var e in foes) threat += SxKit.Dir(center, Combat.Pos(e));
+            foreach (var e in foes) threat += SxKit.Dir(center, Combat.Pos(e), Vector3.zero);
             // Faces the sum of the directions to nearby foes; if they cancel out or there are
             // none, it keeps Selbezo's current yaw.
             var fwd = threat.sqrMagnitude > 0.01f
@@ -79,7 +79,7 @@ namespace NR.SixPaths
                 SxKit.St("sn_arms_throw", 1.4f, "extend"),
                 SxKit.St(SnLook.Has("sn_idle", "nr_idle"), 2.4f, null, 1f, 0.3f));
             SxKit.Track(clk, own ? SxKit.Act(S) : SxKit.On(S), 0, "sx_back_ss",
-                SxKit.St("ss_ameno_appear"),
+                SxKit.St("ss_ameno_appear", 0.05f),
                 // The lightning bursts on the throw.
                 SxKit.St("ss_chidori_current", 1.4f, "burst"),
                 SxKit.St("ss_idle", 2.4f, null, 1f, 0.3f));

@@ -151,7 +151,7 @@ public class SxSetup : SxCombo
             var g = SxKit.G(Q);
             if (sh) sh.Burst();
             SxKit.Crater(CraterKind.ShockRing, g, 6f, 2f, default(Vector3));
-            SnJutsu.Dome(r.NU, g, riding ? 14f : 8f, 1.7f);
+            SnJutsu.Dome(r.NU, g, riding ? 14f : 8f, 1.7f, 190f, 650f);
             SxKit.Weight(g, 0.06f, 16f, false, 45f);
             SxKit.Flash(g, SxKit.GoldFlash, 0.04f, 0.25f, 45f);
         });
@@ -357,7 +357,7 @@ public class SxKirinStorm : SxCombo
                 if (!Combat.Alive(u)) continue;
                 var d = Combat.Pos(u) - g; d.y = 0f;
                 // Units that survive the hit are stunned shortly after.
-                if (!SxKit.Hurt(by, u, 2400f, d + Vector3.up, 0, true)) SxFoot.NumbLater(u, 0.8f);
+                if (!SxKit.Hurt(by, u, 2400f, d + Vector3.up, 0, true)) SxFoot.NumbLater(u, 0.8f, 1.2f);
             }
             NR.Selbezo.NrCombat.Blast(by, g, 15f, 36f, 16f, 1400f, null, 3f);
         }
@@ -394,7 +394,7 @@ public class SxKirinStorm : SxCombo
         {
             if (!Combat.Alive(u)) continue;
             var d = SxKit.Dir(g, Combat.Pos(u), Random.insideUnitSphere);
-            if (!SxKit.Hurt(src, u, 900f, d)) { SxKit.Throw(u, src, d, 18f, 7f, 10f); SxFoot.NumbLater(u, 0.7f); }
+            if (!SxKit.Hurt(src, u, 900f, d)) { SxKit.Throw(u, src, d, 18f, 7f, 10f); SxFoot.NumbLater(u, 0.7f, 1.2f); }
         }
         // Only every third bolt, at indices 2, 5, 8 and so on, leaves a small crater.
         if (i % 3 == 2) SxKit.Crater(CraterKind.ShockRing, g, 2f, 1f, default(Vector3));

@@ -47,7 +47,7 @@ namespace NR.SixPaths
             var t = boss ? boss : pack ? pack : SxKit.Nearest(p, c, 120f);
             if (!t) return false;
             plan = new SxPlan { Target = t, Count = n,
-                Point = boss ? SxKit.G(Combat.Pos(boss)) : SxKit.Centre(p, Combat.Pos(t)) };
+                Point = boss ? SxKit.G(Combat.Pos(boss)) : SxKit.Centre(p, Combat.Pos(t), 15f) };
             return true;
 
         }
@@ -140,7 +140,7 @@ namespace NR.SixPaths
                 var kuraFoe = r.SU ? r.SU : r.NU;
                 SxSfx.Big(r, to, 1f, "sx_final_blast", true);
                 SxSfx.Pick(to, 0.7f, "nr_crater_l");
-                SxFx.FinalValley(to);
+                SxFx.FinalValley(to, 1f);
                 SxKit.Crater(CraterKind.Giant, to, 14f, 4f);
                 for (int i = 0; i < 4; i++)
                 {

@@ -136,7 +136,7 @@ namespace NR.SixPaths {
       if (!A) { running = false; Finish(); yield break; }
       Flames();
       yield return Wait(0.4f);
-      BigAvatar su = SsPlain.Susanoo(PL);
+      BigAvatar su = SsPlain.Susanoo(PL, 0);
       if (su && MoveAbility.Has("su_form_ribs")) su.Act("su_form_ribs");
       SoundIn(Mathf.Max(0, SsScene.At("su_form_ribs", "ribs", 0.33f) - 0.1f), () => A ? A.ChestPos : Center,
         "ss_susanoo_ribs", "md_god_tree_burst");
@@ -149,8 +149,8 @@ namespace NR.SixPaths {
         "ss_susanoo_armour", "nr_transform_burst");
       yield return Wait(full);
       if (A) Full();
-      SsPlain.Guard(PL);
-      if (Su) SsPlain.Keep(PL, Su);
+      SsPlain.Guard(PL, 2);
+      if (Su) SsPlain.Keep(PL, Su, 8f);
       done = true;
       running = false;
       Finish();
@@ -195,7 +195,7 @@ namespace NR.SixPaths {
       MoveKit.Untouchable[unit] = Time.time + len + 1f;
       Finale.Hold(len + 2f);
       raised = armored = full = lifted = false;
-      look.Emote("glare");
+      look.Emote("glare", 1.5f);
       string clip = C(His, "md_intro", "nr_idle");
       look.Act(clip);
       SL.StandAfoot(true);
@@ -275,19 +275,19 @@ namespace NR.SixPaths {
 
     void Flames() {
       Vector3 p = A.transform.position;
-      SsFx.SusanooFlames(A.transform);
+      SsFx.SusanooFlames(A.transform, 2f);
       if (HeroSfx.Has("ss_susanoo_flames")) HeroSfx.Exact(A.ChestPos, 1f, "ss_susanoo_flames");
       else HeroSfx.Pick(A.ChestPos, 1f, "md_limbo_summon");
       look.Emote("shout", 1.2f);
       ScreenFx.Shake(p, 6);
-      NrCombat.Blast(unit, p, 4.5f, 12f);
+      NrCombat.Blast(unit, p, 4.5f, 12f, 4.5f, 80f);
       Beat("flames");
     }
 
     void Ribs() {
       raised = true;
       Vector3 p = A.transform.position;
-      BigAvatar b = SL.RaiseSusanoo();
+      BigAvatar b = SL.RaiseSusanoo(0, 0.6f);
       if (b) {
         SsFx.SusanooForm(b.Body, 0, 0.6f);
         if (MoveAbility.Has("su_form_ribs")) b.Act("su_form_ribs");
@@ -301,7 +301,7 @@ namespace NR.SixPaths {
     void Arms() {
       BigAvatar su = Su;
       // The arm clip is only used when there is no ribs clip, which already carries the arms.
-      if (su && !MoveAbility.Has("su_form_ribs") && MoveAbility.Has("su_form_arm")) su.Act("su_form_arm", blend: .15f);
+      if (su && !MoveAbility.Has("su_form_ribs") && MoveAbility.Has("su_form_arm")) su.Act("su_form_arm", crossfade: .15f);
       ScreenFx.Shake(A.transform.position, 6);
     }
 

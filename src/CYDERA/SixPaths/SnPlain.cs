@@ -21,7 +21,7 @@ namespace NR.SixPaths
             // A Kurama already summoned is handed back as it is, so no second body is made.
             if (a) return a;
             a = BigAvatar.Make(l, SnContent.Kurama, SnLook.Has("ka_idle", "nk_idle", "nr_idle"),
-                SnLook.Has("ka_walk", "nk_walk", "nr_walk"), SnContent.Seat);
+                SnLook.Has("ka_walk", "nk_walk", "nr_walk"), SnContent.Seat, null);
             if (!a) return null;
             // For example size 2 gives 5.5, and size 4 or more is capped at 8.25.
             a.Body.Scale = 5.5f * Mathf.Clamp(l.Size * 0.5f, 1f, 1.5f);

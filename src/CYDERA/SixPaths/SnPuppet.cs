@@ -62,7 +62,7 @@ namespace NR.SixPaths
         {
             if (!A) return;
             HeroFace f = SnFace.Get(name);
-            A.SetFace(f.eye, f.brow, f.mouth, f.cyber);
+            A.SetFace(f.eye, f.brow, f.mouth, f.cyber, 0);
         }
 
         public void Place(Vector3 ground, float yaw) { if (A) A.Place(ground, yaw); }

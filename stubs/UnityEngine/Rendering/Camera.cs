@@ -1,0 +1,124 @@
+// Stand-in for Unity's Camera, CameraClearFlags and RenderingPath: real projection maths; Render draws nothing (it clears a target texture and raises onPreCull).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
+
+    public sealed class Camera : Behaviour
+    {
+        public delegate void CameraCallback(Camera cam);
+        public static CameraCallback onPreCull;
+
+        float? aspectSet;
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public float depth { get; set; }
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public int cullingMask { get; set; } = -1;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0.019607844f);
+        public RenderTexture targetTexture { get; set; }
+        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
+        public bool allowHDR { get; set; } = true;
+        public bool allowMSAA { get; set; } = true;
+        public bool useOcclusionCulling { get; set; } = true;
+        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+
+        public int pixelWidth => Math.Max(1, (int)Math.Round((targetTexture ? targetTexture.width : Screen.width) * rect.width));
+        public int pixelHeight => Math.Max(1, (int)Math.Round((targetTexture ? targetTexture.height : Screen.height) * rect.height));
+        public float aspect { get => aspectSet ?? (float)pixelWidth / pixelHeight; set => aspectSet = value; }
+        public void ResetAspect() => aspectSet = null;
+
+        public static Camera[] allCameras
+        {
+            get
+            {
+                var l = new List<Camera>();
+                foreach (var c in FindObjectsOfType<Camera>()) if (c && c.isActiveAndEnabled) l.Add(c);
+                l.Sort((a, b) => a.depth.CompareTo(b.depth));
+                return l.ToArray();
+            }
+        }
+        public static Camera main
+        {
+            get
+            {
+                foreach (var c in allCameras) if (c.CompareTag("MainCamera")) return c;
+                return null;
+            }
+        }
+
+        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
+        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
+        public Matrix4x4 projectionMatrix
+        {
+            get
+            {
+                if (!orthographic) return Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
+                float h = orthographicSize, w = h * aspect, n = nearClipPlane, f = farClipPlane;
+                var m = Matrix4x4.identity;
+                m.m00 = 1f / w; m.m11 = 1f / h; m.m22 = -2f / (f - n); m.m23 = -(f + n) / (f - n);
+                return m;
+            }
+        }
+
+        float HalfHeight(float dist) => orthographic ? orthographicSize : dist * (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+
+        public Vector3 WorldToViewportPoint(Vector3 position)
+        {
+            Vector3 q = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+            float hh = orthographic ? orthographicSize : (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * q.z;
+            return new Vector3(0.5f + q.x / (2f * hh * aspect), 0.5f + q.y / (2f * hh), q.z);
+        }
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            Vector3 v = WorldToViewportPoint(position);
+            return new Vector3(v.x * pixelWidth + rect.x * (pixelWidth / rect.width), v.y * pixelHeight + rect.y * (pixelHeight / rect.height), v.z);
+        }
+        public Vector3 ViewportToWorldPoint(Vector3 position)
+        {
+            float hh = HalfHeight(position.z);
+            Vector3 q = new Vector3((position.x - 0.5f) * 2f * hh * aspect, (position.y - 0.5f) * 2f * hh, position.z);
+            return transform.position + transform.rotation * q;
+        }
+        Vector3 ScreenToViewport(Vector3 p) =>
+            new Vector3((p.x - rect.x * (pixelWidth / rect.width)) / pixelWidth, (p.y - rect.y * (pixelHeight / rect.height)) / pixelHeight, p.z);
+        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewport(position));
+        public Vector3 ScreenToViewportPoint(Vector3 position) => ScreenToViewport(position);
+        public Vector3 ViewportToScreenPoint(Vector3 position) => new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z);
+        public Ray ViewportPointToRay(Vector3 pos)
+        {
+            Vector3 o = ViewportToWorldPoint(new Vector3(pos.x, pos.y, nearClipPlane));
+            return new Ray(o, orthographic ? transform.forward : (o - transform.position).normalized);
+        }
+        public Ray ScreenPointToRay(Vector3 pos) => ViewportPointToRay(ScreenToViewport(pos));
+
+        public void CopyFrom(Camera other)
+        {
+            if (!other) throw new ArgumentNullException(nameof(other));
+            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; depth = other.depth;
+            orthographic = other.orthographic; orthographicSize = other.orthographicSize; cullingMask = other.cullingMask;
+            clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; targetTexture = other.targetTexture;
+            renderingPath = other.renderingPath; allowHDR = other.allowHDR; allowMSAA = other.allowMSAA;
+            useOcclusionCulling = other.useOcclusionCulling; rect = other.rect; aspectSet = other.aspectSet;
+            transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
+            gameObject.layer = other.gameObject.layer;
+        }
+
+        public void Render()
+        {
+            onPreCull?.Invoke(this);
+            if (targetTexture && (clearFlags == CameraClearFlags.SolidColor || clearFlags == CameraClearFlags.Skybox)) targetTexture.Fill(backgroundColor);
+        }
+
+        internal static void RenderAll()
+        {
+            foreach (var c in allCameras) if (c && c.isActiveAndEnabled) c.Render();
+        }
+    }
+}

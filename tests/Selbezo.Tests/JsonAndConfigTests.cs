@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx.Configuration;
+using NR;
+using UnityEngine;
+using Xunit;
+
+namespace Selbezo.Tests
+{
+    public class JsonAndConfigTests
+    {
+        const string Clip = @"{
+            ""name"": ""jab"", ""fps"": 24, ""loop"": true,
+            ""rot"": { ""M_Torso"": [[0, 0, 0, 1], [0, 0.7071, 0, 0.7071]] },
+            ""events"": [ { ""name"": ""hit"", ""f"": 12, ""at"": [0.1, 1.2, -0.5], ""state"": null } ]
+        }";
+
+        [Fact]
+        public void MiniJson_reads_nested_objects_arrays_and_numbers()
+        {
+            var root = MiniJson.Obj(MiniJson.Parse(Clip));
+            Assert.NotNull(root);
+            Assert.Equal("jab", MiniJson.Get(root, "name"));
+            Assert.Equal(24f, MiniJson.F(MiniJson.Get(root, "fps"), 30f));
+            Assert.True(MiniJson.Get(root, "loop") is bool b && b);
+            var frames = MiniJson.Arr(MiniJson.Get(MiniJson.Obj(MiniJson.Get(root, "rot")), "M_Torso"));
+            Assert.Equal(2, frames.Count);
+            Assert.True(MiniJson.Floats(frames[1], out float[] q));
+            Assert.Equal(new[] { 0f, 0.7071f, 0f, 0.7071f }, q);
+            var ev = MiniJson.Arr(MiniJson.Get(root, "events"))[0];
+            Assert.Equal(12f, MiniJson.F(MiniJson.Get(ev, "f") ?? MiniJson.Get(ev, "frame"), -1f));
+            Assert.True(MiniJson.Vec3(MiniJson.Get(ev, "at"), out Vector3 at));
+            Assert.Equal(new Vector3(0.1f, 1.2f, -0.5f), at);
+        }
+
+        [Fact]
+        public void MiniJson_missing_or_wrong_nodes_give_null_fallback_or_false()
+        {
+            var root = MiniJson.Parse(Clip);
+            Assert.Null(MiniJson.Get(root, "nope"));
+            Assert.Null(MiniJson.Get(MiniJson.Get(root, "nope"), "deeper"));
+            Assert.Equal(30f, MiniJson.F(MiniJson.Get(root, "nope"), 30f));
+            Assert.Equal(-1f, MiniJson.F(MiniJson.Get(root, "name"), -1f));      // a string is no number
+            Assert.Null(MiniJson.Obj(MiniJson.Get(root, "events")));             // an array is no object
+            Assert.Null(MiniJson.Arr(MiniJson.Get(root, "rot")));
+            Assert.False(MiniJson.Floats(MiniJson.Get(root, "rot"), out _));
+            Assert.False(MiniJson.Vec3(MiniJson.Parse("[1, 2]"), out _));
+            Assert.ThrowsAny<Exception>(() => MiniJson.Parse("{ \"a\": "));     // callers catch and log
+        }
+
+        [Fact]
+        public void Vec3_reads_arrays_and_xyz_objects_and_leaves_the_target_on_a_miss()
+        {
+            Assert.True(MiniJson.Vec3(MiniJson.Parse("{\"x\": 1, \"y\": -2, \"z\": 3.5}"), out Vector3 v));
+            Assert.Equal(new Vector3(1f, -2f, 3.5f), v);
+            // HeroModel writes a manifest muzzle straight into a field holding the default tip.
+            var holder = new Vector3[] { new Vector3(0f, 0f, 0.9f) };
+            Assert.False(MiniJson.Vec3(MiniJson.Get(MiniJson.Parse("{}"), "muzzle"), out holder[0]));
+            Assert.Equal(new Vector3(0f, 0f, 0.9f), holder[0]);
+        }
+
+        [Fact]
+        public void Mat_reads_rows_flat_or_nested_and_column_dumps_of_poses()
+        {
+            var rows = "[0,-1,0,1, 1,0,0,2, 0,0,1,3, 0,0,0,1]";
+            var nested = "[[0,-1,0,1], [1,0,0,2], [0,0,1,3], [0,0,0,1]]";
+            var columns = "[0,1,0,0, -1,0,0,0, 0,0,1,0, 1,2,3,1]";
+            foreach (var text in new[] { rows, nested, columns })
+            {
+                Assert.True(MiniJson.Mat(MiniJson.Parse(text), out Matrix4x4 m), text);
+                // A quarter turn about z, then a move by (1, 2, 3).
+                Assert.Equal(new Vector3(1f, 3f, 3f), m.MultiplyPoint3x4(new Vector3(1f, 0f, 0f)));
+                Assert.Equal(new Vector3(-1f, 0f, 0f), m.MultiplyVector(new Vector3(0f, 1f, 0f)));
+            }
+            Assert.False(MiniJson.Mat(MiniJson.Parse("[1, 2, 3]"), out _));
+        }
+
+        [Fact]
+        public void A_changed_setting_is_saved_and_read_back_with_its_default_kept()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "selbezo-cfg-" + Guid.NewGuid().ToString("N"));
+            string path = Path.Combine(dir, "nornevex.selbezo.cfg");
+            try
+            {
+                var cfg = new ConfigFile(path, false);
+                var cut = cfg.Bind("Visuals", "Cutscenes", true, "Close-ups.");
+                var vol = cfg.Bind("Audio", "SfxVolume", 0.8f, "Volume.");
+                cut.Value = false;
+                vol.Value = 0.35f;
+
+                var again = new ConfigFile(path, false);
+                var cut2 = again.Bind("Visuals", "Cutscenes", true, "Close-ups.");
+                var vol2 = again.Bind("Audio", "SfxVolume", 0.8f, "Volume.");
+                Assert.False(cut2.Value);
+                Assert.Equal(0.35f, vol2.Value);
+                // The game's settings screen shows the default from DefaultValue.
+                Assert.True((bool)cut2.DefaultValue);
+                Assert.Contains("Cutscenes = false", File.ReadAllText(path));
+            }
+            finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
+        }
+    }
+}
