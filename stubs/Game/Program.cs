@@ -40,8 +40,9 @@ namespace Game
             switch (command)
             {
                 case "list": List(); return 0;
+                case "battle": return Battle.Run(rest);
                 default:
-                    Console.Error.WriteLine("unknown command '" + command + "'; one of: list");
+                    Console.Error.WriteLine("unknown command '" + command + "'; one of: list, battle");
                     return 2;
             }
         }
