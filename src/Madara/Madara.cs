@@ -44,7 +44,7 @@ namespace NR.Madara
                     Scale = 1.08f, Sway = true
                 });
                 if (JAssets.Has("model/madara/madara_atlas.png"))
-                    Atlas = JAssets.Tex("model/madara/madara_atlas.png", true, TextureWrapMode.Repeat);
+                    Atlas = JAssets.Tex("model/madara/madara_atlas.png", true, TextureWrapMode.Clamp);
                 if (JAssets.Has("model/madara/madara_atlas_god.png"))
                     GodAtlas = JAssets.Tex("model/madara/madara_atlas_god.png", true, TextureWrapMode.Repeat);
             }
