@@ -219,7 +219,7 @@ namespace NR.Hero
             }
         }
 
-        // Scratch for Show: the followed and the wanted local rotations of the six limb bones.
+        // Scratch for Show: the followed and the wanted rotations of the six limb bones.
         // Shared, so Show is not reentrant.
         static readonly Quaternion[] followed = new Quaternion[6], wanted = new Quaternion[6];
 
@@ -245,9 +245,9 @@ namespace NR.Hero
         // Puts the kept strike back over the pose the ragdoll follow gave the body. The kept pose
         // is turned about the vertical to face its mark from where the hip is now (at most MaxTwist,
         // MaxTwistLeg for a leg strike), and the blade is drawn ShowShift of the way back to the
-        // mark, at most ShowMax scaled by the unit. Each joint (chest and limb bones) then turns
-        // from its followed local rotation toward that pose by at most MaxTwist, MaxTwistLeg for
-        // leg bones, so the shown strike never breaks away from the body that carries it; a
+        // mark, at most ShowMax scaled by the unit. Each bone (chest and limb bones) then turns
+        // from the rotation the follow gave it toward that pose by at most MaxTwist, MaxTwistLeg
+        // for leg bones, so the shown strike never strays far from the body the ragdoll shows; a
         // forearm followed 100° off the strike is shown 60° toward it.
         public void Show(HeroAvatar a)
         {
@@ -263,11 +263,11 @@ namespace NR.Hero
                 ? Mathf.Clamp(Vector3.SignedAngle(was, now, Vector3.up), -limit, limit) : 0f;
             Quaternion turn = Quaternion.AngleAxis(yaw, Vector3.up);
 
-            Quaternion chestFollowed = chest ? chest.localRotation : Quaternion.identity;
+            Quaternion chestFollowed = chest ? chest.rotation : Quaternion.identity;
             for (int i = 0; i < 6; i++)
             {
                 int b = Bone(sc, i);
-                if (b >= 0 && a.B[b]) followed[i] = a.B[b].localRotation;
+                if (b >= 0 && a.B[b]) followed[i] = a.B[b].rotation;
             }
             // The strike as kept, turned, parents first.
             if (chest) chest.rotation = turn * keptChest;
@@ -285,20 +285,20 @@ namespace NR.Hero
                 if (partner && sc.End2 >= 0 && a.B[sc.End])
                     Solve(a, sc.Upper2, sc.Mid2, sc.End2, Vector3.zero, sc.Hinge2, a.B[sc.End].TransformPoint(partnerLocal));
             }
-            // Local rotations are set, so the order no longer matters and each joint is limited
-            // on its own.
-            Quaternion chestWanted = chest ? chest.localRotation : Quaternion.identity;
+            // World rotations are set parents first (chest, then Bone order), so each bone ends
+            // within its limit of where the follow put it.
+            Quaternion chestWanted = chest ? chest.rotation : Quaternion.identity;
             for (int i = 0; i < 6; i++)
             {
                 int b = Bone(sc, i);
-                if (b >= 0 && a.B[b]) wanted[i] = a.B[b].localRotation;
+                if (b >= 0 && a.B[b]) wanted[i] = a.B[b].rotation;
             }
-            if (chest) chest.localRotation = Quaternion.RotateTowards(chestFollowed, chestWanted, MaxTwist);
+            if (chest) chest.rotation = Quaternion.RotateTowards(chestFollowed, chestWanted, MaxTwist);
             for (int i = 0; i < 6; i++)
             {
                 int b = Bone(sc, i);
                 if (b >= 0 && a.B[b])
-                    a.B[b].localRotation = Quaternion.RotateTowards(followed[i], wanted[i], IsLeg(b) ? MaxTwistLeg : MaxTwist);
+                    a.B[b].rotation = Quaternion.RotateTowards(followed[i], wanted[i], IsLeg(b) ? MaxTwistLeg : MaxTwist);
             }
             ShownPoint = Point(a, sc);
             ShownMiss = (mark - ShownPoint).magnitude;

@@ -88,7 +88,7 @@ namespace Game
             {
                 var t = f.GetMethod()?.DeclaringType;
                 while (t != null && t.IsNested && t.Name.StartsWith("<")) t = t.DeclaringType;
-                if (t != null && t.Assembly == mod && typeof(MonoBehaviour).IsAssignableFrom(t)) return t.Name;
+                if (t != null && t.Assembly == mod && !t.IsAbstract && typeof(MonoBehaviour).IsAssignableFrom(t)) return t.Name;
             }
             return type.ToString();
         }

@@ -1,9 +1,11 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx.Configuration;
 using NR;
+using NR.Fx;
 using UnityEngine;
+using UnityEngine.Rendering.PostProcessing;
 using Xunit;
 
 namespace Selbezo.Tests
@@ -74,6 +76,22 @@ namespace Selbezo.Tests
                 Assert.Equal(new Vector3(-1f, 0f, 0f), m.MultiplyVector(new Vector3(0f, 1f, 0f)));
             }
             Assert.False(MiniJson.Mat(MiniJson.Parse("[1, 2, 3]"), out _));
+        }
+
+        [Fact]
+        public void PostFx_switches_volumes_on_the_layer_of_the_games_volume()
+        {
+            var game = new GameObject("game volume") { layer = 8 };
+            game.AddComponent<PostProcessVolume>();
+            Assert.Equal(8, PostFx.Layer());
+            PostFx.Cinematic(true);
+            PostFx.Pure(true);
+            var mine = UnityEngine.Object.FindObjectsOfType<PostProcessVolume>().Where(v => v.priority >= 1100f).ToList();
+            Assert.Equal(2, mine.Count);
+            Assert.All(mine, v => { Assert.Equal(8, v.gameObject.layer); Assert.Equal(1f, v.weight); });
+            // An aborted cutscene calls only CineOff: the pure backdrop goes off with the look.
+            PostFx.CineOff();
+            Assert.All(mine, v => Assert.Equal(0f, v.weight));
         }
 
         [Fact]

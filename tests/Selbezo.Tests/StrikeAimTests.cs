@@ -48,10 +48,10 @@ namespace Selbezo.Tests
         static readonly int[] Arm = { HeroAvatar.Torso, HeroAvatar.ArmR, HeroAvatar.ElbowR, HeroAvatar.HandR };
         static readonly int[] Leg = { HeroAvatar.LegR, HeroAvatar.KneeR, HeroAvatar.FootR };
 
-        static Quaternion[] Locals(HeroAvatar a, int[] bones)
+        static Quaternion[] Worlds(HeroAvatar a, int[] bones)
         {
             var q = new Quaternion[bones.Length];
-            for (int i = 0; i < bones.Length; i++) q[i] = a.B[bones[i]].localRotation;
+            for (int i = 0; i < bones.Length; i++) q[i] = a.B[bones[i]].rotation;
             return q;
         }
 
@@ -73,15 +73,15 @@ namespace Selbezo.Tests
             aim.Begin(sc, null, 1f);
             aim.Keep(a, sc);
             Vector3 mark = StrikeAim.Point(a, sc);
-            var kept = Locals(a, Arm);
+            var kept = Worlds(a, Arm);
 
             Follow(a, Arm, 140f, new Vector3(0.08f, -0.3f, 0.05f));
-            var followed = Locals(a, Arm);
+            var followed = Worlds(a, Arm);
             float missBefore = (StrikeAim.Point(a, sc) - mark).magnitude;
 
             aim.Show(a);
 
-            var shown = Locals(a, Arm);
+            var shown = Worlds(a, Arm);
             for (int i = 0; i < Arm.Length; i++)
             {
                 float twist = Quaternion.Angle(followed[i], shown[i]);
@@ -106,9 +106,9 @@ namespace Selbezo.Tests
             aim.Keep(a, sc);
 
             Follow(a, Leg, 150f, Vector3.zero);
-            var followed = Locals(a, Leg);
+            var followed = Worlds(a, Leg);
             aim.Show(a);
-            var shown = Locals(a, Leg);
+            var shown = Worlds(a, Leg);
             for (int i = 0; i < Leg.Length; i++)
             {
                 float twist = Quaternion.Angle(followed[i], shown[i]);
@@ -128,12 +128,12 @@ namespace Selbezo.Tests
             aim.Begin(sc, null, 1f);
             aim.Keep(a, sc);
             Vector3 mark = StrikeAim.Point(a, sc);
-            var kept = Locals(a, Arm);
+            var kept = Worlds(a, Arm);
 
             Follow(a, Arm, 30f, Vector3.zero);
             aim.Show(a);
 
-            var shown = Locals(a, Arm);
+            var shown = Worlds(a, Arm);
             for (int i = 0; i < Arm.Length; i++)
                 Assert.True(Quaternion.Angle(kept[i], shown[i]) < 0.5f, $"bone {Arm[i]} left {Quaternion.Angle(kept[i], shown[i])}° off");
             Assert.True(aim.ShownMiss < 0.01f, $"miss {aim.ShownMiss}");
@@ -148,12 +148,12 @@ namespace Selbezo.Tests
             var aim = new StrikeAim();
             aim.Begin(sc, null, 1f);
             Follow(a, Arm, 140f, Vector3.zero);
-            var followed = Locals(a, Arm);
+            var followed = Worlds(a, Arm);
 
             aim.Show(a);
 
             Assert.False(aim.HasShown);
-            var after = Locals(a, Arm);
+            var after = Worlds(a, Arm);
             for (int i = 0; i < Arm.Length; i++) Assert.True(Quaternion.Angle(followed[i], after[i]) < 1e-3f);
         }
     }

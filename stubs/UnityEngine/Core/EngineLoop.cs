@@ -77,6 +77,7 @@ namespace UnityEngine
                 EnsureStarted(b);
                 if (b.isOn && b.msgs.LateUpdate != null) Lifecycle.Safe(b.msgs.LateUpdate, b);
             }
+            try { Camera.RenderAll(); } catch (Exception e) { Debug.LogException(e); }
             EndOfFrame();
         }
 

@@ -12,6 +12,9 @@ namespace UnityEngine
         public delegate void CameraCallback(Camera cam);
         public static CameraCallback onPreCull;
 
+        static readonly List<Camera> all = new List<Camera>();
+        internal override void OnAdded() => all.Add(this);
+        internal override void OnRemoved() => all.Remove(this);
         float? aspectSet;
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
@@ -39,7 +42,8 @@ namespace UnityEngine
             get
             {
                 var l = new List<Camera>();
-                foreach (var c in FindObjectsOfType<Camera>()) if (c && c.isActiveAndEnabled) l.Add(c);
+                all.RemoveAll(c => !c);
+                foreach (var c in all) if (c.isActiveAndEnabled) l.Add(c);
                 l.Sort((a, b) => a.depth.CompareTo(b.depth));
                 return l.ToArray();
             }
