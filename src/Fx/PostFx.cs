@@ -58,43 +58,27 @@ namespace NR.Fx
                 if (l < 0) return;
                 if (!cine)
                 {
-                    var cg = New<ColorGrading>();
+                    var cg = UltRunner.New<ColorGrading>();
                     cg.contrast.Override(12f);
                     cg.saturation.Override(-6f);
-                    var vg = New<Vignette>();
+                    var vg = UltRunner.New<Vignette>();
                     vg.intensity.Override(0.28f);
                     vg.smoothness.Override(0.45f);
                     vg.color.Override(Color.black);
-                    cine = Vol(l, 1100f, cg, vg);
+                    cine = UltRunner.Vol(l, 1100f, cg, vg);
                 }
                 if (!pure)
                 {
-                    var cg = New<ColorGrading>();
+                    var cg = UltRunner.New<ColorGrading>();
                     cg.postExposure.Override(0f);
                     cg.saturation.Override(0f);
                     cg.contrast.Override(0f);
-                    var vg = New<Vignette>();
+                    var vg = UltRunner.New<Vignette>();
                     vg.intensity.Override(0f);
-                    pure = Vol(l, 1150f, cg, vg);
+                    pure = UltRunner.Vol(l, 1150f, cg, vg);
                 }
             }
             catch (Exception e) { NRPlugin.Log.LogWarning("post volumes: " + e.Message); }
-        }
-
-        static T New<T>() where T : PostProcessEffectSettings
-        {
-            var s = ScriptableObject.CreateInstance<T>();
-            s.enabled.Override(true);
-            return s;
-        }
-
-        static PostProcessVolume Vol(int l, float priority, params PostProcessEffectSettings[] fx)
-        {
-            var v = PostProcessManager.instance.QuickVolume(l, priority, fx);
-            v.weight = 0f;
-            // Kept across scene loads, like UltRunner's volumes.
-            UnityEngine.Object.DontDestroyOnLoad(v.gameObject);
-            return v;
         }
     }
 }

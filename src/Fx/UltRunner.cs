@@ -380,14 +380,14 @@ namespace NR.Fx
 
 		void Start() => Build();
 
-		static T New<T>() where T : PostProcessEffectSettings
+		internal static T New<T>() where T : PostProcessEffectSettings
 		{
 			var s = ScriptableObject.CreateInstance<T>();
 			s.enabled.Override(true);
 			return s;
 		}
 
-		static PostProcessVolume Vol(int layer, float priority, params PostProcessEffectSettings[] fx)
+		internal static PostProcessVolume Vol(int layer, float priority, params PostProcessEffectSettings[] fx)
 		{
 			var v = PostProcessManager.instance.QuickVolume(layer, priority, fx);
 			v.weight = 0f;

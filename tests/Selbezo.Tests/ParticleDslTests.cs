@@ -43,6 +43,7 @@ namespace Selbezo.Tests
             Assert.True(main.loop);            // the NrP constructor makes systems one-shot
             Assert.Equal(1f, main.duration, 5);
             NrK.Go(root, 5f);
+            Assert.True(p.ps.isPlaying);       // Go activates the root and the system starts
             EngineLoop.Step();
             Assert.Equal(1, p.ps.particleCount);
             Object.DestroyImmediate(root);
