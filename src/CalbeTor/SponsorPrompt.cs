@@ -152,7 +152,7 @@ namespace CalbeTor
             {
                 return ja;
             }
-            if (lang == Localizer.Language.ChineseSimplified)
+            if (lang == Localizer.Language.Chinese)
             {
                 return zh;
             }

@@ -41,8 +41,12 @@ namespace Game
             {
                 case "list": List(); return 0;
                 case "battle": return Battle.Run(rest);
+                case "place": return Screens.Place(rest);
+                case "settings": return Screens.Settings(rest);
+                case "menu": return Screens.Menu(rest);
+                case "editor": return Screens.Editor();
                 default:
-                    Console.Error.WriteLine("unknown command '" + command + "'; one of: list, battle");
+                    Console.Error.WriteLine("unknown command '" + command + "'; one of: list, battle, place, settings, menu, editor");
                     return 2;
             }
         }

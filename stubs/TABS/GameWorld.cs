@@ -1,7 +1,7 @@
 // Stand-in for the game's world at start-up: its services, the entity world with the team system, the language
-// tables, the gameplay settings, and the vanilla entries the mod asks for by name (the unit base Humanoid_1, the
-// blueprint UNIT_LEGACY_LEG_SUPERBOXER with its fists, the combat move Boxer_Dodge, FACTION_ASIA) in the content
-// database. The host program calls GameWorld.Build() once before it loads the plug-ins.
+// tables, the gameplay settings, the scenes' contents (GameScenes), and the vanilla entries the mod asks for by name
+// (the unit base Humanoid_1, the blueprint UNIT_LEGACY_LEG_SUPERBOXER with its fists, the combat move Boxer_Dodge,
+// FACTION_ASIA) in the content database. The host program calls GameWorld.Build() once before it loads the plug-ins.
 using System.Collections.Generic;
 using System.Linq;
 using DM;
@@ -50,6 +50,7 @@ namespace Landfall.TABS
             Services = new GameObject("GameServices");
             Object.DontDestroyOnLoad(Services);
             Services.AddComponent<ServiceLocator>();
+            GameScenes.Register();
             var state = Services.AddComponent<GameStateManager>();
             state.GameState = Landfall.TABS.GameState.GameState.PlacementState;
             ServiceLocator.AddService(state);

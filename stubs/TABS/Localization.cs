@@ -9,7 +9,7 @@ using UnityEngine;
 
 public static class Localizer
 {
-    public enum Language { English, French, German, Italian, Spanish, Polish, Korean, Japanese, Chinese, ChineseSimplified, Russian, Portuguese }
+    public enum Language { English, French, German, Italian, Spanish, Polish, Korean, Japanese, Chinese }
 
     static LocalizationSettings m_settings;
     static Dictionary<Language, Dictionary<string, string>> m_localization = new Dictionary<Language, Dictionary<string, string>>();
@@ -71,7 +71,8 @@ public class LocalizationSettings : ScriptableObject
 
 namespace Landfall.TABS
 {
-    // Shows a localised string in the text beside it, and again whenever the language changes.
+    // Shows a localised string in the text beside it (when enabled and when it starts), and again whenever the language
+    // changes.
     public class LocalizeText : MonoBehaviour
     {
         public string LocaleID;
@@ -80,6 +81,7 @@ namespace Landfall.TABS
 
         void Awake() { if (!Text) Text = GetComponent<TextMeshProUGUI>(); }
         void OnEnable() { Refresh(); }
+        void Start() { Refresh(); }
 
         internal void Refresh()
         {

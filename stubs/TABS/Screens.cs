@@ -1,9 +1,13 @@
-// Stand-in for the game's screens: the placement bar (PlacementUI, UnitButton, UILayoutGroup, UIPointerOver) and the
-// unit creator's list of unit bases (UnitEditorManager).
+// Stand-in for the game's screens: the placement bar (PlacementUI, UnitButton, UILayoutGroup, UIPointerOver), the
+// unit creator's list of unit bases (UnitEditorManager) and what the game's scenes hold when loaded (GameScenes).
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Landfall.TABS;
+using Landfall.TABS.UnitEditor;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace Landfall.TABS
@@ -38,7 +42,9 @@ namespace Landfall.TABS
                 var go = new GameObject("UnitButton", typeof(RectTransform));
                 go.transform.SetParent(bar, false);
                 ((RectTransform)go.transform).sizeDelta = unitLayoutGroup.m_Element ? unitLayoutGroup.m_Element.sizeDelta : new Vector2(100f, 100f);
-                go.AddComponent<UnitButton>().SetupUnit(new UnitButton.UnitButtonData { unit = unit, placementUI = this });
+                var button = go.AddComponent<UnitButton>();
+                button.SetupUnit(new UnitButton.UnitButtonData { unit = unit, placementUI = this });
+                button.ShowCost(true);
             }
             unitLayoutGroup.Layout();
         }
@@ -92,7 +98,6 @@ namespace Landfall.TABS
             m_unitName.LocaleID = unit.Entity.Name;
             m_unitName.Refresh();
             m_customUnitCost.text = "";
-            ShowCost(true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -121,9 +126,33 @@ namespace Landfall.TABS
         }
     }
 
-    public class UIPointerOver : MonoBehaviour
+    // Whether the pointer is over this part of the screen, told by the event system.
+    public class UIPointerOver : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     {
         public bool PointerOver;
+
+        public void OnPointerEnter(PointerEventData eventData) { PointerOver = true; }
+        public void OnPointerExit(PointerEventData eventData) { PointerOver = false; }
+    }
+
+    // The contents of the game's scenes: a scene is filled as it loads, before anyone else hears of the load (the
+    // world registers this first). The unit creator holds its UnitEditorManager with the game's unit bases.
+    public static class GameScenes
+    {
+        public static void Register()
+        {
+            SceneManager.sceneLoaded -= Fill;
+            SceneManager.sceneLoaded += Fill;
+        }
+
+        static void Fill(Scene scene, LoadSceneMode mode)
+        {
+            if (scene.name != null && scene.name.Contains("UnitCreator"))
+            {
+                var editor = new GameObject("UnitEditor");
+                editor.AddComponent<UnitEditorManager>().UnitBases = (GameWorld.EditorBases ?? new UnitEditorManager.UnitBaseWrapper[0]).ToArray();
+            }
+        }
     }
 }
 
