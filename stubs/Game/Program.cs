@@ -98,7 +98,7 @@ namespace Game
         }
 
         // The mod's factions, units, weapons and moves as the game's database holds them.
-        static void List()
+        public static void List()
         {
             var db = ContentDatabase.Instance().LandfallContentDatabase;
             var inFaction = new HashSet<UnitBlueprint>();
