@@ -2,6 +2,9 @@ using System.Collections.Generic;
 using Game;
 using Xunit;
 
+// The engine stand-in is one world per process: tests take turns with it.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Selbezo.Tests
 {
     // The start as the host joins it: the chain-load registers the mod's content, and a battle runs its moves.

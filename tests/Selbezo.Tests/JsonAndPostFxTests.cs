@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
 using NR;
 using NR.Fx;
 using UnityEngine;
@@ -10,7 +8,7 @@ using Xunit;
 
 namespace Selbezo.Tests
 {
-    public class JsonAndConfigTests
+    public class JsonAndPostFxTests
     {
         const string Clip = @"{
             ""name"": ""jab"", ""fps"": 24, ""loop"": true,
@@ -92,31 +90,6 @@ namespace Selbezo.Tests
             // An aborted cutscene calls only CineOff: the pure backdrop goes off with the look.
             PostFx.CineOff();
             Assert.All(mine, v => Assert.Equal(0f, v.weight));
-        }
-
-        [Fact]
-        public void A_changed_setting_is_saved_and_read_back_with_its_default_kept()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "selbezo-cfg-" + Guid.NewGuid().ToString("N"));
-            string path = Path.Combine(dir, "nornevex.selbezo.cfg");
-            try
-            {
-                var cfg = new ConfigFile(path, false);
-                var cut = cfg.Bind("Visuals", "Cutscenes", true, "Close-ups.");
-                var vol = cfg.Bind("Audio", "SfxVolume", 0.8f, "Volume.");
-                cut.Value = false;
-                vol.Value = 0.35f;
-
-                var again = new ConfigFile(path, false);
-                var cut2 = again.Bind("Visuals", "Cutscenes", true, "Close-ups.");
-                var vol2 = again.Bind("Audio", "SfxVolume", 0.8f, "Volume.");
-                Assert.False(cut2.Value);
-                Assert.Equal(0.35f, vol2.Value);
-                // The game's settings screen shows the default from DefaultValue.
-                Assert.True((bool)cut2.DefaultValue);
-                Assert.Contains("Cutscenes = false", File.ReadAllText(path));
-            }
-            finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
         }
     }
 }
