@@ -66,17 +66,14 @@ namespace BepInEx.Configuration
     {
         T typedValue;
 
-        /// <summary>Raised after Value changed to a different value.</summary>
-        public event EventHandler SettingChanged;
-
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
             : base(configFile, definition, typeof(T), defaultValue, configDescription)
         {
             typedValue = (T)ClampValue(defaultValue);
         }
 
-        /// <summary>Setting it clamps into the acceptable values; a real change raises
-        /// SettingChanged and saves the file (when the file saves on every set).</summary>
+        /// <summary>Setting it clamps into the acceptable values; a real change saves the file
+        /// (when the file saves on every set).</summary>
         public T Value
         {
             get => typedValue;
@@ -85,7 +82,6 @@ namespace BepInEx.Configuration
                 value = (T)ClampValue(value);
                 if (Equals(typedValue, value)) return;
                 typedValue = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged(this);
             }
         }

@@ -11,9 +11,7 @@ namespace BepInEx.Logging
 
         public void LogError(object data) => Write("Error", data, true);
         public void LogWarning(object data) => Write("Warning", data, false);
-        public void LogMessage(object data) => Write("Message", data, false);
         public void LogInfo(object data) => Write("Info", data, false);
-        public void LogDebug(object data) => Write("Debug", data, false);
 
         // Errors go to standard error, everything else to standard output.
         void Write(string level, object data, bool error)
