@@ -31,8 +31,9 @@ namespace Landfall.TABS
             new Vector3(0.12f, 0.96f, -0.04f), new Vector3(0.12f, 0.53f, -0.02f), new Vector3(0.12f, 0.09f, 0.02f),
         };
         static readonly int[] Parent = { -1, 0, 1, 2, 1, 4, 5, 1, 7, 8, 0, 10, 11, 0, 13, 14 };
-        // The physical parts: name, the bone they carry, their parent part, mass. Only the hip moves by itself; the
-        // other parts ride on it.
+        // The physical parts: name, the bone they carry, their parent part, mass. Each part is a body of its own directly
+        // under the unit (as in the game, so moving one body does not carry the others); a locked joint holds each part
+        // to its parent part, so the parts ride on the hip.
         static readonly (string name, int bone, int parent, float mass)[] Parts =
         {
             ("Hip", 0, -1, 10f), ("Torso", 1, 0, 10f), ("Head", 2, 1, 5f), ("Arm_Left", 4, 1, 2f), ("Elbow_Left", 5, 3, 2f),
@@ -205,14 +206,18 @@ namespace Landfall.TABS
             {
                 var p = Parts[i];
                 var t = new GameObject(p.name).transform;
-                t.SetParent(p.parent < 0 ? go.transform : part[p.parent], false);
+                t.SetParent(go.transform, false);
                 t.position = Rest[p.bone];
                 part[i] = t;
                 rigs[i] = t.gameObject.AddComponent<Rigidbody>();
                 rigs[i].mass = p.mass;
                 rigs[i].useGravity = false;
-                rigs[i].isKinematic = i != 0;
                 PartCollider(t.gameObject, p.name);
+                if (p.parent < 0) continue;
+                var joint = t.gameObject.AddComponent<ConfigurableJoint>();
+                joint.connectedBody = rigs[p.parent];
+                joint.xMotion = joint.yMotion = joint.zMotion = ConfigurableJointMotion.Locked;
+                joint.angularXMotion = joint.angularYMotion = joint.angularZMotion = ConfigurableJointMotion.Locked;
             }
             var bone = new Transform[Bones.Length];
             for (int b = 0; b < Bones.Length; b++)

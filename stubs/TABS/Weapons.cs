@@ -22,7 +22,8 @@ public class WeaponHandler : MonoBehaviour
 
     void Awake() { if (!data) data = GetComponentInParent<DataHandler>(); }
 
-    public void StopAttacksFor(float seconds) { stopUntil = Mathf.Max(stopUntil, Time.time + seconds); }
+    // The weapons rest for this long from now (a later call replaces an earlier one, so a short call ends a long rest).
+    public void StopAttacksFor(float seconds) { stopUntil = Time.time + seconds; }
 
     void Update()
     {

@@ -359,10 +359,10 @@ namespace NR.SixPaths
 				int d = 0;
 				while (Now - t0 < at)
 				{
-					while (d < due.Count && due[d].at / speed <= Now - t0) onEvent?.Invoke(due[d++].name);
+					while (d < due.Count && due[d].at / speed <= Now - t0) { string next = due[d++].name; onEvent?.Invoke(next); }
 					yield return null;
 				}
-				while (d < due.Count) onEvent?.Invoke(due[d++].name);
+				while (d < due.Count) { string next = due[d++].name; onEvent?.Invoke(next); }
 				yield break;
 			}
 			// Step events (foot, hand, stomp) are filtered out, and events from any other clip are
@@ -377,10 +377,10 @@ namespace NR.SixPaths
 			// from hanging if the summon never reports done.
 			while (!done && su && Now - t < last + 0.5f)
 			{
-				while (i < due.Count && due[i].at / speed <= Now - t) onEvent?.Invoke(due[i++].name);
+				while (i < due.Count && due[i].at / speed <= Now - t) { string next = due[i++].name; onEvent?.Invoke(next); }
 				yield return null;
 			}
-			while (i < due.Count) onEvent?.Invoke(due[i++].name);
+			while (i < due.Count) { string next = due[i++].name; onEvent?.Invoke(next); }
 			// Unsubscribing stops later clips on the same summon from reaching this callback.
 			if (su) su.OnEvent -= Ev;
 		}

@@ -12,8 +12,10 @@ namespace UnityEngine
     {
         internal static readonly List<Rigidbody> all = new List<Rigidbody>();
         Vector3 acc, dv, torque, angAcc, angImp, dw;
-        Vector3? movePos, com, inertia;
-        Quaternion? moveRot;
+        Vector3? movePos, com, inertia, pose;
+        Quaternion? moveRot, turn;
+        Vector3 poseAt;
+        Quaternion turnAt;
         float m = 1f;
 
         public float mass { get => m; set => m = Math.Max(1e-7f, value); }
@@ -27,8 +29,10 @@ namespace UnityEngine
         public float maxAngularVelocity { get; set; } = 7f;
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        // The body's own pose: once set it is the body's at once, and the transform follows at the next physics step,
+        // unless the transform itself is moved meanwhile (that move then carries over to the body).
+        public Vector3 position { get => pose != null && transform.position == poseAt ? pose.Value : transform.position; set { pose = value; poseAt = transform.position; } }
+        public Quaternion rotation { get => turn != null && transform.rotation == turnAt ? turn.Value : transform.rotation; set { turn = value; turnAt = transform.rotation; } }
         public Vector3 centerOfMass { get => com ?? Shape(out _); set => com = value; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 inertiaTensor { get { if (inertia != null) return inertia.Value; Shape(out var s); return s; } set => inertia = value; }
@@ -109,6 +113,8 @@ namespace UnityEngine
 
         internal void Integrate(float dt)
         {
+            if (pose != null) { if (transform.position == poseAt) transform.position = pose.Value; pose = null; }
+            if (turn != null) { if (transform.rotation == turnAt) transform.rotation = turn.Value; turn = null; }
             if (movePos != null) { transform.position = movePos.Value; movePos = null; }
             if (moveRot != null) { transform.rotation = moveRot.Value; moveRot = null; }
             if (isKinematic) { acc = dv = torque = angAcc = angImp = dw = Vector3.zero; return; }
