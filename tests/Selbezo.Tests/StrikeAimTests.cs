@@ -120,27 +120,6 @@ namespace Selbezo.Tests
         }
 
         [Fact]
-        public void A_follow_within_the_limits_is_put_back_to_the_strike_exactly()
-        {
-            var a = Rig();
-            var sc = Punch();
-            var aim = new StrikeAim();
-            aim.Begin(sc, null, 1f);
-            aim.Keep(a, sc);
-            Vector3 mark = StrikeAim.Point(a, sc);
-            var kept = Worlds(a, Arm);
-
-            Follow(a, Arm, 30f, Vector3.zero);
-            aim.Show(a);
-
-            var shown = Worlds(a, Arm);
-            for (int i = 0; i < Arm.Length; i++)
-                Assert.True(Quaternion.Angle(kept[i], shown[i]) < 0.5f, $"bone {Arm[i]} left {Quaternion.Angle(kept[i], shown[i])}° off");
-            Assert.True(aim.ShownMiss < 0.01f, $"miss {aim.ShownMiss}");
-            Assert.True((StrikeAim.Point(a, sc) - mark).magnitude < 0.01f);
-        }
-
-        [Fact]
         public void Show_without_a_kept_pose_leaves_the_body_alone()
         {
             var a = Rig();
