@@ -48,7 +48,7 @@ namespace Landfall.TABS
 
     public class CharacterItem : MonoBehaviour
     {
-        public enum UnitBaseRestrictions { None, Humanoid, Custom }
+        public enum UnitBaseRestrictions { None, Humanoid }
 
         [SerializeField] DatabaseEntity m_entity = new DatabaseEntity();
         public DatabaseEntity Entity => DatabaseEntity.Own(ref m_entity, this);

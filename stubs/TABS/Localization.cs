@@ -61,8 +61,6 @@ public class LocalizationSettings : ScriptableObject
 {
     readonly Dictionary<Localizer.Language, TMP_FontAsset[]> fonts = new Dictionary<Localizer.Language, TMP_FontAsset[]>();
 
-    public void SetFonts(Localizer.Language lang, params TMP_FontAsset[] slots) { fonts[lang] = slots; }
-
     public TMP_FontAsset GetFont(Localizer.Language lang, int index)
     {
         return fonts.TryGetValue(lang, out var f) && index >= 0 && index < f.Length ? f[index] : null;

@@ -11,7 +11,7 @@ using UnityEngine;
 // Starts the weapons' attacks on the target while it is in reach; each cooldown runs a little longer or shorter.
 public class WeaponHandler : MonoBehaviour
 {
-    public enum ForceWeapon { None, Left, Right, Both }
+    public enum ForceWeapon { None, Left, Right }
 
     public Weapon leftWeapon, rightWeapon;
     public event Action<Unit, Vector3, Rigidbody, Vector3, ForceWeapon> AttackStarted;

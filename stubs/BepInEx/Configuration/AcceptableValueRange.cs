@@ -11,7 +11,6 @@ namespace BepInEx.Configuration
 
         /// <summary>The nearest acceptable value to value.</summary>
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         /// <summary>The comment line written above the setting in the config file.</summary>
         public abstract string ToDescriptionString();
     }
@@ -37,8 +36,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 
         public override string ToDescriptionString() => "# Acceptable value range: From " + MinValue + " to " + MaxValue;
     }

@@ -20,8 +20,6 @@ namespace BepInEx.Configuration
         /// <summary>When true (the default) every Bind and every change of a value saves the file.</summary>
         public bool SaveOnConfigSet { get; set; } = true;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             if (configPath == null) throw new ArgumentNullException(nameof(configPath));

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1 }
+    public enum AudioRolloffMode { Linear = 1 }
 
     public sealed class AudioClip : Object
     {
@@ -33,20 +33,12 @@ namespace UnityEngine
             for (int i = 0; i < n; i++) this.data[(start + i) % this.data.Length] = data[i];
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0 || offsetSamples >= samples) return false;
-            int start = offsetSamples * channels, n = Math.Min(data.Length, this.data.Length);
-            for (int i = 0; i < n; i++) data[i] = this.data[(start + i) % this.data.Length];
-            return true;
-        }
     }
 
     public sealed class AudioSource : Behaviour
     {
         float m_Pitch = 1f;
-        [NonSerialized] float start, offset, oneShotEnd = float.NegativeInfinity;
+        [NonSerialized] float start, offset;
         [NonSerialized] bool playing, paused;
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
@@ -71,15 +63,8 @@ namespace UnityEngine
             }
             set { offset = Mathf.Max(0f, value); start = Now; }
         }
-        public bool isPlaying => isActiveAndEnabled && (playing && !paused && clip && (loop || Pos < clip.length) || Now < oneShotEnd);
 
         public void Play() { playing = true; paused = false; offset = 0f; start = Now; }
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
-        {
-            if (clip && m_Pitch != 0f) oneShotEnd = Mathf.Max(oneShotEnd, Now + clip.length / Mathf.Abs(m_Pitch));
-        }
-        public void Pause() { offset = Pos; paused = true; }
-        public void Stop() { playing = paused = false; offset = 0f; oneShotEnd = float.NegativeInfinity; }
     }
 }
 

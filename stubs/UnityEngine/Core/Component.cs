@@ -1,4 +1,4 @@
-// Stand-in for Unity's Component, Behaviour and MonoBehaviour: component queries, enabling, coroutines, Invoke.
+// Stand-in for Unity's Component, Behaviour and MonoBehaviour: component queries, enabling, coroutines.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,7 +17,6 @@ namespace UnityEngine
 
         public GameObject gameObject => m_go;
         public Transform transform => m_go?.m_transform;
-        public string tag { get => m_go.tag; set => m_go.tag = value; }
         public bool CompareTag(string tag) => m_go.CompareTag(tag);
 
         // engine-side hooks: right after construction (before Awake) and when destroyed
@@ -25,16 +24,12 @@ namespace UnityEngine
         internal virtual void OnRemoved() { }
 
         public T GetComponent<T>() => m_go.GetComponent<T>();
-        public Component GetComponent(Type type) => m_go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_go.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_go.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => m_go.GetComponentsInChildren(includeInactive, result);
         public T GetComponentInParent<T>(bool includeInactive = false) => m_go.GetComponentInParent<T>(includeInactive);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_go.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName) => m_go.SendMessage(methodName, null);
-        public void SendMessage(string methodName, object value) => m_go.SendMessage(methodName, value);
     }
 
     public class Behaviour : Component
@@ -75,38 +70,10 @@ namespace UnityEngine
         }
 
         public void StopCoroutine(Coroutine routine) { if (routine != null && routine.owner == this) Scheduler.Kill(routine); }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            if (routines == null || routine == null) return;
-            foreach (Coroutine c in routines.ToArray()) if (c.root == routine) Scheduler.Kill(c);
-        }
         public void StopAllCoroutines()
         {
             if (routines == null) return;
             foreach (Coroutine c in routines.ToArray()) if (c.invokeName == null) Scheduler.Kill(c);
-        }
-
-        public void Invoke(string methodName, float time)
-        {
-            if (destroyed || !m_go.activeInHierarchy) return;
-            Action<object, object> call = Messages.Find(GetType(), methodName);
-            if (call == null) { Debug.LogError("Trying to Invoke method: " + GetType().Name + "." + methodName + " couldn't be called."); return; }
-            Scheduler.Start(this, InvokeLater(call, time), methodName);
-        }
-        IEnumerator InvokeLater(Action<object, object> call, float time)
-        {
-            if (time > 0f) yield return new WaitForSeconds(time); else yield return null;
-            call(this, null);
-        }
-        public void CancelInvoke()
-        {
-            if (routines == null) return;
-            foreach (Coroutine c in routines.ToArray()) if (c.invokeName != null) Scheduler.Kill(c);
-        }
-        public void CancelInvoke(string methodName)
-        {
-            if (routines == null) return;
-            foreach (Coroutine c in routines.ToArray()) if (c.invokeName == methodName) Scheduler.Kill(c);
         }
     }
 }

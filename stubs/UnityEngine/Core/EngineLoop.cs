@@ -13,8 +13,6 @@ namespace UnityEngine
         internal static bool dirty;
         static long seq;
 
-        public static int Frame => Time.frames;
-
         internal static void Register(MonoBehaviour mb)
         {
             mb.msgs = Messages.For(mb.GetType());

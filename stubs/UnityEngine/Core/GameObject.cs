@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4 }
 
     public sealed partial class GameObject : Object
     {
@@ -122,16 +122,6 @@ namespace UnityEngine
             foreach (Component c in components) if (c is T t) return t;
             return default;
         }
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in components) if (type.IsInstanceOfType(c)) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
         public T[] GetComponents<T>()
         {
             var r = new List<T>();
@@ -193,17 +183,6 @@ namespace UnityEngine
                 foreach (Component c in t.m_go.components) if (c is T x) r.Add(x);
             }
             return r.ToArray();
-        }
-
-        public void SendMessage(string methodName) => SendMessage(methodName, null);
-        public void SendMessage(string methodName, object value)
-        {
-            foreach (Component c in components.ToArray())
-            {
-                if (!(c is MonoBehaviour mb) || mb.destroyed) continue;
-                Action<object, object> call = Messages.Find(mb.GetType(), methodName);
-                if (call != null) Lifecycle.Safe(call, mb, value);
-            }
         }
 
         public static GameObject Find(string name)

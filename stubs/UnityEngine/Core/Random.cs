@@ -73,8 +73,5 @@ namespace UnityEngine
                 return new Quaternion(a * (float)Math.Sin(u2), a * (float)Math.Cos(u2), b * (float)Math.Sin(u3), b * (float)Math.Cos(u3));
             }
         }
-
-        // hue, saturation and value each uniform in [0, 1], alpha 1
-        public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
     }
 }

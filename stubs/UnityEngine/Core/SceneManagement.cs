@@ -5,7 +5,7 @@ using UnityEngine.Events;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
+    public enum LoadSceneMode { Single = 0 }
 
     public struct Scene : IEquatable<Scene>
     {
@@ -25,8 +25,6 @@ namespace UnityEngine.SceneManagement
             return r.ToArray();
         }
 
-        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
-        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
         public bool Equals(Scene other) => m_Handle == other.m_Handle;
         public override bool Equals(object other) => other is Scene s && Equals(s);
         public override int GetHashCode() => m_Handle;

@@ -12,13 +12,10 @@ namespace UnityEngine
         public static float deltaTime => inFixedStep ? fixedDt : dt;
         public static float unscaledTime => (float)unscaledT;
         public static float unscaledDeltaTime => unscaledDt;
-        public static float fixedTime => (float)fixedT;
         public static float fixedDeltaTime { get => fixedDt; set => fixedDt = value > 0.0001f ? value : 0.0001f; }
         public static float timeScale { get => scale; set => scale = value < 0f ? 0f : value; }
         public static int frameCount => frames;
         public static float realtimeSinceStartup => (float)unscaledT;
-        public static float timeSinceLevelLoad => (float)(t - levelLoadT);
-        public static float smoothDeltaTime => smoothDt;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float captureDeltaTime { get; set; }
 

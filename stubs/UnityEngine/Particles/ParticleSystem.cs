@@ -4,17 +4,17 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemAnimationRowMode { Custom = 0, Random = 1 }
+    public enum ParticleSystemAnimationRowMode { Random = 1 }
     public enum ParticleSystemAnimationType { WholeSheet = 0, SingleRow = 1 }
     public enum ParticleSystemCollisionMode { Collision3D = 0 }
-    public enum ParticleSystemCollisionQuality { High = 0, Medium = 1 }
-    public enum ParticleSystemCollisionType { Planes = 0, World = 1 }
+    public enum ParticleSystemCollisionQuality { Medium = 1 }
+    public enum ParticleSystemCollisionType { World = 1 }
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
     public enum ParticleSystemInheritVelocityMode { Initial = 0 }
-    public enum ParticleSystemMeshShapeType { Vertex = 0, Triangle = 2 }
+    public enum ParticleSystemMeshShapeType { Triangle = 2 }
     public enum ParticleSystemNoiseQuality { Medium = 1, High = 2 }
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
-    public enum ParticleSystemRenderSpace { View = 0, World = 1, Local = 2, Velocity = 4 }
+    public enum ParticleSystemRenderSpace { World = 1, Local = 2, Velocity = 4 }
     public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1 }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, SingleSidedEdge = 12, SkinnedMeshRenderer = 14, Donut = 17 }
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
@@ -139,18 +139,13 @@ namespace UnityEngine
         public TrailModule trails => new TrailModule(Ticked());
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(Ticked());
 
-        public Color startColor { get => mColor.color; set { Tick(); mColor = value; } }
         public uint randomSeed { get => seed; set { seed = value; if (!autoSeed) Reseed(S); } }
         public bool useAutoRandomSeed { get => autoSeed; set { autoSeed = value; Reseed(S); } }
         public int particleCount { get { Tick(); return sim.list.Count; } }
         public bool isPlaying { get { Tick(); return sim.playing && !sim.paused; } }
-        public bool isEmitting { get { Tick(); return sim.playing && sim.emitting && !sim.paused; } }
-        public bool isStopped { get { Tick(); return !sim.playing && !sim.paused; } }
 
         IEnumerable<ParticleSystem> Family(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         public void Play(bool withChildren = true) { foreach (var p in Family(withChildren)) { p.Tick(); p.Begin(); } }
-        public void Pause(bool withChildren = true) { foreach (var p in Family(withChildren)) { p.Tick(); if (p.sim.playing) p.sim.paused = true; } }
-        public void Clear(bool withChildren = true) { foreach (var p in Family(withChildren)) { p.Tick(); p.sim.list.Clear(); } }
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
             foreach (var p in Family(withChildren))
@@ -160,11 +155,6 @@ namespace UnityEngine
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) s.list.Clear();
                 if (s.list.Count == 0) s.playing = false;
             }
-        }
-        public bool IsAlive(bool withChildren = true)
-        {
-            foreach (var p in Family(withChildren)) { p.Tick(); if (p.sim.playing && p.sim.emitting || p.sim.list.Count > 0) return true; }
-            return false;
         }
 
         void Begin()
@@ -407,7 +397,6 @@ namespace UnityEngine
             public float startSize { get => startSize3D.x; set => startSize3D = new Vector3(value, value, value); }
             public Color32 startColor { get; set; }
             public Vector3 rotation3D { get; set; }
-            public float rotation { get => rotation3D.z; set => rotation3D = new Vector3(0f, 0f, value); }
             public float GetCurrentSize(ParticleSystem system)
             {
                 if (system == null || !system.sOn) return startSize;
@@ -424,7 +413,6 @@ namespace UnityEngine
             public Vector3 position { get => pos; set { pos = value; hasPos = true; } }
             public Vector3 velocity { get => vel; set { vel = value; hasVel = true; } }
             public float startSize { get => size; set { size = value; hasSize = true; } }
-            public Vector3 startSize3D { get => size3; set { size3 = value; hasSize3D = true; } }
             public float startLifetime { get => life; set { life = value; hasLife = true; } }
             public Color32 startColor { get => color; set { color = value; hasColor = true; } }
             public Vector3 rotation3D { get => rot3; set { rot3 = value; hasRot3D = true; } }
@@ -451,10 +439,6 @@ namespace UnityEngine
             {
                 m_Mode = ParticleSystemCurveMode.Curve; m_Multiplier = multiplier; m_CurveMax = curve;
             }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this()
-            {
-                m_Mode = ParticleSystemCurveMode.TwoCurves; m_Multiplier = multiplier; m_CurveMin = min; m_CurveMax = max;
-            }
             public ParticleSystemCurveMode mode => m_Mode;
             public float constant => m_Max;
             internal float multiplier
@@ -463,7 +447,6 @@ namespace UnityEngine
                 set { if (m_Mode == ParticleSystemCurveMode.Curve || m_Mode == ParticleSystemCurveMode.TwoCurves) m_Multiplier = value; else m_Max = value; }
             }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-            public float Evaluate(float time) => Evaluate(time, 1f);
             public float Evaluate(float time, float lerpFactor)
             {
                 switch (m_Mode)
@@ -495,7 +478,6 @@ namespace UnityEngine
             public MinMaxGradient(Color color) : this() { m_Max = color; }
             public MinMaxGradient(Color min, Color max) : this() { m_Mode = 1; m_Min = min; m_Max = max; }
             public MinMaxGradient(Gradient gradient) : this() { m_Mode = 2; m_Gradient = gradient; }
-            public Color color => m_Max;
             public Gradient gradient => m_Gradient;
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);

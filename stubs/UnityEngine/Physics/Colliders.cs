@@ -7,10 +7,8 @@ namespace UnityEngine
     public class PhysicMaterial : Object
     {
         public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
         public float bounciness { get; set; }
         public PhysicMaterial() { name = ""; }
-        public PhysicMaterial(string name) { this.name = name; }
     }
 
     public class Collider : Component
@@ -38,7 +36,6 @@ namespace UnityEngine
         }
 
         public Vector3 ClosestPoint(Vector3 position) => Closest(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;

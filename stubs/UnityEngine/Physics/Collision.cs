@@ -25,10 +25,7 @@ namespace UnityEngine
         public Rigidbody rigidbody { get; }
         public Vector3 relativeVelocity { get; }
         public Vector3 impulse { get; }
-        public GameObject gameObject => rigidbody ? rigidbody.gameObject : collider ? collider.gameObject : null;
-        public Transform transform => rigidbody ? rigidbody.transform : collider ? collider.transform : null;
         public int contactCount => contacts.Length;
         public ContactPoint GetContact(int index) => contacts[index];
-        public int GetContacts(ContactPoint[] contacts) { int n = System.Math.Min(contacts.Length, this.contacts.Length); System.Array.Copy(this.contacts, contacts, n); return n; }
     }
 }

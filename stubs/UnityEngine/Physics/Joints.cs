@@ -8,7 +8,7 @@ namespace UnityEngine
 
     public struct SoftJointLimit
     {
-        public float limit, bounciness, contactDistance;
+        public float limit;
     }
 
     public class Joint : Component
@@ -22,10 +22,6 @@ namespace UnityEngine
         public bool autoConfigureConnectedAnchor { get; set; } = true;
         public bool enableCollision { get; set; }
         public bool enablePreprocessing { get; set; } = true;
-        public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
-        public float massScale { get; set; } = 1f;
-        public float connectedMassScale { get; set; } = 1f;
 
         internal override void OnAdded() { if (!GetComponent<Rigidbody>()) gameObject.AddComponent<Rigidbody>().auto = true; all.Add(this); }
         internal override void OnRemoved() => all.Remove(this);
@@ -112,17 +108,14 @@ namespace UnityEngine
 
     public class ConfigurableJoint : Joint
     {
-        public Vector3 secondaryAxis { get; set; } = Vector3.up;
         public ConfigurableJointMotion xMotion { get; set; } = ConfigurableJointMotion.Free;
         public ConfigurableJointMotion yMotion { get; set; } = ConfigurableJointMotion.Free;
         public ConfigurableJointMotion zMotion { get; set; } = ConfigurableJointMotion.Free;
         public ConfigurableJointMotion angularXMotion { get; set; } = ConfigurableJointMotion.Free;
         public ConfigurableJointMotion angularYMotion { get; set; } = ConfigurableJointMotion.Free;
         public ConfigurableJointMotion angularZMotion { get; set; } = ConfigurableJointMotion.Free;
-        public SoftJointLimit linearLimit { get; set; }
         public SoftJointLimit lowAngularXLimit { get; set; }
         public SoftJointLimit highAngularXLimit { get; set; }
-        public SoftJointLimit angularYLimit { get; set; }
         public SoftJointLimit angularZLimit { get; set; }
         internal override bool LockPos => xMotion == ConfigurableJointMotion.Locked && yMotion == ConfigurableJointMotion.Locked && zMotion == ConfigurableJointMotion.Locked;
         internal override bool LockRot => angularXMotion == ConfigurableJointMotion.Locked && angularYMotion == ConfigurableJointMotion.Locked && angularZMotion == ConfigurableJointMotion.Locked;

@@ -4,8 +4,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum RenderingPath { UsePlayerSettings = -1, Forward = 1 }
 
     public sealed class Camera : Behaviour
     {
@@ -35,7 +35,6 @@ namespace UnityEngine
         public int pixelWidth => Math.Max(1, (int)Math.Round((targetTexture ? targetTexture.width : Screen.width) * rect.width));
         public int pixelHeight => Math.Max(1, (int)Math.Round((targetTexture ? targetTexture.height : Screen.height) * rect.height));
         public float aspect { get => aspectSet ?? (float)pixelWidth / pixelHeight; set => aspectSet = value; }
-        public void ResetAspect() => aspectSet = null;
 
         public static Camera[] allCameras
         {
@@ -57,50 +56,12 @@ namespace UnityEngine
             }
         }
 
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-        public Matrix4x4 projectionMatrix
-        {
-            get
-            {
-                if (!orthographic) return Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
-                float h = orthographicSize, w = h * aspect, n = nearClipPlane, f = farClipPlane;
-                var m = Matrix4x4.identity;
-                m.m00 = 1f / w; m.m11 = 1f / h; m.m22 = -2f / (f - n); m.m23 = -(f + n) / (f - n);
-                return m;
-            }
-        }
-
-        float HalfHeight(float dist) => orthographic ? orthographicSize : dist * (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             Vector3 q = Quaternion.Inverse(transform.rotation) * (position - transform.position);
             float hh = orthographic ? orthographicSize : (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * q.z;
             return new Vector3(0.5f + q.x / (2f * hh * aspect), 0.5f + q.y / (2f * hh), q.z);
         }
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth + rect.x * (pixelWidth / rect.width), v.y * pixelHeight + rect.y * (pixelHeight / rect.height), v.z);
-        }
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            float hh = HalfHeight(position.z);
-            Vector3 q = new Vector3((position.x - 0.5f) * 2f * hh * aspect, (position.y - 0.5f) * 2f * hh, position.z);
-            return transform.position + transform.rotation * q;
-        }
-        Vector3 ScreenToViewport(Vector3 p) =>
-            new Vector3((p.x - rect.x * (pixelWidth / rect.width)) / pixelWidth, (p.y - rect.y * (pixelHeight / rect.height)) / pixelHeight, p.z);
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewport(position));
-        public Vector3 ScreenToViewportPoint(Vector3 position) => ScreenToViewport(position);
-        public Vector3 ViewportToScreenPoint(Vector3 position) => new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z);
-        public Ray ViewportPointToRay(Vector3 pos)
-        {
-            Vector3 o = ViewportToWorldPoint(new Vector3(pos.x, pos.y, nearClipPlane));
-            return new Ray(o, orthographic ? transform.forward : (o - transform.position).normalized);
-        }
-        public Ray ScreenPointToRay(Vector3 pos) => ViewportPointToRay(ScreenToViewport(pos));
 
         public void CopyFrom(Camera other)
         {

@@ -4,8 +4,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
-    public enum WeightedMode { None = 0, In = 1, Out = 2, Both = 3 }
+    public enum WrapMode { Loop = 2, PingPong = 4, ClampForever = 8 }
+    public enum WeightedMode { None = 0, In = 1, Out = 2 }
 
     public struct Keyframe
     {
@@ -36,13 +36,6 @@ namespace UnityEngine
         public int length => k.Count;
         public Keyframe this[int index] => k[index];
 
-        public int AddKey(float time, float value)
-        {
-            int i = AddKey(new Keyframe(time, value));
-            if (i >= 0) { SmoothTangents(i, 0f); if (i > 0) SmoothTangents(i - 1, 0f); if (i < k.Count - 1) SmoothTangents(i + 1, 0f); }
-            return i;
-        }
-
         public int AddKey(Keyframe key)
         {
             int i = 0;
@@ -51,35 +44,6 @@ namespace UnityEngine
             k.Insert(i, key);
             return i;
         }
-
-        public int MoveKey(int index, Keyframe key)
-        {
-            k.RemoveAt(index);
-            int i = AddKey(key);
-            if (i < 0) { k.Insert(index, key); return index; }
-            return i;
-        }
-
-        public void RemoveKey(int index) => k.RemoveAt(index);
-
-        public void SmoothTangents(int index, float weight)
-        {
-            var key = k[index];
-            float t;
-            if (k.Count < 2) t = 0f;
-            else if (index == 0) t = Slope(k[0], k[1]);
-            else if (index == k.Count - 1) t = Slope(k[index - 1], k[index]);
-            else
-            {
-                float d0 = k[index].time - k[index - 1].time, d1 = k[index + 1].time - k[index].time;
-                float s0 = Slope(k[index - 1], k[index]), s1 = Slope(k[index], k[index + 1]);
-                t = (s0 * d1 + s1 * d0) / (d0 + d1);
-                t = Mathf.Lerp(t, 0f, weight);
-            }
-            key.inTangent = key.outTangent = t;
-            k[index] = key;
-        }
-        static float Slope(Keyframe a, Keyframe b) => b.time - a.time > 0f ? (b.value - a.value) / (b.time - a.time) : 0f;
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
@@ -147,7 +111,7 @@ namespace UnityEngine
         }
     }
 
-    public enum GradientMode { Blend = 0, Fixed = 1, PerceptualBlend = 2 }
+    public enum GradientMode { Blend = 0, Fixed = 1 }
 
     public struct GradientColorKey
     {

@@ -1,11 +1,9 @@
-// Stand-in for Unity's Light (+LightType, LightShadows, LightRenderMode), Flare and RenderSettings: values are held; nothing is lit.
+// Stand-in for Unity's Light (+LightType, LightShadows, LightRenderMode) and RenderSettings: values are held; nothing is lit.
 namespace UnityEngine
 {
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
-
-    public sealed class Flare : Object { }
+    public enum LightType { Directional = 1, Point = 2 }
+    public enum LightShadows { None = 0 }
+    public enum LightRenderMode { Auto = 0, ForcePixel = 1 }
 
     public sealed class Light : Behaviour
     {
@@ -13,7 +11,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public int cullingMask { get; set; } = -1;
         public LightShadows shadows { get; set; } = LightShadows.None;
         public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;
@@ -29,8 +26,6 @@ namespace UnityEngine
         public static float ambientIntensity { get; set; } = 1f;
         public static Rendering.AmbientMode ambientMode { get; set; } = Rendering.AmbientMode.Skybox;
         public static bool fog { get; set; }
-        public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f);
-        public static float fogDensity { get; set; } = 0.01f;
         public static Light sun
         {
             get

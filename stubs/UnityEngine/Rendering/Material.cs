@@ -4,12 +4,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, AnyEmissive = 3, EmissiveIsBlack = 4 }
+    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, EmissiveIsBlack = 4 }
 
     public sealed class Shader : Object
     {
         static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>();
-        static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         const string StdSurf = "_Color _MainTex _Cutoff _Glossiness _GlossMapScale _SmoothnessTextureChannel _Metallic _MetallicGlossMap _SpecularHighlights _GlossyReflections _BumpScale _BumpMap _Parallax _ParallaxMap _OcclusionStrength _OcclusionMap _EmissionColor _EmissionMap _DetailMask _DetailAlbedoMap _DetailNormalMapScale _DetailNormalMap _UVSec _Mode _SrcBlend _DstBlend _ZWrite";
         const string Particles = "_MainTex _Color _Cutoff _BumpScale _BumpMap _EmissionColor _EmissionMap _DistortionStrength _DistortionBlend _SoftParticlesNearFadeDistance _SoftParticlesFarFadeDistance _CameraNearFadeDistance _CameraFarFadeDistance _DistortionEnabled _Mode _ColorMode _FlipbookMode _LightingEnabled _EmissionEnabled _BlendOp _SrcBlend _DstBlend _ZWrite _Cull _SoftParticlesEnabled _CameraFadingEnabled _SoftParticleFadeParams _CameraFadeParams _ColorAddSubDiff _DistortionStrengthScaled";
         static readonly Dictionary<string, (string props, int queue)> builtIn = new Dictionary<string, (string, int)>
@@ -28,7 +27,6 @@ namespace UnityEngine
 
         internal HashSet<string> declared;
         public int renderQueue { get; private set; } = 2000;
-        public bool isSupported => true;
 
         public static Shader Find(string name)
         {
@@ -37,12 +35,6 @@ namespace UnityEngine
             s = new Shader { name = name };
             if (builtIn.TryGetValue(name, out var d)) { s.declared = new HashSet<string>(d.props.Split(' ')); s.renderQueue = d.queue; }
             return found[name] = s;
-        }
-
-        public static int PropertyToID(string name)
-        {
-            if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1;
-            return id;
         }
     }
 
@@ -83,11 +75,6 @@ namespace UnityEngine
             get { var st = ST; return new Vector2(st.z, st.w); }
             set { var st = ST; SetVector("_MainTex_ST", new Vector4(st.x, st.y, value.x, value.y)); }
         }
-        public Vector2 mainTextureScale
-        {
-            get { var st = ST; return new Vector2(st.x, st.y); }
-            set { var st = ST; SetVector("_MainTex_ST", new Vector4(value.x, value.y, st.z, st.w)); }
-        }
         Vector4 ST => vectors.TryGetValue("_MainTex_ST", out var v) ? v : new Vector4(1f, 1f, 0f, 0f);
 
         public bool HasProperty(string name) =>
@@ -96,18 +83,15 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => vectors[name] = value;
         public Color GetColor(string name) => vectors.TryGetValue(name, out var v) ? (Color)v : HasProperty(name) ? Color.white : new Color(0f, 0f, 0f, 0f);
         public void SetVector(string name, Vector4 value) => vectors[name] = value;
-        public Vector4 GetVector(string name) => vectors.TryGetValue(name, out var v) ? v : (Vector4)GetColor(name);
         public void SetFloat(string name, float value) => floats[name] = value;
         public float GetFloat(string name) => floats.TryGetValue(name, out var f) ? f : 0f;
         public void SetInt(string name, int value) => floats[name] = value;
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetTexture(string name, Texture value) => textures[name] = value;
         public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string val) { if (string.IsNullOrEmpty(val)) tags.Remove(tag); else tags[tag] = val; }
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => tags.TryGetValue(tag, out var s) ? s : defaultValue;
     }
 
     public sealed class MaterialPropertyBlock
@@ -116,16 +100,10 @@ namespace UnityEngine
         internal Dictionary<string, Vector4> vectors = new Dictionary<string, Vector4>();
         internal Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
 
-        public bool isEmpty => floats.Count + vectors.Count + textures.Count == 0;
         public void Clear() { floats.Clear(); vectors.Clear(); textures.Clear(); }
         public void SetColor(string name, Color value) => vectors[name] = value;
         public void SetVector(string name, Vector4 value) => vectors[name] = value;
-        public void SetFloat(string name, float value) => floats[name] = value;
         public void SetTexture(string name, Texture value) => textures[name] = value;
-        public Color GetColor(string name) => vectors.TryGetValue(name, out var v) ? (Color)v : new Color(0f, 0f, 0f, 0f);
-        public Vector4 GetVector(string name) => vectors.TryGetValue(name, out var v) ? v : Vector4.zero;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var f) ? f : 0f;
-        public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
 
         internal void CopyTo(MaterialPropertyBlock o)
         {

@@ -78,12 +78,9 @@ namespace UnityEngine
             if (Fits(a.Length, "uv")) uvs[ch] = a;
         }
         public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, uvs.ConvertAll(x => new Vector4(x.x, x.y, 0f, 0f)).ToArray());
-        public void SetUVs(int channel, List<Vector3> uvs) => SetUV(channel, uvs.ConvertAll(x => new Vector4(x.x, x.y, x.z, 0f)).ToArray());
-        public void SetUVs(int channel, List<Vector4> uvs) => SetUV(channel, uvs.ToArray());
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
         public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
-        public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
 
         public int subMeshCount
         {
@@ -201,21 +198,11 @@ namespace UnityEngine
         internal Matrix4x4[] RawBindposes => bp;
         internal int[][] RawSubmeshes => sub;
 
-        internal object instanceOf;
         internal void Baked(Mesh src, Vector3[] verts, Vector3[] norms)
         {
             v = verts; n = norms; col = src.col; uvs = (Vector4[][])src.uvs.Clone(); sub = src.sub; indexFormat = src.indexFormat;
             bw = new BoneWeight[0]; bp = new Matrix4x4[0]; shapes = new List<BlendShape>();
             RecalculateBounds();
-        }
-
-        internal Mesh CopyMesh()
-        {
-            var m = new Mesh();
-            m.name = name;
-            m.v = v; m.n = n; m.col = col; m.uvs = (Vector4[][])uvs.Clone(); m.sub = sub; m.bw = bw; m.bp = bp; m.b = b;
-            m.shapes = shapes; m.indexFormat = indexFormat;
-            return m;
         }
     }
 }

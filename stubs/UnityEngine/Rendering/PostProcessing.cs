@@ -13,10 +13,8 @@ namespace UnityEngine.Rendering.PostProcessing
     {
         public T value;
         public ParameterOverride() : this(default, false) { }
-        public ParameterOverride(T value) : this(value, false) { }
         public ParameterOverride(T value, bool overrideState) { this.value = value; this.overrideState = overrideState; }
         public void Override(T x) { overrideState = true; value = x; }
-        public static implicit operator T(ParameterOverride<T> prop) => prop.value;
     }
 
     [Serializable] public sealed class FloatParameter : ParameterOverride<float> { }
@@ -25,7 +23,6 @@ namespace UnityEngine.Rendering.PostProcessing
 
     public class PostProcessEffectSettings : ScriptableObject
     {
-        public bool active = true;
         public BoolParameter enabled = new BoolParameter { overrideState = true, value = false };
     }
 
@@ -60,24 +57,12 @@ namespace UnityEngine.Rendering.PostProcessing
     {
         public List<PostProcessEffectSettings> settings = new List<PostProcessEffectSettings>();
 
-        public T AddSettings<T>() where T : PostProcessEffectSettings => (T)AddSettings(CreateInstance<T>());
         public PostProcessEffectSettings AddSettings(PostProcessEffectSettings effect)
         {
             if (settings.Exists(s => s.GetType() == effect.GetType()))
                 throw new InvalidOperationException("An effect of type " + effect.GetType() + " already exists in the stack");
             settings.Add(effect);
             return effect;
-        }
-        public void RemoveSettings<T>() where T : PostProcessEffectSettings
-        {
-            if (settings.RemoveAll(s => s is T) == 0) throw new InvalidOperationException("No effect of type " + typeof(T) + " exists in the stack");
-        }
-        public bool HasSettings<T>() where T : PostProcessEffectSettings => settings.Exists(s => s is T);
-        public T GetSetting<T>() where T : PostProcessEffectSettings => (T)settings.Find(s => s is T);
-        public bool TryGetSettings<T>(out T outSetting) where T : PostProcessEffectSettings
-        {
-            outSetting = GetSetting<T>();
-            return outSetting != null;
         }
     }
 
@@ -86,7 +71,6 @@ namespace UnityEngine.Rendering.PostProcessing
         PostProcessProfile own;
         public PostProcessProfile sharedProfile;
         public bool isGlobal;
-        public float blendDistance;
         public float weight = 1f;
         public float priority;
 

@@ -5,10 +5,10 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-    public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
-    public enum LineAlignment { View = 0, TransformZ = 1 }
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3, Static = 4 }
+    public enum SkinQuality { Auto = 0, Bone4 = 4 }
+    public enum MotionVectorGenerationMode { Object = 1, ForceNoMotion = 2 }
+    public enum LineAlignment { View = 0 }
+    public enum LineTextureMode { Stretch = 0 }
 
     public class Renderer : Component
     {
@@ -22,7 +22,6 @@ namespace UnityEngine
         public bool allowOcclusionWhenDynamic { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
-        public int sortingOrder { get; set; }
         public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
 
         public Material sharedMaterial
@@ -94,20 +93,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh
-        {
-            get
-            {
-                var m = sharedMesh;
-                if (!m) return sharedMesh = new Mesh { instanceOf = this };
-                if (ReferenceEquals(m.instanceOf, this)) return m;
-                var c = m.CopyMesh();
-                c.name = m.name + " Instance";
-                c.instanceOf = this;
-                return sharedMesh = c;
-            }
-            set => sharedMesh = value;
-        }
     }
 
     public class SkinnedMeshRenderer : Renderer
@@ -124,7 +109,6 @@ namespace UnityEngine
         internal override Bounds MeshBounds() => sharedMesh ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
         internal override Transform BoundsSpace => rootBone ? rootBone : transform;
 
-        public float GetBlendShapeWeight(int index) => index >= 0 && index < weights.Length ? weights[index] : 0f;
         public void SetBlendShapeWeight(int index, float value)
         {
             if (!sharedMesh || index < 0 || index >= sharedMesh.blendShapeCount) { Debug.LogError("SkinnedMeshRenderer.SetBlendShapeWeight: index " + index + " is out of bounds."); return; }
@@ -194,16 +178,11 @@ namespace UnityEngine
     {
         Vector3[] pos = new Vector3[0];
         Gradient grad = new Gradient();
-        AnimationCurve width = AnimationCurve.Constant(0f, 1f, 1f);
         public LineAlignment alignment { get; set; } = LineAlignment.View;
         public LineTextureMode textureMode { get; set; } = LineTextureMode.Stretch;
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve { get => Copy(width); set => width = Copy(value); }
-        public Gradient colorGradient { get => Copy(grad); set => grad = Copy(value); }
         public Color startColor { get => grad.Evaluate(0f); set => grad = Ends(value, endColor); }
         public Color endColor { get => grad.Evaluate(1f); set => grad = Ends(startColor, value); }
         public int positionCount { get => pos.Length; set { var a = (Vector3[])pos.Clone(); Array.Resize(ref a, Math.Max(0, value)); pos = a; } }
@@ -212,9 +191,6 @@ namespace UnityEngine
             if (index < 0 || index >= pos.Length) { Debug.LogError("LineRenderer.SetPosition index out of bounds!"); return; }
             var a = (Vector3[])pos.Clone(); a[index] = position; pos = a;
         }
-        public Vector3 GetPosition(int index) => pos[index];
-        public void SetPositions(Vector3[] positions) { var a = (Vector3[])positions.Clone(); if (a.Length > pos.Length) Array.Resize(ref a, pos.Length); var b = (Vector3[])pos.Clone(); Array.Copy(a, b, a.Length); pos = b; }
-        public int GetPositions(Vector3[] positions) { int c = Math.Min(positions.Length, pos.Length); Array.Copy(pos, positions, c); return c; }
         internal override Bounds WorldBounds()
         {
             var w = new List<Vector3>();
@@ -245,10 +221,8 @@ namespace UnityEngine
         Gradient grad = new Gradient();
         AnimationCurve width = AnimationCurve.Constant(0f, 1f, 1f);
         public LineAlignment alignment { get; set; } = LineAlignment.View;
-        public LineTextureMode textureMode { get; set; } = LineTextureMode.Stretch;
         public float time { get; set; } = 5f;
         public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
         public float minVertexDistance { get; set; } = 0.1f;
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
@@ -257,9 +231,6 @@ namespace UnityEngine
         public Gradient colorGradient { get => LineRenderer.Copy(grad); set => grad = LineRenderer.Copy(value); }
         public Color startColor { get => grad.Evaluate(0f); set => grad = LineRenderer.Ends(value, endColor); }
         public Color endColor { get => grad.Evaluate(1f); set => grad = LineRenderer.Ends(startColor, value); }
-        public int positionCount => pos.Length;
-        public Vector3 GetPosition(int index) => pos[index];
-        public void AddPosition(Vector3 position) { var a = (Vector3[])pos.Clone(); Array.Resize(ref a, a.Length + 1); a[a.Length - 1] = position; pos = a; }
         public void Clear() => pos = new Vector3[0];
         internal override Bounds WorldBounds() => Around(pos, widthMultiplier * 0.5f);
     }

@@ -1,11 +1,11 @@
 // Stand-in for Unity's UnityEngine.Rendering enums (numbered as in Unity).
 namespace UnityEngine.Rendering
 {
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
+    public enum AmbientMode { Skybox = 0, Flat = 3 }
+    public enum BlendMode { Zero = 0, One = 1, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum CompareFunction { Equal = 3, LessEqual = 4, Always = 8 }
     public enum CullMode { Off = 0, Front = 1, Back = 2 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum StencilOp { Keep = 0, Zero = 1, Replace = 2, IncrementSaturate = 3, DecrementSaturate = 4, Invert = 5, IncrementWrap = 6, DecrementWrap = 7 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum StencilOp { Keep = 0, Replace = 2 }
 }

@@ -5,11 +5,11 @@ using System.IO.Compression;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGB64 = 10, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
+    public enum RenderTextureReadWrite { Default = 0, Linear = 1 }
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
     public class Texture : Object
@@ -22,13 +22,6 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public int anisoLevel { get; set; } = 1;
         protected Texture() { name = ""; }
-
-        internal Color Sample(int x, int y)
-        {
-            if (wrapMode == TextureWrapMode.Repeat) { x = ((x % w) + w) % w; y = ((y % h) + h) % h; }
-            else { x = Mathf.Clamp(x, 0, w - 1); y = Mathf.Clamp(y, 0, h - 1); }
-            return px[y * w + x];
-        }
     }
 
     public sealed class Texture2D : Texture
@@ -36,10 +29,8 @@ namespace UnityEngine
         static Texture2D white;
         bool readable = true;
         public TextureFormat format { get; private set; }
-        public bool isReadable => readable;
         public int mipmapCount { get; private set; }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
@@ -76,16 +67,6 @@ namespace UnityEngine
             CheckReadable();
             if (x >= 0 && y >= 0 && x < w && y < h) px[y * w + x] = Store(color);
         }
-        public Color GetPixel(int x, int y) { CheckReadable(); return Sample(x, y); }
-        public Color GetPixelBilinear(float u, float v)
-        {
-            CheckReadable();
-            float x = u * w - 0.5f, y = v * h - 0.5f;
-            int x0 = (int)Math.Floor(x), y0 = (int)Math.Floor(y);
-            float fx = x - x0, fy = y - y0;
-            return Color.LerpUnclamped(Color.LerpUnclamped(Sample(x0, y0), Sample(x0 + 1, y0), fx),
-                                       Color.LerpUnclamped(Sample(x0, y0 + 1), Sample(x0 + 1, y0 + 1), fx), fy);
-        }
         public void SetPixels(Color[] colors)
         {
             CheckReadable();
@@ -98,7 +79,6 @@ namespace UnityEngine
             if (colors == null || colors.Length != px.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < px.Length; i++) px[i] = Store(colors[i]);
         }
-        public Color[] GetPixels() { CheckReadable(); return (Color[])px.Clone(); }
         public Color32[] GetPixels32() { CheckReadable(); return Array.ConvertAll(px, c => (Color32)c); }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) readable = false; }
 
@@ -144,7 +124,6 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
         public override int width { get => w; set => w = value; }
         public override int height { get => h; set => h = value; }
 
@@ -153,9 +132,7 @@ namespace UnityEngine
             w = width; h = height; this.depth = depth; this.format = format;
         }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
 
-        public bool IsCreated() => px != null;
         public bool Create() { if (px == null || px.Length != w * h) px = new Color[w * h]; return true; }
         public void Release() { px = null; }
         internal Color Pixel(int x, int y) { Create(); return px[y * w + x]; }
@@ -169,8 +146,6 @@ namespace UnityEngine
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
-        public Bounds bounds => new Bounds(new Vector3((rect.width * 0.5f - pivot.x) / pixelsPerUnit, (rect.height * 0.5f - pivot.y) / pixelsPerUnit, 0f),
-                                           new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
         Sprite() { name = ""; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,

@@ -5,9 +5,9 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
-    [Flags] public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, Normal = 8, Tangent = 16 }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum RenderMode { ScreenSpaceOverlay = 0, WorldSpace = 2 }
+    [Flags] public enum AdditionalCanvasShaderChannels { TexCoord1 = 1, Normal = 8, Tangent = 16 }
+    public enum TextAnchor { UpperCenter = 1, MiddleCenter = 4, LowerCenter = 7 }
 
     public sealed class Canvas : Behaviour
     {
@@ -112,7 +112,7 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple = 0, Sliced = 1 }
+        public enum Type { Sliced = 1 }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public bool fillCenter { get; set; } = true;
@@ -154,7 +154,7 @@ namespace UnityEngine.UI
 
     public class AspectRatioFitter : MonoBehaviour
     {
-        public enum AspectMode { None = 0, WidthControlsHeight = 1, HeightControlsWidth = 2, FitInParent = 3, EnvelopeParent = 4 }
+        public enum AspectMode { EnvelopeParent = 4 }
         public AspectMode aspectMode { get; set; }
         public float aspectRatio { get; set; } = 1f;
         internal override void OnAdded() => RectTransform.Ensure(this);
@@ -227,7 +227,6 @@ namespace UnityEngine.EventSystems
         public enum InputButton { Left = 0, Right = 1 }
         public PointerEventData(EventSystem eventSystem) { }
         public InputButton button { get; set; }
-        public Vector2 position { get; set; }
     }
 
     public interface IEventSystemHandler { }
