@@ -40,7 +40,6 @@ namespace UnityEngine
             float sdt = Math.Min(dt, Time.maximumDeltaTime) * Time.scale;
             Time.dt = sdt;
             Time.t += sdt;
-            Time.smoothDt = Time.frames == 1 ? sdt : Time.smoothDt + (sdt - Time.smoothDt) * 0.2f;
 
             while (Time.fixedT + Time.fixedDt <= Time.t + 1e-7)
             {

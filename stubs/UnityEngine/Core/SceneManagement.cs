@@ -88,7 +88,6 @@ namespace UnityEngine.SceneManagement
             if (mode == LoadSceneMode.Single)
             {
                 activeHandle = h;
-                Time.levelLoadT = Time.t;
             }
             sceneLoaded?.Invoke(new Scene(h), mode);
         }

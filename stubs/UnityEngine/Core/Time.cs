@@ -3,8 +3,8 @@ namespace UnityEngine
 {
     public static class Time
     {
-        internal static double t, unscaledT, fixedT, levelLoadT;
-        internal static float dt, unscaledDt, fixedDt = 0.02f, scale = 1f, smoothDt;
+        internal static double t, unscaledT, fixedT;
+        internal static float dt, unscaledDt, fixedDt = 0.02f, scale = 1f;
         internal static int frames;
         internal static bool inFixedStep;
 
@@ -21,8 +21,8 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            t = unscaledT = fixedT = levelLoadT = 0;
-            dt = unscaledDt = smoothDt = 0f;
+            t = unscaledT = fixedT = 0;
+            dt = unscaledDt = 0f;
             fixedDt = 0.02f; scale = 1f; frames = 0; inFixedStep = false;
             maximumDeltaTime = 1f / 3f; captureDeltaTime = 0f;
         }
