@@ -47,12 +47,13 @@ namespace NR.Fx
       r.sharedMaterial = NrMat.Flat(1.8f);
     }
 
-    // A missing b (NaN) means the fixed value a.
-    static MinMaxCurve MM(float a, float b) => a == b || float.IsNaN(b) ? new MinMaxCurve(a) : new MinMaxCurve(a, b);
+    static MinMaxCurve MM(float a, float b) => a == b ? new MinMaxCurve(a) : new MinMaxCurve(a, b);
 
-    public NrP Life(float a, float b = float.NaN) { var m = ps.main; m.startLifetime = MM(a, b); return this; }
+    public NrP Life(float a, float b) { var m = ps.main; m.startLifetime = MM(a, b); return this; }
+    public NrP Life(float a) => Life(a, a);
     public NrP Speed(float a, float b) { var m = ps.main; m.startSpeed = MM(a, b); return this; }
-    public NrP Size(float a, float b = float.NaN) { var m = ps.main; m.startSize = MM(a, b); return this; }
+    public NrP Size(float a, float b) { var m = ps.main; m.startSize = MM(a, b); return this; }
+    public NrP Size(float a) => Size(a, a);
     public NrP Size3(Vector3 a) { var m = ps.main; m.startSize3D = true; m.startSizeX = a.x; m.startSizeY = a.y; m.startSizeZ = a.z; return this; }
     public NrP Color(Color c) { var m = ps.main; m.startColor = c; return this; }
     public NrP Color(Color a, Color b) { var m = ps.main; m.startColor = new MinMaxGradient(a, b); return this; }
@@ -348,14 +349,16 @@ namespace NR.Fx
   public class NrArc : MonoBehaviour
   {
     // Without rimHdr the rim is two thirds as bright as the body, as most callers set it.
-    public static NrArc Make(Transform parent, string name, float hdr, float rimHdr = float.NaN)
+    public static NrArc Make(Transform parent, string name, float hdr) => Make(parent, name, hdr, hdr * 2f / 3f);
+
+    public static NrArc Make(Transform parent, string name, float hdr, float rimHdr)
     {
       var go = new GameObject(name);
       go.layer = 2;
       go.transform.SetParent(parent, false);
       go.AddComponent<MeshFilter>();
       var mr = go.AddComponent<MeshRenderer>();
-      mr.sharedMaterials = new[] { NrMat.Flat(hdr), NrMat.Flat(float.IsNaN(rimHdr) ? hdr * 2f / 3f : rimHdr) };
+      mr.sharedMaterials = new[] { NrMat.Flat(hdr), NrMat.Flat(rimHdr) };
       mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
       mr.receiveShadows = false;
       mr.motionVectorGenerationMode = MotionVectorGenerationMode.ForceNoMotion;
