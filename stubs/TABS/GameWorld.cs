@@ -1,7 +1,8 @@
 // Stand-in for the game's world at start-up: its services, the entity world with the team system, the language
 // tables, the gameplay settings, the scenes' contents (GameScenes), and the vanilla entries the mod asks for by name
 // (the unit base Humanoid_1, the blueprint UNIT_LEGACY_LEG_SUPERBOXER with its fists, the combat move Boxer_Dodge,
-// FACTION_ASIA) in the content database. The host program calls GameWorld.Build() once before it loads the plug-ins.
+// FACTION_ASIA) in the content database, beside one ranged unit (UNIT_LEGACY_LEG_GRENADIER) whose grenades fly and
+// burst. The host program calls GameWorld.Build() once before it loads the plug-ins.
 using System.Collections.Generic;
 using System.Linq;
 using DM;
@@ -79,17 +80,17 @@ namespace Landfall.TABS
             Localizer.SetSettings(ScriptableObject.CreateInstance<LocalizationSettings>());
             Localizer.AddBundle(Localizer.Language.English, new Dictionary<string, string>
             {
-                ["UNIT_LEGACY_LEG_SUPERBOXER"] = "Superboxer", ["FACTION_ASIA"] = "Asia", ["BASE_HUMANOID"] = "Humanoid",
-                ["ABILITY_BOXER_DODGE"] = "Dodge", ["WEAPON_BOXING_GLOVE"] = "Boxing Glove",
+                ["UNIT_LEGACY_LEG_SUPERBOXER"] = "Superboxer", ["UNIT_LEGACY_LEG_GRENADIER"] = "Grenadier", ["FACTION_ASIA"] = "Asia", ["BASE_HUMANOID"] = "Humanoid",
+                ["ABILITY_BOXER_DODGE"] = "Dodge", ["WEAPON_BOXING_GLOVE"] = "Boxing Glove", ["WEAPON_GRENADE_SLING"] = "Grenade Sling",
                 ["SETTINGS_OFF"] = "Off", ["SETTINGS_ON"] = "On", ["SETTINGS_BLOOD"] = "Blood", ["SETTINGS_SLOWMOTION"] = "Slow motion speed",
             });
             Localizer.AddBundle(Localizer.Language.Chinese, new Dictionary<string, string>
             {
-                ["UNIT_LEGACY_LEG_SUPERBOXER"] = "超级拳击手", ["FACTION_ASIA"] = "亚洲", ["SETTINGS_OFF"] = "关", ["SETTINGS_ON"] = "开",
+                ["UNIT_LEGACY_LEG_SUPERBOXER"] = "超级拳击手", ["UNIT_LEGACY_LEG_GRENADIER"] = "掷弹兵", ["FACTION_ASIA"] = "亚洲", ["SETTINGS_OFF"] = "关", ["SETTINGS_ON"] = "开",
             });
             Localizer.AddBundle(Localizer.Language.Japanese, new Dictionary<string, string>
             {
-                ["UNIT_LEGACY_LEG_SUPERBOXER"] = "スーパーボクサー", ["FACTION_ASIA"] = "アジア", ["SETTINGS_OFF"] = "オフ", ["SETTINGS_ON"] = "オン",
+                ["UNIT_LEGACY_LEG_SUPERBOXER"] = "スーパーボクサー", ["UNIT_LEGACY_LEG_GRENADIER"] = "擲弾兵", ["FACTION_ASIA"] = "アジア", ["SETTINGS_OFF"] = "オフ", ["SETTINGS_ON"] = "オン",
             });
 
             var prefabs = new GameObject("GamePrefabs");
@@ -105,11 +106,7 @@ namespace Landfall.TABS
             GameObject dodge = Item<SpecialAbility>("Boxer_Dodge", "ABILITY_BOXER_DODGE", 201, 500);
             db.AddCombatMove(new DatabaseID(0, 201), dodge);
 
-            var boxer = ScriptableObject.CreateInstance<UnitBlueprint>();
-            boxer.name = "UNIT_LEGACY_LEG_SUPERBOXER";
-            boxer.Entity.Name = "UNIT_LEGACY_LEG_SUPERBOXER";
-            boxer.Entity.GUID = new DatabaseID(0, 301);
-            boxer.UnitBase = humanoid;
+            var boxer = Blueprint("UNIT_LEGACY_LEG_SUPERBOXER", 301, humanoid);
             boxer.RightWeapon = right;
             boxer.LeftWeapon = left;
             boxer.objectsToSpawnAsChildren = new[] { dodge };
@@ -117,6 +114,14 @@ namespace Landfall.TABS
             boxer.movementSpeedMuiltiplier = 1.2f;
             boxer.UnitDescription = "Fast fists and a quick dodge.";
             db.AddUnitBlueprint(boxer);
+
+            GameObject sling = Sling();
+            db.AddWeapon(new DatabaseID(0, 103), sling);
+            var grenadier = Blueprint("UNIT_LEGACY_LEG_GRENADIER", 302, humanoid);
+            grenadier.RightWeapon = sling;
+            grenadier.health = 1200f;
+            grenadier.UnitDescription = "Lobs grenades from afar.";
+            db.AddUnitBlueprint(grenadier);
 
             var asia = ScriptableObject.CreateInstance<Faction>();
             asia.name = "FACTION_ASIA";
@@ -126,11 +131,7 @@ namespace Landfall.TABS
             asia.m_FactionColor = new Color(0.8f, 0.2f, 0.2f);
             db.AddFaction(asia);
 
-            var humanBase = ScriptableObject.CreateInstance<UnitBlueprint>();
-            humanBase.name = "BASE_HUMANOID";
-            humanBase.Entity.Name = "BASE_HUMANOID";
-            humanBase.Entity.GUID = new DatabaseID(0, 2);
-            humanBase.UnitBase = humanoid;
+            var humanBase = Blueprint("BASE_HUMANOID", 2, humanoid);
             EditorBases = new[]
             {
                 new UnitEditorManager.UnitBaseWrapper { BaseDisplayName = "Humanoid", UnitBaseBlueprint = humanBase, UnitBaseRestriction = CharacterItem.UnitBaseRestrictions.Humanoid },
@@ -147,6 +148,16 @@ namespace Landfall.TABS
                 new SettingsInstance { m_settingsKey = "SETTINGS_SLOWMOTION", settingName = "SETTINGS_SLOWMOTION", settingsType = SettingsInstance.SettingsType.Slider,
                     min = 0.1f, max = 1f, defaultSliderValue = 0.3f, currentSliderValue = 0.3f },
             };
+        }
+
+        static UnitBlueprint Blueprint(string name, int id, GameObject unitBase)
+        {
+            var bp = ScriptableObject.CreateInstance<UnitBlueprint>();
+            bp.name = name;
+            bp.Entity.Name = name;
+            bp.Entity.GUID = new DatabaseID(0, id);
+            bp.UnitBase = unitBase;
+            return bp;
         }
 
         static GameObject Item<T>(string name, string entity, int id, uint cost) where T : CharacterItem
@@ -183,6 +194,30 @@ namespace Landfall.TABS
             var r = glove.AddComponent<MeshRenderer>();
             r.sharedMaterial = new Material(Shader.Find("Standard")) { name = "Glove", color = new Color(0.7f, 0.05f, 0.05f) };
             go.AddComponent<LODGroup>().SetLODs(new[] { new LOD(0.01f, new Renderer[] { r }) });
+            return go;
+        }
+
+        // A grenade sling: in range it lobs a grenade at the target; the grenade flies under gravity, hurts the unit it
+        // strikes and bursts there.
+        static GameObject Sling()
+        {
+            GameObject go = Item<WeaponItem>("Grenade_Sling", "WEAPON_GRENADE_SLING", 103, 150);
+            var blast = new GameObject("Grenade_Explosion");
+            blast.transform.SetParent(Prefabs, false);
+            var explosion = blast.AddComponent<Explosion>();
+            explosion.damage = 90f;
+            explosion.radius = 2f;
+            explosion.force = 6f;
+            var grenade = new GameObject("Grenade");
+            grenade.transform.SetParent(Prefabs, false);
+            grenade.AddComponent<MoveTransform>();
+            var hit = grenade.AddComponent<ProjectileHit>();
+            hit.damage = 40f;
+            hit.objectsToSpawn = new[] { new ObjectToSpawn { objectToSpawn = blast } };
+            var range = go.AddComponent<RangeWeapon>();
+            range.ObjectToSpawn = grenade;
+            range.maxRange = 14f;
+            range.internalCooldown = 1f;
             return go;
         }
 

@@ -202,6 +202,7 @@ public class HealthHandler : Damagable
 public class TeamHolder : MonoBehaviour
 {
     public Team team;
+    public Unit spawner;
 }
 
 // Recolours one material slot of its renderer with the team's material.

@@ -1,5 +1,6 @@
 // Stand-in for the game's weapons: WeaponHandler (when to attack), Weapon, MeleeWeapon (the swing), CollisionWeapon
-// (damage on contact), CollisionSound, projectiles (MoveTransform, ProjectileHit, ObjectToSpawn) and Explosion.
+// (damage on contact), CollisionSound, RangeWeapon (the throw), projectiles (MoveTransform, ProjectileHit, ObjectToSpawn)
+// and Explosion.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -141,6 +142,32 @@ public class CollisionWeapon : MonoBehaviour
 
 public class CollisionSound : MonoBehaviour { }
 
+// A throw: a copy of the projectile leaves a little ahead of the hand with the shooter's team, on the arc that brings it
+// to the target at a fixed flat speed.
+public class RangeWeapon : Weapon
+{
+    public GameObject ObjectToSpawn;
+    public float speed = 20f;
+
+    public override bool Attack(Vector3 position, Rigidbody targetRig, Vector3 forcedDirection)
+    {
+        if (!ObjectToSpawn || !targetRig || !isActiveAndEnabled) return false;
+        Vector3 flat = targetRig.position - transform.position;
+        flat.y = 0f;
+        Vector3 from = transform.position + flat.normalized * 0.6f;
+        GameObject shot = Instantiate(ObjectToSpawn, from, Quaternion.LookRotation(flat.normalized));
+        TeamHolder th = shot.AddComponent<TeamHolder>();
+        th.team = connectedData.team;
+        th.spawner = connectedData.unit;
+        MoveTransform mt = shot.GetComponent<MoveTransform>();
+        Vector3 to = targetRig.position - from;
+        float t = Mathf.Max(0.1f, new Vector3(to.x, 0f, to.z).magnitude / speed);
+        to += targetRig.velocity * t;
+        mt.velocity = new Vector3(to.x / t, (to.y + 0.5f * mt.gravity * t * t) / t, to.z / t);
+        return true;
+    }
+}
+
 // A projectile's flight: gravity, drag and the hit along its path.
 public class MoveTransform : MonoBehaviour
 {
@@ -186,12 +213,19 @@ public class ProjectileHit : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Hit(RaycastHit sentHit, float multiplier = 1f)
     {
-        foreach (ObjectToSpawn s in objectsToSpawn)
-            if (s != null && s.objectToSpawn) Instantiate(s.objectToSpawn, sentHit.point, transform.rotation);
-        Unit victim = sentHit.collider ? sentHit.collider.GetComponentInParent<Unit>() : null;
         TeamHolder th = GetComponent<TeamHolder>();
+        foreach (ObjectToSpawn s in objectsToSpawn)
+        {
+            if (s == null || !s.objectToSpawn) continue;
+            GameObject spawned = Instantiate(s.objectToSpawn, sentHit.point, transform.rotation);
+            if (!th) continue;
+            TeamHolder to = spawned.AddComponent<TeamHolder>();
+            to.team = th.team;
+            to.spawner = th.spawner;
+        }
+        Unit victim = sentHit.collider ? sentHit.collider.GetComponentInParent<Unit>() : null;
         if (victim && victim.data && victim.data.healthHandler && (!th || th.team != victim.Team))
-            victim.data.healthHandler.TakeDamage(damage * multiplier, transform.forward);
+            victim.data.healthHandler.TakeDamage(damage * multiplier, transform.forward, th ? th.spawner : null, DamageType.Normal);
         Destroy(gameObject);
     }
 }
@@ -202,7 +236,7 @@ public class Explosion : MonoBehaviour
     public float damage = 100f, radius = 2f, force = 10f;
     public List<Rigidbody> protectedRigs = new List<Rigidbody>();
 
-    void Start() { Explode(); }
+    void Start() { Explode(); Destroy(gameObject); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Explode()
@@ -219,7 +253,7 @@ public class Explosion : MonoBehaviour
             if (!r.isKinematic) r.AddForce(dir * force * fall, ForceMode.VelocityChange);
             Unit u = r.GetComponentInParent<Unit>();
             if (u && u.data && u.data.healthHandler && (!th || th.team != u.Team) && hurt.Add(u))
-                u.data.healthHandler.TakeDamage(damage * fall, dir, null, DamageType.Explosion);
+                u.data.healthHandler.TakeDamage(damage * fall, dir, th ? th.spawner : null, DamageType.Explosion);
         }
     }
 }
