@@ -1,5 +1,6 @@
-// The host's battle screen: spawns red against blue, sets the game state to battle, steps the game and prints each
-// hit (time, attacker, victim, damage and what dealt it), each death and the winner.
+// The host's battle screen: spawns red against blue (several units a side, joined by +), sets the game state to
+// battle, steps the game and prints each hit (time, attacker, victim, damage and what dealt it), each death, the winner
+// and when it came, the combinations the mod started and its dodge counts.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -33,28 +34,50 @@ namespace Game
                 }
                 else names.Add(a);
             }
-            if (names.Count != 2) { Console.Error.WriteLine("usage: battle \"UNIT\" \"UNIT\" [--seconds N] [--red N] [--blue N]"); return 2; }
+            if (names.Count != 2) { Console.Error.WriteLine("usage: battle \"UNIT[+UNIT...]\" \"UNIT[+UNIT...]\" [--seconds N] [--red N] [--blue N]"); return 2; }
             var db = ContentDatabase.Instance().LandfallContentDatabase;
-            var bps = names.Select(n => db.FindUnitBlueprint(n)).ToArray();
-            for (int i = 0; i < 2; i++)
-                if (!bps[i]) { Console.Error.WriteLine("unknown unit '" + names[i] + "'"); return 2; }
+            var sides = names.Select(n => n.Split('+').Select(u => u.Trim()).ToArray()).ToArray();
+            foreach (var u in sides.SelectMany(s => s))
+                if (!db.FindUnitBlueprint(u)) { Console.Error.WriteLine("unknown unit '" + u + "'"); return 2; }
 
+            var mode = ServiceLocator.GetService<GameModeService>().CurrentGameMode;
+            Clear(mode);
             UnityEngine.Random.InitState(1);
             ServiceLocator.GetService<GameStateManager>().GameState = GameState.BattleState;
-            Spawn(bps[0], Team.Red, red, -6f);
-            Spawn(bps[1], Team.Blue, blue, 6f);
+            var bps = sides.Select(s => s.Select(u => db.FindUnitBlueprint(u)).ToArray()).ToArray();
+            for (int k = 0; k < bps[0].Length; k++) Spawn(bps[0][k], Team.Red, red, -6f - 2f * k);
+            for (int k = 0; k < bps[1].Length; k++) Spawn(bps[1][k], Team.Blue, blue, 6f + 2f * k);
             float start = Time.time;
             HealthHandler.Damaged += OnHit;
             HealthHandler.Died += OnDeath;
-            var mode = ServiceLocator.GetService<GameModeService>().CurrentGameMode;
             try
             {
                 while (!mode.Winner.HasValue && Time.time - start < seconds) EngineLoop.Step();
             }
             finally { HealthHandler.Damaged -= OnHit; HealthHandler.Died -= OnDeath; }
-            Console.WriteLine(mode.Winner.HasValue ? "Winner: " + mode.Winner.Value + (string.IsNullOrEmpty(mode.WinnerText) ? "" : " (" + mode.WinnerText + ")")
+            float end = Time.time;
+            // The game goes on showing the field for a while after the winner, so what the mod does at the end runs.
+            if (mode.Winner.HasValue) EngineLoop.Run(1f);
+            Console.WriteLine(mode.Winner.HasValue ? string.Format(CultureInfo.InvariantCulture, "Winner: {0} at {1:0.00}s{2}", mode.Winner.Value, end,
+                                                                   string.IsNullOrEmpty(mode.WinnerText) ? "" : " (" + mode.WinnerText + ")")
                                                    : "No winner after " + seconds + " s");
+            if (NR.SixPaths.SxDirector.Started.Count > 0)
+                Console.WriteLine("Combinations: " + string.Join(", ", NR.SixPaths.SxDirector.Started.Select(kv => NR.SixPaths.SxDirector.Get(kv.Key).Name + " ×" + kv.Value)));
+            if (bps.SelectMany(s => s).Any(bp => !Program.Vanilla.Contains(bp))) Console.WriteLine("Dodges: " + NR.HeroDodge.Stats());
             return 0;
+        }
+
+        // The field of an earlier battle in this world is left as the game leaves it: a frame out of battle (so the
+        // mod sees the battle end), then its units are gone and no side has won.
+        static void Clear(BaseGameMode mode)
+        {
+            var units = Unity.Entities.World.Active.GetExistingManager<Landfall.TABS.AI.Systems.TeamSystem>().GetAllUnits();
+            if (units.Count == 0 && !mode.Winner.HasValue) return;
+            ServiceLocator.GetService<GameStateManager>().GameState = GameState.PlacementState;
+            foreach (var u in units) UnityEngine.Object.Destroy(u.gameObject);
+            EngineLoop.Step();
+            mode.Winner = null;
+            mode.WinnerText = null;
         }
 
         static void Spawn(UnitBlueprint bp, Team team, int count, float z)
