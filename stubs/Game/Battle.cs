@@ -37,14 +37,15 @@ namespace Game
             if (names.Count != 2) { Console.Error.WriteLine("usage: battle \"UNIT[+UNIT...]\" \"UNIT[+UNIT...]\" [--seconds N] [--red N] [--blue N]"); return 2; }
             var db = ContentDatabase.Instance().LandfallContentDatabase;
             var sides = names.Select(n => n.Split('+').Select(u => u.Trim()).ToArray()).ToArray();
-            foreach (var u in sides.SelectMany(s => s))
-                if (!db.FindUnitBlueprint(u)) { Console.Error.WriteLine("unknown unit '" + u + "'"); return 2; }
+            var bps = sides.Select(s => s.Select(u => db.FindUnitBlueprint(u)).ToArray()).ToArray();
+            for (int i = 0; i < 2; i++)
+                for (int k = 0; k < bps[i].Length; k++)
+                    if (!bps[i][k]) { Console.Error.WriteLine("unknown unit '" + sides[i][k] + "'"); return 2; }
 
             var mode = ServiceLocator.GetService<GameModeService>().CurrentGameMode;
             Clear(mode);
             UnityEngine.Random.InitState(1);
             ServiceLocator.GetService<GameStateManager>().GameState = GameState.BattleState;
-            var bps = sides.Select(s => s.Select(u => db.FindUnitBlueprint(u)).ToArray()).ToArray();
             for (int k = 0; k < bps[0].Length; k++) Spawn(bps[0][k], Team.Red, red, -6f - 2f * k);
             for (int k = 0; k < bps[1].Length; k++) Spawn(bps[1][k], Team.Blue, blue, 6f + 2f * k);
             float start = Time.time;
