@@ -61,7 +61,18 @@ namespace NR.Anim
                 {
                     // On entering a new loop the event cursor rewinds so each loop fires its
                     // events again; skipping several loops in one tick fires them only once.
-                    if ((int)loopNo != loopIdx) { loopIdx = (int)loopNo; nextEvent = 0; }
+                    if ((int)loopNo != loopIdx)
+                    {
+                        // Events left over from the loop just finished fire before the rewind.
+                        var pc = cur;
+                        while (pc == cur && nextEvent < pc.Events.Count)
+                        {
+                            var pe = pc.Events[nextEvent++];
+                            try { OnEvent?.Invoke(pc, pe); } catch (System.Exception ex) { NRPlugin.Log.LogWarning("clip event: " + ex.Message); }
+                        }
+                        if (pc != cur) { Apply(); return; }
+                        loopIdx = (int)loopNo; nextEvent = 0;
+                    }
                     wrapped = t - loopNo * cur.Length;
                 }
                 var c = cur;
