@@ -441,7 +441,7 @@ namespace NR.Content
         public void SetLeftHand(HandPose p) { overrideL = p; overriddenL = true; Refresh(); }
         public void ClearRightHand() { overriddenR = false; Refresh(); }
         public void ClearLeftHand() { overriddenL = false; Refresh(); }
-        public void ClearHands() { overriddenL = overriddenR = false; Parts.TwoHands = null; Refresh(); }
+        public void ClearHands() { overriddenL = overriddenR = false; Parts.TwoHands = null; Refresh(); Parts.Apply(); }
         public void SetTwoHands(string name) { Parts.TwoHands = name; Parts.Apply(); }
         public void FistsFor(float seconds) { fistUntilL = fistUntilR = Time.time + seconds; }
         private WeaponHandler wh;
