@@ -341,7 +341,8 @@ namespace NR.Content
         internal void ForceHint()
         {
             // Shows the hint on this button right away.
-            hint?.Hide(); hint = null;
+            hint?.Hide();
+            if (hint != null && !(hovered || PhasePicker.Hovered != null || PhasePicker.Learned)) hint.Show();
             hintFrom = Time.unscaledTime;
         }
 
