@@ -21,6 +21,7 @@ namespace NR.Fx
             // needed.
             if (!ghostMat) ghostMat = FxMat.Get("", Blend.Additive, Color.white, false, 10);
             var root = new GameObject("JJK_Afterimage");
+            root.transform.position = unitRoot.transform.position;
             var smrs = unitRoot.GetComponentsInChildren<SkinnedMeshRenderer>();
             int made = 0;
             foreach (var smr in smrs)
