@@ -141,7 +141,7 @@ namespace NR.Fx
             var light = frame.InverseTransformDirection(Craters.SunDir);
 
             // One hole per hit: the outline is the whole crack.
-            CraterHole.Outline rimW = new CraterHole.Outline(depth, rng);
+            CraterHole.Outline rimW = new CraterHole.Outline(r, rng);
             if (dent)
             {
                 var in0 = CraterHole.Build(frame, rimW, depth * .5f, colour, light, rng, false, true);
