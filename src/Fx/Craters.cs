@@ -669,6 +669,8 @@ namespace NR.Fx
                 // Checks every 0.15 s of unscaled time, so the lift still updates when the game is
                 // paused or slowed.
                 if (Time.unscaledTime < next) return;
+                var sinkAway = GetComponent<SinkAway>();
+                if (sinkAway && sinkAway.Sinking) return;
                 next = Time.unscaledTime + 0.15f;
                 Camera c = CamUtil.Main;
                 if (!c) return;
