@@ -185,7 +185,7 @@ namespace NR
             // Holds the finale for 1.7 s so a throw in flight is not cut off.
             Finale.Hold(1.7f);
             // Reuses the unit's watcher, so a second throw re-arms it instead of stacking another.
-            var w = u.GetComponent<ImpactWatcher>() ?? u.gameObject.AddComponent<ImpactWatcher>();
+            var w = u.GetComponent<ImpactWatcher>(); if (!w) w = u.gameObject.AddComponent<ImpactWatcher>();
             w.Arm(by, impactScale);
         }
 

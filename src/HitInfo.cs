@@ -113,7 +113,7 @@ namespace NR
                     // Without contact points the limb's position stands in as the impact point.
                     var point = collision.contactCount > 0 ? collision.GetContact(0).point : rig.position;
                     // the weapon's own motion gives the impact's direction when it is moving
-                    var swinger = __instance.GetComponent<Rigidbody>() ?? __instance.GetComponentInParent<Rigidbody>();
+                    var swinger = __instance.GetComponent<Rigidbody>(); if (!swinger) swinger = __instance.GetComponentInParent<Rigidbody>();
                     // Below a squared speed of 0.5 the weapon is treated as still, and the
                     // reversed relative velocity gives the direction instead.
                     var dir = swinger && swinger.velocity.sqrMagnitude > 0.5f ? swinger.velocity : -collision.relativeVelocity;

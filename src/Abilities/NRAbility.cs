@@ -164,7 +164,8 @@ namespace NR.Abilities
         protected Rigidbody RB(Transform t)
         {
             // Falls back to a parent rigidbody when the transform has none of its own.
-            return t ? (t.GetComponent<Rigidbody>() ?? t.GetComponentInParent<Rigidbody>()) : null;
+            var rb = t ? t.GetComponent<Rigidbody>() : null;
+            return rb || !t ? rb : t.GetComponentInParent<Rigidbody>();
         }
 
         protected Rigidbody RightHand { get { return RB(data.rightHand); } }

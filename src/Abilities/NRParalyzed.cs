@@ -16,7 +16,7 @@ namespace NR.Abilities
             if (!Combat.Alive(u)) return null;
             // Reapplying reuses the existing component; the duration only ever extends, so a
             // shorter second paralysis never cuts the first one short.
-            var p = u.GetComponent<NRParalyzed>() ?? u.gameObject.AddComponent<NRParalyzed>();
+            var p = u.GetComponent<NRParalyzed>(); if (!p) p = u.gameObject.AddComponent<NRParalyzed>();
             p.until = Mathf.Max(p.until, Time.time + seconds);
             p.floatUp = floatUp;
             return p;

@@ -121,7 +121,8 @@ namespace NR.Anim
             }
             // Uses the limb's own rigidbody, else the nearest parent one; returns null when the
             // limb transform is missing.
-            return tr ? (tr.GetComponent<Rigidbody>() ?? tr.GetComponentInParent<Rigidbody>()) : null;
+            var rb = tr ? tr.GetComponent<Rigidbody>() : null;
+            return rb || !tr ? rb : tr.GetComponentInParent<Rigidbody>();
         }
 
         /// <summary>
@@ -202,7 +203,7 @@ namespace NR.Anim
 
         void Awake() => unit = GetComponent<Unit>();
 
-        static public MovePlayer On(Unit u) => u.GetComponent<MovePlayer>() ?? u.gameObject.AddComponent<MovePlayer>();
+        static public MovePlayer On(Unit u) { var p = u.GetComponent<MovePlayer>(); return p ? p : u.gameObject.AddComponent<MovePlayer>(); }
 
         /// Run `m` to completion or interruption; Ctx can be inspected afterwards. Yields once per FixedUpdate.
         public IEnumerator Play(PhysMove m, Unit target, bool dark = false, float damageScale = 1f, float speedMul = 1f,

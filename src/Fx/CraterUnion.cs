@@ -155,7 +155,7 @@ namespace NR.Fx {
     public static void AddPart(Hole h, MeshFilter mf) {
       if(h == null || !mf || !mf.sharedMesh) return;
       try {
-        ClipMesh c = mf.GetComponent<ClipMesh>() ?? mf.gameObject.AddComponent<ClipMesh>();
+        ClipMesh c = mf.GetComponent<ClipMesh>(); if (!c) c = mf.gameObject.AddComponent<ClipMesh>();
         c.Capture(mf.sharedMesh, h);
         if(!h.parts.Contains(c)) h.parts.Add(c);
         c.Clip();
@@ -165,7 +165,7 @@ namespace NR.Fx {
     public static void AddRim(Hole h, MeshFilter mf, List<Piece> pieces) {
       if(h == null || !mf || !mf.sharedMesh || pieces == null) return;
       try {
-        PieceMesh p = mf.GetComponent<PieceMesh>() ?? mf.gameObject.AddComponent<PieceMesh>();
+        PieceMesh p = mf.GetComponent<PieceMesh>(); if (!p) p = mf.gameObject.AddComponent<PieceMesh>();
         p.Capture(mf.sharedMesh, pieces, h);
         if(!h.rims.Contains(p)) h.rims.Add(p);
         p.Clip();
@@ -176,7 +176,7 @@ namespace NR.Fx {
     public static void AddCrack(MeshFilter mf) {
       if(!mf || !mf.sharedMesh) return;
       try {
-        ClipMesh c = mf.GetComponent<ClipMesh>() ?? mf.gameObject.AddComponent<ClipMesh>();
+        ClipMesh c = mf.GetComponent<ClipMesh>(); if (!c) c = mf.gameObject.AddComponent<ClipMesh>();
         c.Capture(mf.sharedMesh, null);
         cracks.Add(c);
         c.Clip();

@@ -262,8 +262,9 @@ namespace NR.Fx
         public static FxLife On(GameObject g, float life, float stopEmitAt = -1f)
         {
             // The existing component is reused, so calling On again only retimes the same object.
-            // Unity's fake-null means ?? can miss a destroyed component here.
-            var f = g.GetComponent<FxLife>() ?? g.AddComponent<FxLife>();
+            // Unity's fake-null is invisible to ??, so the Unity null check is used here.
+            var f = g.GetComponent<FxLife>();
+            if (!f) f = g.AddComponent<FxLife>();
             f.life = life; f.stopEmitAt = stopEmitAt; return f;
         }
     }

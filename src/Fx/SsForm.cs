@@ -31,7 +31,7 @@ namespace NR.Fx {
       if (!(bool)a) return;
       // A dismissal without an existing skin applies a stage 1 one, so there is always something
       // to fade.
-      var sk = a.GetComponent<SsSusanooSkin>() ?? SsSusanooSkin.Apply(a, 1);
+      var sk = a.GetComponent<SsSusanooSkin>(); if (!sk) sk = SsSusanooSkin.Apply(a, 1);
       foreach (var s in a.GetComponents<SsForm>()) Destroy(s);
       var s2 = a.gameObject.AddComponent<SsForm>();
       s2.skin = sk; s2.fade = true; s2.seconds = Mathf.Max(.2f, seconds);

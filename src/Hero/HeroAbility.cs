@@ -1054,7 +1054,7 @@ namespace NR.Hero
                 case "LElbow": bone = data.leftArm; break;
                 default: bone = data.rightHand; break;
             }
-            var rb = bone ? (bone.GetComponent<Rigidbody>() ?? bone.GetComponentInParent<Rigidbody>()) : null;
+            var rb = bone ? bone.GetComponent<Rigidbody>() : null; if (bone && !rb) rb = bone.GetComponentInParent<Rigidbody>();
             // Falls back to the torso when the limb has no own body or only the main body.
             if (!rb || rb == data.mainRig) rb = data.torso ? data.torso.GetComponent<Rigidbody>() : null;
             if (!rb || rb.isKinematic) yield break;

@@ -304,7 +304,7 @@ public class HeroLook : CharVisuals {
 
     internal bool BodySwing(Unit by, Component weapon, Vector3 aim, float swingTime) {
         if (!weapon || !BodyCanNow()) return false;
-        CollisionWeapon cw = weapon.GetComponent<CollisionWeapon>() ?? weapon.GetComponentInChildren<CollisionWeapon>();
+        CollisionWeapon cw = weapon.GetComponent<CollisionWeapon>(); if (!cw) cw = weapon.GetComponentInChildren<CollisionWeapon>();
         if (!cw || WeaponShape.IsShield(cw)) return false;
         Threat th = BlowThreat(cw, by);
         if (th == null) return false;
@@ -1361,7 +1361,7 @@ public class HeroLook : CharVisuals {
         if (!NRPlugin.Jelly || Unscaled || Dying || Cutscene.Playing || driveFailed || !FindRag()) return false;
         if (!NRAbility.InBattle) return false;
         if (NRAbility.Running(unit) is HeroAbility running && running.Cinematic) return false;
-        if (!drive) drive = gameObject.GetComponent<JellyDrive>() ?? gameObject.AddComponent<JellyDrive>();
+        if (!drive) drive = gameObject.GetComponent<JellyDrive>(); if (!drive) drive = gameObject.AddComponent<JellyDrive>();
         if (!drive.Ready && !drive.Setup(unit, rag)) {
             driveFailed = true;
             return false;

@@ -190,7 +190,7 @@ namespace NR.Hero
                 return null;
             }
             // Only one buff per look. The rate can only rise.
-            PlainBuff pb = l.GetComponent<PlainBuff>() ?? l.gameObject.AddComponent<PlainBuff>();
+            PlainBuff pb = l.GetComponent<PlainBuff>(); if (!pb) pb = l.gameObject.AddComponent<PlainBuff>();
             pb.unit = l.Unit;
             pb.regen = Mathf.Max(pb.regen, regenPerSecond);
             return pb;

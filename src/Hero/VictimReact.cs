@@ -39,7 +39,8 @@ namespace NR.Hero
         static Rigidbody Victim(Transform t)
         {
             // Uses the bone's own rigidbody, else the nearest one above it.
-            return t ? t.GetComponent<Rigidbody>() ?? t.GetComponentInParent<Rigidbody>() : null;
+            var rb = t ? t.GetComponent<Rigidbody>() : null;
+            return rb || !t ? rb : t.GetComponentInParent<Rigidbody>();
         }
     }
 }

@@ -14,7 +14,7 @@ namespace NR.Madara
             float boost = phase >= 3 ? 1.35f : 1.2f;
             PlainKit.Boost(l.Unit, boost, 0.85f);
             PlainBuff.On(l, 0.003f);
-            MdGodMark gm = l.GetComponent<MdGodMark>() ?? l.gameObject.AddComponent<MdGodMark>();
+            MdGodMark gm = l.GetComponent<MdGodMark>(); if (!gm) gm = l.gameObject.AddComponent<MdGodMark>();
             // The mark keeps the highest phase reached, so a lower phase call never downgrades it.
             gm.Phase = Mathf.Max(gm.Phase, phase);
         }

@@ -16,7 +16,7 @@ namespace NR.Selbezo
             // Units without a main rig cannot be flown and are skipped.
             if (!u || !u.data || !u.data.mainRig) return;
             VictimAnim.Stop(u);
-            (u.GetComponent<NrFlight>() ?? u.gameObject.AddComponent<NrFlight>()).Begin(velocity, by, spin, impact);
+            var flight = u.GetComponent<NrFlight>(); if (!flight) flight = u.gameObject.AddComponent<NrFlight>(); flight.Begin(velocity, by, spin, impact);
         }
 
         /// <summary>Claims the unit through the gore bridge.</summary>

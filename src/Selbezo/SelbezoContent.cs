@@ -233,7 +233,7 @@ namespace NR.Selbezo
                 // The fifth argument is false only for hidden specs, such as the cost-0 start move
                 // 336.
                 DB.SetupItem(sa, s.Name, DB.Id(s.Id), JAssets.Sprite(icon), !s.Hidden, Tag);
-                (go.GetComponent<Cost>() ?? go.AddComponent<Cost>()).m_cost = s.Cost;
+                var cost = go.GetComponent<Cost>(); if (!cost) cost = go.AddComponent<Cost>(); cost.m_cost = s.Cost;
                 go.AddComponent(s.Behaviour);
                 DB.AddMove(go, DB.Id(s.Id));
                 NRContent.AbilityById[s.Id] = go;

@@ -11,7 +11,7 @@ namespace NR.SixPaths {
         float until, dps, tick, fx;
         public static void Apply(Unit v, Unit by, float seconds, float dps) {
             if (!Combat.Alive(v)) return;
-            var b = v.GetComponent<SnBurn>() ?? v.gameObject.AddComponent<SnBurn>();
+            var b = v.GetComponent<SnBurn>(); if (!b) b = v.gameObject.AddComponent<SnBurn>();
             b.unit = v; b.by = by;
             // A new burn never shortens the end time or lowers the dps.
             b.until = Mathf.Max(b.until, Time.time + seconds);

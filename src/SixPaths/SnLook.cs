@@ -52,7 +52,7 @@ namespace NR.SixPaths
             if (!IsClone)
             {
                 // Only the real unit gets a pair lock, so on clones Pair always returns false.
-                pair = GetComponent<SnPairLock>() ?? gameObject.AddComponent<SnPairLock>();
+                pair = GetComponent<SnPairLock>(); if (!pair) pair = gameObject.AddComponent<SnPairLock>();
             }
             base.Start();
             started = true;

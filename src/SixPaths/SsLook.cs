@@ -73,7 +73,7 @@ namespace NR.SixPaths
             // The first swap is held back 1–2.5 s so he cannot vanish the instant he spawns.
             swapReady = Time.time + UnityEngine.Random.Range(1f, 2.5f);
             // An existing pair lock is reused rather than a second one being added.
-            pair = GetComponent<SsPairLock>() ?? gameObject.AddComponent<SsPairLock>();
+            pair = GetComponent<SsPairLock>(); if (!pair) pair = gameObject.AddComponent<SsPairLock>();
         }
 
         protected override HeroModel.Pack PackFor(bool alt) => SsContent.P1;

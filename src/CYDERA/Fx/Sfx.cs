@@ -205,7 +205,7 @@ namespace NR.Fx
             if (!a) return;
             // Calling this again on a source that is already fading restarts the fade from its
             // current volume.
-            SfxFade f = a.gameObject.GetComponent<SfxFade>() ?? a.gameObject.AddComponent<SfxFade>();
+            SfxFade f = a.gameObject.GetComponent<SfxFade>(); if (!f) f = a.gameObject.AddComponent<SfxFade>();
             f.src = a;
             f.time = time;
             f.v0 = a.volume;

@@ -176,7 +176,7 @@ namespace NR.Hero
         {
             // Only colliders moving with this rigidbody count. Triggers and other bodies'
             // colliders are skipped.
-            Extent t; t.rb = w.GetComponent<Rigidbody>() ?? w.GetComponentInParent<Rigidbody>();
+            Extent t; t.rb = w.GetComponent<Rigidbody>(); if (!t.rb) t.rb = w.GetComponentInParent<Rigidbody>();
             if (!t.rb) return null;
             var cs = new List<Collider>();
             foreach (var c in w.GetComponentsInChildren<Collider>())

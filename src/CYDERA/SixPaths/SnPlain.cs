@@ -81,7 +81,7 @@ namespace NR.SixPaths
             if (!l || !l.Avatar) return;
             PlainKit.Boost(l.Unit, avatar ? 1.3f : 1.15f, avatar ? 0.7f : 0.9f);
             // Repeated casts share one mark and one aura.
-            SnCloakMark m = l.GetComponent<SnCloakMark>() ?? l.gameObject.AddComponent<SnCloakMark>();
+            SnCloakMark m = l.GetComponent<SnCloakMark>(); if (!m) m = l.gameObject.AddComponent<SnCloakMark>();
             if (!m.aura) m.aura = SnAura.On(l.Avatar);
             if (m.aura) m.aura.SetPower(avatar ? 2 : 1);
             // Once the avatar is set on the mark it stays set, so the aura never drops back below
