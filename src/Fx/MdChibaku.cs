@@ -458,12 +458,12 @@ namespace NR.Fx
             float off = (float)rng.NextDouble() * 6.28f;
             for (int i = 0; i < n; i++)
             {
-                float a = off + i * Mathf.PI * 2f / n + ((float)rng.NextDouble() - 0.5f) * 0.6f;
+                float a = off - i * Mathf.PI * 2f / n + ((float)rng.NextDouble() - 0.5f) * 0.6f;
                 float r = size * 0.5f * (0.7f + 0.3f * (float)rng.NextDouble());
                 pts.Add(new Vector3(Mathf.Cos(a) * r, 0f, Mathf.Sin(a) * r));
             }
-            // Angles increase counterclockwise seen from above, so reversing gives the clockwise
-            // order that SlabMesh expects.
+            // Angles decrease here, so reversing gives the same winding as the slab tops, which is
+            // the order that SlabMesh expects.
             pts.Reverse();
             return pts;
         }
