@@ -76,12 +76,12 @@ namespace NR.Fx
         /// <summary>An orb that sets off: it is marked as out and handed over for the shot. Null if none is left to fire.</summary>
         public Transform Take()
         {
-            for (int tries = 0; tries < ring.Count; tries++)
+            for (int tries = 0; tries < ring.Count * 2; tries++)
             {
                 // Stepping by four from the last taken seat spreads departures around the ring;
-                // when the ring size is a multiple of four the stride revisits the same seats, and
-                // tries stops at ring.Count either way.
-                int i = (nextTake + tries * 4) % ring.Count; // skip round, so the ring empties evenly rather than side by side
+                // when the ring size shares a factor with four the stride revisits the same seats,
+                // so a second pass of ring.Count tries steps one seat at a time.
+                int i = tries < ring.Count ? (nextTake + tries * 4) % ring.Count : (nextTake + tries) % ring.Count; // skip round, so the ring empties evenly rather than side by side
                 MdOrb o = ring[i];
                 if (!o || o.state != MdOrb.State.Home) continue;
                 // The next search starts after this seat, so repeated takes do not keep retrying
