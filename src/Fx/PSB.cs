@@ -431,9 +431,11 @@ public class PSB
         var vel = ps.velocityOverLifetime;
         vel.enabled = true;
         vel.radial = r;
-        // Zero linear velocity is only written when x is still a zero constant. This enables the
+        // Zero linear velocity is only written when x, y and z are still zero constants. This enables the
         // axes for radial motion without overwriting velocity already set through Velocity.
-        if (vel.x.mode == ParticleSystemCurveMode.Constant && vel.x.constant == 0f)
+        if (vel.x.mode == ParticleSystemCurveMode.Constant && vel.x.constant == 0f
+            && vel.y.mode == ParticleSystemCurveMode.Constant && vel.y.constant == 0f
+            && vel.z.mode == ParticleSystemCurveMode.Constant && vel.z.constant == 0f)
         {
             vel.x = 0f;
             vel.y = 0f;
