@@ -8,9 +8,10 @@ namespace NR.Fx
     {
         public static SxFxRunner On(GameObject root)
         {
-            // Components use Unity's overloaded null, so ?? can miss a destroyed component. Here a
-            // live GameObject is assumed.
-            return root.GetComponent<SxFxRunner>() ?? root.AddComponent<SxFxRunner>();
+            // Components use Unity's overloaded null, so the lookup is tested with Unity's own
+            // null check rather than ??. Here a live GameObject is assumed.
+            var runner = root.GetComponent<SxFxRunner>();
+            return runner != null ? runner : root.AddComponent<SxFxRunner>();
         }
     }
 
