@@ -21,6 +21,7 @@ namespace NR.Fx
         float t, close, closeTarget, nextWob, travelled;
         float scale = 1f, elbow = 1f;        // which side the elbow bows (alternates per limb)
         float life;
+        Vector3 lastRoot;                    // last root seen while the owner existed
         Vector3 wobA, wobB, wobAt, wobBt;    // smoothed wobble directions
         static int made;
         bool driven, retracting, reaching;
@@ -107,8 +108,9 @@ namespace NR.Fx
 
         Vector3 Root()
         {
-            if (!from) return transform.position;
-            return from.position + Vector3.up * 0.08f * scale;
+            if (!from) return lastRoot;
+            lastRoot = from.position + Vector3.up * 0.08f * scale;
+            return lastRoot;
         }
 
         // One dynamic mesh rebuilt each frame, plus ember and ring particle systems.
@@ -207,8 +209,8 @@ namespace NR.Fx
             float dt = Time.deltaTime; t += dt; life += dt;
             // The arm is only removed for the battle ending after its first second of life.
             if (!NRAbility.InBattle && t > 1f) { Destroy(gameObject); return; }   // battle ended
-            // If the owner transform is destroyed, the arm puffs out at its own position, because
-            // Root falls back to transform.position.
+            // If the owner transform is destroyed, the arm puffs out at the owner's last root, because
+            // Root falls back to the last position it saw.
             if (!from && !retracting) { Gone(); return; }                         // owner is gone
             // A grab never releases on its own — take it back after long enough.
             if (life > 25f && !retracting) StartCoroutine(Retract(0.2f));
