@@ -32,6 +32,7 @@ namespace NR.Fx
             // Colour uses the given value if set, else a sample of the ground within radius
             // clamped to 1..8, then mixed 35% toward rock.
             Vector3 ground = SnK.Ground(centre, out Vector3 n);
+            s.transform.position = ground;
             Color c = Color.Lerp(colour ?? GroundColor.Sample(ground, n,
                 Mathf.Clamp(radius, 1f, 8f)),
                 NrTones.Rock, 0.35f);
