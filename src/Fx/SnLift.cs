@@ -340,7 +340,8 @@ namespace NR.Fx
                         p.t.SetPositionAndRotation(p.pos, p.rot); continue;
                     case 5:
                     {
-                        if (t < p.start || !pullTo)
+                        if (!pullTo) { Throw(p, p.vel); continue; }
+                        if (t < p.start)
                         { p.t.position = p.pos + Random.insideUnitSphere * 0.04f * p.size; continue; }
                         Vector3 to = pullTo.position - p.pos;
                         float d2 = to.magnitude;
@@ -366,7 +367,7 @@ namespace NR.Fx
                 landShake += landed;
                 SnK.Shake(centre, Mathf.Min(14f, 3f + landed * 1.5f));
             }
-            if (pullTo && !pulledDone)
+            if (pullDur > 0f && !pulledDone)
             {
                 bool left = false;
                 // The pull counts as finished once no piece is still flying in, whether each one
