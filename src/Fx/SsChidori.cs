@@ -166,7 +166,7 @@ public class SsChidori : MonoBehaviour
 		hasLast = true;
 		float num = size;
 		float num2 = Mathf.Clamp01(t / GatherTime);
-		if (!popped && t >= GatherTime)
+		if (!popped && off < 0f && t >= GatherTime)
 		{
 			Pop();
 		}
