@@ -31,6 +31,7 @@ public class SsKagutsuchi : MonoBehaviour {
 		public float h;
 		public float hold;
 		public bool done;
+		public List<ParticleSystem> fire;
 	}
 	// the last spike that came up (HoldLast keeps it standing longer)
 	float burnEnd;
@@ -51,6 +52,20 @@ public class SsKagutsuchi : MonoBehaviour {
 			return;
 		}
 		last.hold = Mathf.Max(last.hold, seconds);
+		// the black fire moves under the root and keeps burning until the spike breaks apart
+		if (last.fire != null && !last.done) {
+			foreach (ParticleSystem ps in last.fire) {
+				if (ps) {
+					ps.transform.SetParent(transform, true);
+					ParticleSystem.MainModule m = ps.main;
+					m.loop = true;
+					if (!ps.isEmitting) {
+						ps.Stop(false, ParticleSystemStopBehavior.StopEmitting);
+						ps.Play(false);
+					}
+				}
+			}
+		}
 		// burnEnd is pushed out to cover this spike's rise (0.13s), its hold and 0.5s for the
 		// shrink; it never moves earlier.
 		burnEnd = Mathf.Max(burnEnd, last.at + 0.13f + last.hold + 0.5f);
@@ -190,6 +205,13 @@ public class SsKagutsuchi : MonoBehaviour {
 				// A 0.4s break-up: height goes to zero while the width shrinks only to 60%.
 				float f = (age - (0.13f + s.hold)) / 0.4f;
 				if (f >= 1) {
+					if (s.fire != null) {
+						foreach (ParticleSystem ps in s.fire) {
+							if (ps && ps.main.loop) {
+								ps.Stop(false, ParticleSystemStopBehavior.StopEmitting);
+							}
+						}
+					}
 					Destroy(s.t.gameObject);
 					s.done = true;
 					continue;
@@ -252,11 +274,11 @@ public class SsKagutsuchi : MonoBehaviour {
 			.Burst(8).Cone(30f, 0.1f).Gravity(0.6f)
 			.Stretch(NrMat.Cut(NrTex.Dot, 0.5f, 2.2f, true), 0, 0)
 			.Color(SsTones.Ember, SsTones.BlackRim).SizeOver(NrCurves.Shrink).Drag(0.2f);
-		SsK.Black(f, "base", true, (NrP p) =>
+		s.fire = new List<ParticleSystem>(SsK.Black(f, "base", true, (NrP p) =>
 			p.Delay(0.1f).Duration(s.hold + 1f).Rate(14).Life(0.3f, 0.55f).Speed(0.05f, 0.3f)
 				.Size(0.3f, 0.6f).Circle(0.35f).SizeOver(NrCurves.C(0f, 0f, 0.08f, 1f, 0.25f, 0.7f, 0.45f, 0.9f, 1f, 0f))
 				.Force(Vector3.up * 3f)
-		);
+		));
 		NrK.Go(fx, s.hold + 2.5f);
 		// the latest spike, and the caller told where it came up
 		last = s;

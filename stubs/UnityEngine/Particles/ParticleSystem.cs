@@ -143,6 +143,7 @@ namespace UnityEngine
         public bool useAutoRandomSeed { get => autoSeed; set { autoSeed = value; Reseed(S); } }
         public int particleCount { get { Tick(); return sim.list.Count; } }
         public bool isPlaying { get { Tick(); return sim.playing && !sim.paused; } }
+        public bool isEmitting { get { Tick(); return sim.emitting && !sim.paused; } }
 
         IEnumerable<ParticleSystem> Family(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         public void Play(bool withChildren = true) { foreach (var p in Family(withChildren)) { p.Tick(); p.Begin(); } }
