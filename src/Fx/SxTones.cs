@@ -230,7 +230,7 @@ namespace NR.Fx
         /// `arc` degrees, the middle columns in `ridge`. A second shell facing
         /// inward carries `rim`.</summary>
         public static Mesh Plate(Color face, Color ridge, Color rim, float arc)
-            => Get("plate" + ColorUtility.ToHtmlStringRGB(face) + ColorUtility.ToHtmlStringRGB(rim) + arc.ToString("0"), () =>
+            => Get("plate" + ColorUtility.ToHtmlStringRGB(face) + ColorUtility.ToHtmlStringRGB(ridge) + ColorUtility.ToHtmlStringRGB(rim) + arc.ToString("0"), () =>
             {
                 var b = new SsBuild();
                 Shell(0f, false, b, face, ridge, rim, arc);
