@@ -22,6 +22,22 @@ namespace NR.Hero
         bool grounded;
         int strikesAsked, strikesThrown;
         float dashSpeed = 9f;
+        readonly List<KeyValuePair<HeroAvatar, Action<AnimClip, AnimClip.Event>>> hooks = new List<KeyValuePair<HeroAvatar, Action<AnimClip, AnimClip.Event>>>();
+        protected void Hook(Action<AnimClip, AnimClip.Event> h)
+        {
+            A.Player.OnEvent += h;
+            hooks.Add(new KeyValuePair<HeroAvatar, Action<AnimClip, AnimClip.Event>>(A, h));
+        }
+        protected void Unhook(Action<AnimClip, AnimClip.Event> h)
+        {
+            for (int i = hooks.Count - 1; i >= 0; i--)
+                if (hooks[i].Value == h) { if (hooks[i].Key) hooks[i].Key.Player.OnEvent -= h; hooks.RemoveAt(i); }
+        }
+        void UnhookAll()
+        {
+            foreach (var k in hooks) if (k.Key) k.Key.Player.OnEvent -= k.Value;
+            hooks.Clear();
+        }
         protected HeroLook look { get {
             if (lookRef || !unit) return lookRef;
             var l = unit.GetComponent<HeroLook>();
@@ -146,6 +162,7 @@ namespace NR.Hero
         public void CutShort()
         {
             StopAllCoroutines();
+            UnhookAll();
             if (look)
             {
                 look.AimAt = null;
@@ -738,13 +755,13 @@ namespace NR.Hero
             };
             // Clips without strike events land on a timer instead.
             bool hasEvent = c != null && c.Events.Any(e => e.name == "hit" || e.name == "shot" || e.name == "impact" || e.name == "fire");
-            A.Player.OnEvent += onEvent;
+            Hook(onEvent);
             if (t) Face(Combat.Chest(t));
             OnSwing?.Invoke(clip);
             // If the clip can't play, the hit is granted straight away.
             if (!look.Act(clip, speed, () => done = true, 0.08f))
             {
-                A.Player.OnEvent -= onEvent;
+                Unhook(onEvent);
                 if (!hit) { hit = true; if (onHit != null) onHit(t); }
                 yield break;
             }
@@ -764,7 +781,7 @@ namespace NR.Hero
                 if (!look.Blow.Active && t && Combat.Alive(t)) Face(Combat.Chest(t));
                 yield return null;
             }
-            if (A) A.Player.OnEvent -= onEvent;
+            Unhook(onEvent);
             if (waiting) { waiting = false; if (InReach(t, clip)) land(hitEv); }
             look.Blow.End();
             // A clip without contact data that never hit lands at the end; with contact data a
@@ -799,12 +816,12 @@ namespace NR.Hero
                 // strike point.
                 if (Combat.Alive(t) && Combat.Flat(body() - p) < 1.3f * s) onHit?.Invoke(t);
             };
-            A.Player.OnEvent += onEvent;
-            if (!look.Act(clip, speed, () => done = true, 0.08f)) { A.Player.OnEvent -= onEvent; yield break; }
+            Hook(onEvent);
+            if (!look.Act(clip, speed, () => done = true, 0.08f)) { Unhook(onEvent); yield break; }
             strikesThrown++;
             float t0 = Now;
             while (!done && A && Now - t0 < c.Length / speed + 0.5f) yield return null;
-            if (A) A.Player.OnEvent -= onEvent;
+            Unhook(onEvent);
         }
         protected IEnumerator Pursue(Unit t, Action<Unit> onHit, float range = 10f)
         {
@@ -855,6 +872,7 @@ namespace NR.Hero
         protected override void OnDisable()
         {
             base.OnDisable();
+            UnhookAll();
             // A dying look keeps control so its death handling is not cut short.
             if (look && look.Control && !look.Dying) look.Control = false;
         }
@@ -979,7 +997,7 @@ namespace NR.Hero
             if (t) Face(Combat.Chest(t));
             OnSwing?.Invoke(clip);
             if (IsMelee(c) && t) StartCoroutine(Gesture(gesture, t, Mathf.Max(0f, at / Mathf.Max(0.1f, speed) - 0.08f)));
-            A.Player.OnEvent += onEvent;
+            Hook(onEvent);
             bool acting = look.Act(clip, speed, () => done = true, 0.08f);
             float start = Now;
             float fallbackAt = c != null ? Mathf.Min(c.Length * 0.38f, 0.3f) / speed : 0.15f;
@@ -1013,7 +1031,7 @@ namespace NR.Hero
                 }
                 yield return null;
             }
-            if (A) A.Player.OnEvent -= onEvent;
+            Unhook(onEvent);
             // A plain strike that never landed does so at the end, but only if still in reach.
             if (!hit && (!t || PlainInReach(t, clip)))
             {

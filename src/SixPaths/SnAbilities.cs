@@ -210,9 +210,9 @@ namespace NR.SixPaths {
             if (!mine) { Form(); if (orb) orb.Hold(); }
             // The avatar is captured so the handler is removed from the same player even if A
             // changes; skipped if it was destroyed.
-            var ap = A; ap.Player.OnEvent += OnEvt;
+            Hook(OnEvt);
             yield return Strike(clip, t, v => Hit(v, orb));
-            if (ap) ap.Player.OnEvent -= OnEvt;
+            Unhook(OnEvt);
             if (orb) orb.Shrink(.2f);
             Finish();
         }

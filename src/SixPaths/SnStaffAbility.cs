@@ -132,13 +132,13 @@ namespace NR.SixPaths
 							Sweep();
 					};
 					if (cc != null)
-						A.Player.OnEvent += on;
+						Hook(on);
 					yield return Strike(clip, t, u => Hit(u, last, clip), 1.1f,
 						last ? "" : null);
 					// Unsubscribes after each strike so the handler never outlives its clip;
 					// skipped if the fighter is gone.
-					if (cc != null && A)
-						A.Player.OnEvent -= on;
+					if (cc != null)
+						Unhook(on);
 				}
 			}
 			// fling the staff at the target or a distant enemy in sight

@@ -181,13 +181,13 @@ public class SnChakraArmsAbility : SnAbility
         {
             bool over = false;
             Action<AnimClip, AnimClip.Event> h = (cc, e) => { if (cc == c) on(e.name); };
-            A.Player.OnEvent += h;
+            Hook(h);
             look.Act(clip, 1f, () => over = true, 0.06f);
 
             float e0 = Now;
             while (!over && A && Now - e0 < c.Length * 2.5f + 0.5f) yield return null;
             // The handler is removed so later clips do not fire this cast's events.
-            if (A) A.Player.OnEvent -= h;
+            Unhook(h);
         }
 
         // whatever the events missed is finished once the animation ends
