@@ -237,9 +237,9 @@ namespace NR.Hero {
         // has no hinge axis, so its rotation about y is measured directly.
         public float YawErr() {
             if (!found || rb[1] == null) return 0f;
-            // The torso's real facing with the bone offset removed, flattened to the ground plane
+            // The torso's real facing, in the same rigidbody space as want, flattened to the ground plane
             // so only yaw is compared.
-            var a = rb[1].rotation * Quaternion.Inverse(off[1]) * Vector3.forward;
+            var a = rb[1].rotation * Vector3.forward;
             a.y = 0f;
             var b = want[1] * Vector3.forward;
             b.y = 0f;
