@@ -42,8 +42,14 @@ namespace NR.Hero {
             bool done = false;
             // Only events from this clip are forwarded; foot, hand and stomp markers are filtered
             // out.
-            Action<AnimClip, AnimClip.Event> onClipEvent = (cc, e) => { if (cc == c && e.name != "foot" && e.name != "hand" && e.name != "stomp" && onEvent != null) onEvent(e.name); };
-            A.Player.OnEvent += onClipEvent;
+            var player = A.Player;
+            int tick = Time.frameCount;
+            Action<AnimClip, AnimClip.Event> onClipEvent = null;
+            onClipEvent = (cc, e) => {
+                if (Time.frameCount - tick > 1) { player.OnEvent -= onClipEvent; return; }
+                if (cc == c && e.name != "foot" && e.name != "hand" && e.name != "stomp" && onEvent != null) onEvent(e.name);
+            };
+            player.OnEvent += onClipEvent;
             look.Act(clip, speed, () => done = true, crossfade); // the body follows on the clip's own Events
             float start = Now;
             // Speed floored at 0.05, so length is at most 20× the clip length.
@@ -53,11 +59,12 @@ namespace NR.Hero {
             float hold = c.Loop ? (seconds > 0f ? seconds : length) : length + 0.6f;
             while (!done && A != null && Now - start < hold) {
                 if (face != null && Combat.Alive(face)) Face(Combat.Chest(face)); // keep it on the target
+                tick = Time.frameCount;
                 yield return null;
             }
-            // The handler is removed on every exit path except a stopped coroutine or a lost
-            // avatar, where it stays attached.
-            if (A != null) A.Player.OnEvent -= onClipEvent;
+            // The handler is removed on every exit path; after a stopped coroutine or a lost
+            // avatar it detaches itself on the next event it sees.
+            player.OnEvent -= onClipEvent;
         }
         // Seconds into a clip a named event lands, for events placed WITH the move.
         protected static float EventTime(string clip, string ev, float fallback) {
