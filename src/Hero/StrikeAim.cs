@@ -55,10 +55,12 @@ namespace NR.Hero
             w = 0f;
             shift = Vector3.zero;
             frozen = false;
+            var was = pending ? onContact : null;
             pending = false;
             onContact = null;
             Firm = false;
             ShownMiss = 0f;
+            was?.Invoke(float.MaxValue);
         }
 
         public void End()

@@ -120,6 +120,18 @@ namespace Selbezo.Tests
         }
 
         [Fact]
+        public void A_new_strike_answers_the_sweep_still_waiting_on_the_last_one_with_a_miss()
+        {
+            var aim = new StrikeAim();
+            aim.Begin(Punch(), null, 1f);
+            float answer = -1f;
+            aim.Expect(d => answer = d);
+            aim.Begin(Kick(), null, 1f);
+            Assert.Equal(float.MaxValue, answer);
+            Assert.False(aim.Pending);
+        }
+
+        [Fact]
         public void Show_without_a_kept_pose_leaves_the_body_alone()
         {
             var a = Rig();
