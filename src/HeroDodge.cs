@@ -83,7 +83,9 @@ namespace NR
                        || Size(attacker) > Size(victim) * 2f;
             // With no usable direction, uses the line from attacker to victim.
             var pdir = dir.sqrMagnitude > 1e-4f ? dir.normalized : (Combat.Pos(victim) - Combat.Pos(attacker)).normalized;
-            return Roll(look, attacker, point, pdir, kind, big, damage);
+            if (!Roll(look, attacker, point, pdir, kind, big, damage)) return false;
+            MakeImmune(victim, .35f);   // covers the window in which new rolls are blocked
+            return true;
         }
 
         /// <summary>One melee blow about to land on <paramref name="victim"/>; <paramref name="aim"/> is where the attack is
