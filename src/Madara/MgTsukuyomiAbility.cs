@@ -150,7 +150,7 @@ namespace NR.Madara {
                         // comes.
                         if (full) { HeroSfx.Exact(A.HeadPos, 1f, "md_tsukuyomi_moon"); tsu = MdTsukuyomi.Begin(ground, Fwd); }
                         Shot("eye", ground);
-                    } else if (full) {
+                    } else if (full || f == "roots") {
                         if (f == "cast") {
                             look.Emote("thrilled", 3f);
                             if (!tsu) tsu = MdTsukuyomi.Begin(ground, Fwd);   // safety net
