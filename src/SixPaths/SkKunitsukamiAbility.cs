@@ -42,7 +42,7 @@ namespace NR.SixPaths {
 			if (since < 0) since = Time.time;
 			// Another ability took over, so running is cleared and spawned pieces removed. done
 			// stays true, and the finisher does not fire again.
-			if (running && NRAbility.Running(unit) != (NRAbility)this) { running = false; Cleanup(); }
+			if (running && NRAbility.Running(unit) != (NRAbility)this) { running = false; StopAllCoroutines(); Cleanup(); }
 			// The && binds first: Phase < 2 blocks only when not Plain.
 			if (done || running || Phase < 2 && !Plain || !AvatarReady || !ReadySoon) return;
 			// Plain counts Due seconds from the first battle frame. Otherwise it counts from
