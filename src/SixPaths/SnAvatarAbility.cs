@@ -248,6 +248,7 @@ namespace NR.SixPaths
                 // The plain avatar is kept for 8 s after the form.
                 SnPlain.Keep(PL, K, 8f);
             }
+            LetCameraGo();
             done = true; running = false;
             Finish();
         }
