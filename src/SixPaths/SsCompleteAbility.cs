@@ -182,8 +182,8 @@ public class SsCompleteAbility : SasukeAbility {
             yield return null;
         }
         // Grow and burst always happen once, even when their events never fired.
-        if (!grown) Grow(form, len, kneel, fullAt);
-        if (!burst) Burst();
+        if (!grown && A) Grow(form, len, kneel, fullAt);
+        if (!burst && A) Burst();
         RiderRest();
         yield return Wait(0.4f);
         LetCameraGo();
