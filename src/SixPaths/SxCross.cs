@@ -91,7 +91,7 @@ namespace NR.SixPaths
             float sCut = CutReach("sx_cross_ss");
             Vector3 nAt = default(Vector3), sAt = default(Vector3);
             bool cut = false;
-            var swept = new HashSet<Unit>();
+            var swept = new HashSet<Unit> { T };
             // If the combo is cut short, the staff is put back to the state it has at 2.50s.
             r.Undo.Add(delegate { if (N) N.SetStaff(true, false, false); });
 
