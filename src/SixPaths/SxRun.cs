@@ -34,10 +34,10 @@ namespace NR.SixPaths
         readonly List<Coroutine> cos = new List<Coroutine>();
         public float KaTurn = -1, SuTurn = -1;
         /// <summary>
-        /// The Kurama turn speed before it was first changed, so End can put it back; -1 means it
-        /// was never changed.
+        /// The Kurama and Susanoo turn speeds before they were first changed, so End can put them
+        /// back; -1 means never changed.
         /// </summary>
-        float kaTurn0 = -1;
+        float kaTurn0 = -1, suTurn0 = -1;
 
         public SxRun(SxCombo c, SxPair p, SxPlan plan)
         {
@@ -119,7 +119,11 @@ namespace NR.SixPaths
                 if (kaTurn0 < 0) kaTurn0 = N.Kurama.TurnSpeed;
                 N.Kurama.TurnSpeed = KaTurn;
             }
-            if (SuTurn > 0 && S && S.Susanoo) S.Susanoo.TurnSpeed = SuTurn;
+            if (SuTurn > 0 && S && S.Susanoo)
+            {
+                if (suTurn0 < 0) suTurn0 = S.Susanoo.TurnSpeed;
+                S.Susanoo.TurnSpeed = SuTurn;
+            }
         }
 
         public void Finish() { End(false, null); }
@@ -171,6 +175,7 @@ namespace NR.SixPaths
                 }
                 if (S && S.Susanoo)
                 {
+                    if (suTurn0 > 0) S.Susanoo.TurnSpeed = suTurn0;
                     if (early) { S.Susanoo.StopAct(); S.Susanoo.RiderAct(SsLook.RiderClip, 0.25f); }
                 }
 
