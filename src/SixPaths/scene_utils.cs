@@ -62,6 +62,7 @@ namespace NR.SixPaths {
     const string His = "ss_susanoo_form";
     public bool Done { get { return done; } }
     bool done, running, raised, armored, full, lifted;
+    Coroutine doing;
     public override bool Cinematic { get { return true; } }
     protected override bool AnyPhase { get { return true; } }
     protected override bool DodgeableStrikes { get { return false; } }
@@ -76,6 +77,7 @@ namespace NR.SixPaths {
       // raised, finish entering the form so it is not left half-summoned.
       if (running && NRAbility.Running(unit) != this) {
         running = false;
+        if (doing != null) StopCoroutine(doing);
         LetCameraGo();
         if (raised && SL.Phase < 2) SL.EnterSusanoo();
         SL.StandAfoot(false);
@@ -105,7 +107,7 @@ namespace NR.SixPaths {
       if (look.Control) look.Control = false;
       if (!TryLock()) return false;
       running = true;
-      StartCoroutine(Do());
+      doing = StartCoroutine(Do());
       return true;
     }
 
@@ -307,7 +309,7 @@ namespace NR.SixPaths {
 
     void Armor(float ct, string clip) {
       armored = true;
-      Vector3 p = A.transform.position;
+      Vector3 p = A ? A.transform.position : Center;
       BigAvatar skull = SL.RaiseSusanoo(1, .3f, .45f);
       if (skull) {
         List<float> slams = SsScene.All("su_form_armor", "armor");
@@ -334,7 +336,7 @@ namespace NR.SixPaths {
       // Full may run without Armor having entered the form, so it is entered here if still
       // missing.
       if (SL && !SL.Susanoo) SL.EnterSusanoo();
-      Vector3 p = A.transform.position;
+      Vector3 p = A ? A.transform.position : Center;
       Vector3 down = Vector3.down;
       HeroSfx.Pick(p, .7f, "nr_crater_l");
       SsJutsu.Crater(p, 4.5f, 2, CraterKind.ShockRing, down);
