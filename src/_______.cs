@@ -39,7 +39,8 @@ public class 复制忍者卡卡西 : MonoBehaviour
         }
   
   
-        木桩 = MyPool.GetObject("test.phone");
+        if (木桩 == null)
+            木桩 = MyPool.GetObject("test.phone");
         unit = gameObject.GetComponentInChildren<Unit>();
         candocopy = false;
         C = 0;
