@@ -78,17 +78,16 @@ public class SsChidori : MonoBehaviour
 		{
 			return hand.position;
 		}
-		Vector3 vector = hand.position - parent.position;
+		Vector3 bone = hand.position - parent.position;
 		// Offsets the point 0.075 units along the direction from the parent joint, scaled by hand
 		// size (at least 0.3); a zero-length bone falls back to forward.
-		float num = Mathf.Max(0.3f, hand.lossyScale.x);
-		return hand.position + ((vector.sqrMagnitude > 1E-06f) ? vector.normalized : Vector3.forward) * 0.075f * num;
+		float scale = Mathf.Max(0.3f, hand.lossyScale.x);
+		return hand.position + ((bone.sqrMagnitude > 1E-06f) ? bone.normalized : Vector3.forward) * 0.075f * scale;
 	}
 
 	private void Build()
 	{
 		Transform transform = base.transform;
-		float num = size;
 		core = SsK.Obj("core", transform, NrMesh.Ball, NrMat.Tint(tone.core, 3f, true)).transform;
 		coreBody = SsK.Obj("core_body", transform, NrMesh.Ball, NrMat.Tint(tone.body, 1.5f, true)).transform;
 		core.localScale = (coreBody.localScale = Vector3.zero);
@@ -97,9 +96,9 @@ public class SsChidori : MonoBehaviour
 		// it is removed.
 		bolts.autoDestroy = false;
 		sparks = new NrP(transform, "sparks").Loop(1f).Rate(0f).Life(0.12f, 0.3f)
-			.Speed(3f * num, 9f * num)
-			.Size(0.03f * num, 0.06f * num)
-			.Sphere(0.12f * num, 1f)
+			.Speed(3f * size, 9f * size)
+			.Size(0.03f * size, 0.06f * size)
+			.Sphere(0.12f * size, 1f)
 			.Gravity(0.5f)
 			.Stretch(NrMat.Cut(NrTex.Dot, 0.5f, 2.6f, true), 0f, 0f)
 			.Color(tone.core, tone.body)
@@ -111,9 +110,9 @@ public class SsChidori : MonoBehaviour
 		pull = new NrP(transform, "pull").Local().Duration(GatherTime)
 			.Rate(90f)
 			.Life(0.136f, 0.16f)
-			.Speed(-0.75f * num / 0.16f, -0.75f * num / 0.16f * 0.85f)
-			.Size(0.02f * num, 0.035f * num)
-			.Sphere(0.75f * num, 0f)
+			.Speed(-0.75f * size / 0.16f, -0.75f * size / 0.16f * 0.85f)
+			.Size(0.02f * size, 0.035f * size)
+			.Sphere(0.75f * size, 0f)
 			.Stretch(NrMat.Cut(NrTex.Dot, 0.3f, 2.6f, true), 7f, 0f)
 			.Color(tone.core, tone.body)
 			.SizeOver(NrCurves.C(0f, 0.3f, 0.25f, 1f, 1f, 0f))
@@ -126,12 +125,12 @@ public class SsChidori : MonoBehaviour
 		if (!(off >= 0f))
 		{
 			off = t;
-			if ((bool)sparks)
+			if (sparks)
 			{
 				// StopEmitting lets live sparks finish instead of vanishing.
 				sparks.Stop(withChildren: true, ParticleSystemStopBehavior.StopEmitting);
 			}
-			if ((bool)pull)
+			if (pull)
 			{
 				pull.Stop(withChildren: true, ParticleSystemStopBehavior.StopEmitting);
 			}
@@ -145,7 +144,7 @@ public class SsChidori : MonoBehaviour
 	{
 		float deltaTime = Time.deltaTime;
 		t += deltaTime;
-		if ((bool)hand)
+		if (hand)
 		{
 			base.transform.position = Palm(hand);
 		}
@@ -164,8 +163,7 @@ public class SsChidori : MonoBehaviour
 		}
 		last = position;
 		hasLast = true;
-		float num = size;
-		float num2 = Mathf.Clamp01(t / GatherTime);
+		float gather = Mathf.Clamp01(t / GatherTime);
 		if (!popped && off < 0f && t >= GatherTime)
 		{
 			Pop();
@@ -173,7 +171,7 @@ public class SsChidori : MonoBehaviour
 		// Core scale factor: after Off it fades from 1 to 0 over 0.15 s; once popped it is 1;
 		// while gathering it grows as 0.25 + 0.45 * p^2, so at p = 0.5 it is about 0.36 and at p =
 		// 1 it is 0.7, then jumps to 1 at the pop.
-		float num3 = ((off >= 0f) ? (1f - Mathf.Clamp01((t - off) / 0.15f)) : (popped ? 1f : (0.25f + 0.45f * num2 * num2)));
+		float coreScale = ((off >= 0f) ? (1f - Mathf.Clamp01((t - off) / 0.15f)) : (popped ? 1f : (0.25f + 0.45f * gather * gather)));
 		// Removal waits 0.5 s after Off so the 0.15 s fade and the last bolts (life about 0.18 s)
 		// finish first.
 		if (off >= 0f && t - off > 0.5f)
@@ -183,28 +181,28 @@ public class SsChidori : MonoBehaviour
 		}
 		// Flicker is stepped at 12 per second; adding the instance ID offsets the hash so two
 		// effects never flicker in step.
-		float num4 = Mathf.Floor(Time.time * 12f);
-		float num5 = 0.85f + 0.3f * SsK.Hash(num4 + (float)GetInstanceID() * 0.37f);
-		core.localScale = Vector3.one * 0.2f * num * num3 * num5;
+		float step = Mathf.Floor(Time.time * 12f);
+		float flicker = 0.85f + 0.3f * SsK.Hash(step + GetInstanceID() * 0.37f);
+		core.localScale = Vector3.one * 0.2f * size * coreScale * flicker;
 		// The body uses 2 - flicker so it swells as the core shrinks, keeping the overall size
 		// steady.
-		coreBody.localScale = Vector3.one * 0.34f * num * num3 * (2f - num5);
-		core.localPosition = UnityEngine.Random.insideUnitSphere * 0.012f * num;
-		if ((bool)sparks)
+		coreBody.localScale = Vector3.one * 0.34f * size * coreScale * (2f - flicker);
+		core.localPosition = UnityEngine.Random.insideUnitSphere * 0.012f * size;
+		if (sparks)
 		{
 			ParticleSystem.EmissionModule emission = sparks.emission;
-			emission.rateOverTime = ((off >= 0f) ? 0f : (popped ? (60f * Mathf.Sqrt(num)) : (25f * num2)));
+			emission.rateOverTime = ((off >= 0f) ? 0f : (popped ? (60f * Mathf.Sqrt(size)) : (25f * gather)));
 		}
 		if (off >= 0f)
 		{
 			foreach (SsBolts.Bolt bolt in bolts.bolts)
 			{
-				bolt.scale = num3;
+				bolt.scale = coreScale;
 			}
 		}
 		else
 		{
-			Spawn(num3);
+			Spawn(coreScale);
 		}
 	}
 
@@ -214,29 +212,28 @@ public class SsChidori : MonoBehaviour
 	private void Spawn(float k)
 	{
 		// Bolts spawn at most once per 1/12 s step, whatever the frame rate.
-		float num = Mathf.Floor(Time.time * 12f);
-		if (!(num == lastSpawn))
+		float step = Mathf.Floor(Time.time * 12f);
+		if (!(step == lastSpawn))
 		{
-			lastSpawn = num;
-			float num2 = size;
+			lastSpawn = step;
 			Vector3 position = base.transform.position;
-			int num3 = (popped ? UnityEngine.Random.Range(5, 8) : UnityEngine.Random.Range(2, 4));
-			for (int i = 0; i < num3; i++)
+			int count = (popped ? UnityEngine.Random.Range(5, 8) : UnityEngine.Random.Range(2, 4));
+			for (int i = 0; i < count; i++)
 			{
-				Vector3 vector = UnityEngine.Random.onUnitSphere;
+				Vector3 dir = UnityEngine.Random.onUnitSphere;
 				// Reach is scaled by the core factor, so bolts grow with the ball while it
 				// gathers.
-				float num4 = UnityEngine.Random.Range(0.28f, 0.62f) * num2 * k;
+				float reach = UnityEngine.Random.Range(0.28f, 0.62f) * size * k;
 				bolts.Add(new SsBolts.Bolt
 				{
 					ta = base.transform,
-					a = vector * 0.08f * num2,
-					b = vector * num4 + UnityEngine.Random.insideUnitSphere * 0.12f * num2,
+					a = dir * 0.08f * size,
+					b = dir * reach + UnityEngine.Random.insideUnitSphere * 0.12f * size,
 					tb = base.transform,
-					width = UnityEngine.Random.Range(0.1f, 0.14f) * num2,
+					width = UnityEngine.Random.Range(0.1f, 0.14f) * size,
 					life = 0.17666668f,
 					jag = 0.3f,
-					seg = 0.09f * num2,
+					seg = 0.09f * size,
 					forks = ((UnityEngine.Random.value < 0.4f) ? 1 : 0),
 					taper = 0.3f
 				});
@@ -245,44 +242,44 @@ public class SsChidori : MonoBehaviour
 			{
 				for (int j = 0; j < 3; j++)
 				{
-					Vector3 vector2 = UnityEngine.Random.onUnitSphere;
-					Vector3 normalized = Vector3.Cross(vector2, UnityEngine.Random.onUnitSphere).normalized;
+					Vector3 dir = UnityEngine.Random.onUnitSphere;
+					Vector3 side = Vector3.Cross(dir, UnityEngine.Random.onUnitSphere).normalized;
 					bolts.Add(new SsBolts.Bolt
 					{
 						ta = base.transform,
-						a = vector2 * 0.17f * num2,
-						b = (vector2 * 0.22f + normalized * UnityEngine.Random.Range(0.12f, 0.22f)) * num2,
+						a = dir * 0.17f * size,
+						b = (dir * 0.22f + side * UnityEngine.Random.Range(0.12f, 0.22f)) * size,
 						tb = base.transform,
-						width = 0.055f * num2,
+						width = 0.055f * size,
 						life = 0.17666668f,
 						jag = 0.35f,
-						seg = 0.05f * num2,
+						seg = 0.05f * size,
 						taper = 0.5f
 					});
 				}
 				// When the hand moves faster than 2 units per second the ground bolts trail behind
 				// it; otherwise they fall mostly downward.
-				Vector3 vector3 = ((vel.sqrMagnitude > 4f) ? (-vel.normalized) : ((Vector3.down * 0.6f + UnityEngine.Random.onUnitSphere * 0.4f).normalized));
+				Vector3 trail = ((vel.sqrMagnitude > 4f) ? (-vel.normalized) : ((Vector3.down * 0.6f + UnityEngine.Random.onUnitSphere * 0.4f).normalized));
 				for (int k2 = 0; k2 < 2; k2++)
 				{
-					Vector3 normalized2 = (vector3 * 1.2f + UnityEngine.Random.onUnitSphere * 0.6f).normalized;
-					float num5 = UnityEngine.Random.Range(0.75f, 1.25f) * num2;
-					Vector3 vector4 = position + normalized2 * num5;
-					float y = SsK.Ground(vector4).y;
+					Vector3 dir = (trail * 1.2f + UnityEngine.Random.onUnitSphere * 0.6f).normalized;
+					float reach = UnityEngine.Random.Range(0.75f, 1.25f) * size;
+					Vector3 end = position + dir * reach;
+					float y = SsK.Ground(end).y;
 					// Bolt ends that would sink below the ground are lifted just above it.
-					if (vector4.y < y)
+					if (end.y < y)
 					{
-						vector4.y = y + 0.02f;
+						end.y = y + 0.02f;
 					}
 					bolts.Add(new SsBolts.Bolt
 					{
 						ta = base.transform,
-						a = normalized2 * 0.1f * num2,
-						b = vector4,
-						width = UnityEngine.Random.Range(0.06f, 0.085f) * num2,
+						a = dir * 0.1f * size,
+						b = end,
+						width = UnityEngine.Random.Range(0.06f, 0.085f) * size,
 						life = 0.17666668f,
 						jag = 0.2f,
-						seg = 0.12f * num2,
+						seg = 0.12f * size,
 						forks = 2,
 						taper = 0.2f,
 						bend = UnityEngine.Random.Range(-0.15f, 0.15f)
@@ -292,28 +289,28 @@ public class SsChidori : MonoBehaviour
 				if (!(t < nextLash))
 				{
 					nextLash = t + UnityEngine.Random.Range(0.3f, 0.6f);
-					Vector3 vector5 = SsK.Ground(position + new Vector3(UnityEngine.Random.Range(-1.2f, 1.2f), 0f, UnityEngine.Random.Range(-1.2f, 1.2f)) * num2);
+					Vector3 spot = SsK.Ground(position + new Vector3(UnityEngine.Random.Range(-1.2f, 1.2f), 0f, UnityEngine.Random.Range(-1.2f, 1.2f)) * size);
 					bolts.Add(new SsBolts.Bolt
 					{
 						ta = base.transform,
 						a = Vector3.zero,
-						b = vector5,
-						width = 0.075f * num2,
+						b = spot,
+						width = 0.075f * size,
 						life = 0.17f,
 						jag = 0.16f,
-						seg = 0.15f * num2,
+						seg = 0.15f * size,
 						forks = 2,
 						taper = 0.4f
 					});
-					GameObject gameObject = SsK.Root("chidori_lash", vector5, Quaternion.identity);
-					new NrP(gameObject.transform, "sparks").Life(0.1f, 0.25f).Speed(2f * num2, 6f * num2).Size(0.03f * num2, 0.05f * num2).Burst(6, 0f)
+					GameObject gameObject = SsK.Root("chidori_lash", spot, Quaternion.identity);
+					new NrP(gameObject.transform, "sparks").Life(0.1f, 0.25f).Speed(2f * size, 6f * size).Size(0.03f * size, 0.05f * size).Burst(6, 0f)
 						.Hemi(0.05f, 1f)
 						.Gravity(1f)
 						.Stretch(NrMat.Cut(NrTex.Dot, 0.5f, 2.4f, true), 0f, 0f)
 						.Color(tone.core, tone.body)
 						.SizeOver(NrCurves.Shrink)
 						.Drag(0.2f, 0f, 0f);
-					new NrP(gameObject.transform, "dust").Life(0.3f, 0.5f).Speed(0.5f, 1.5f).Size(0.12f * num2, 0.22f * num2)
+					new NrP(gameObject.transform, "dust").Life(0.3f, 0.5f).Speed(0.5f, 1.5f).Size(0.12f * size, 0.22f * size)
 						.Burst(3, 0f)
 						.Hemi(0.1f, 1f)
 						.Rot3D()
@@ -333,31 +330,30 @@ public class SsChidori : MonoBehaviour
 	private void Pop()
 	{
 		popped = true;
-		float num = size;
 		GameObject obj = SsK.Root("chidori_pop", base.transform.position, Quaternion.identity);
 		obj.AddComponent<NrFollow>().target = base.transform;
 		Transform transform = obj.transform;
-		SsK.Star(transform, Vector3.zero, 1.8f * num, 0.08f, tone.core, 3f, false, 0f);
-		new NrP(transform, "ring").Life(0.16f, 0.16f).Size(1.3f * num, 1.3f * num).Burst(1, 0f).Point()
+		SsK.Star(transform, Vector3.zero, 1.8f * size, 0.08f, tone.core, 3f, false, 0f);
+		new NrP(transform, "ring").Life(0.16f, 0.16f).Size(1.3f * size, 1.3f * size).Burst(1, 0f).Point()
 			.Billboard(NrMat.Cut(SsTex.Ring, 0.25f, 1.6f, true))
 			.Steps((0f, tone.core), (0.3f, tone.body), (0.7f, tone.dark))
 			.SizeOver(NrCurves.Shock);
-		SsK.Glints(transform, "glints", 12, 10f * num, 0.06f * num, tone, 0.3f);
+		SsK.Glints(transform, "glints", 12, 10f * size, 0.06f * size, tone, 0.3f);
 		NrK.Go(obj, 0.5f);
 		NrK.Shake(base.transform.position, 2f);
 		for (int i = 0; i < 6; i++)
 		{
-			Vector3 vector = UnityEngine.Random.onUnitSphere;
+			Vector3 dir = UnityEngine.Random.onUnitSphere;
 			bolts.Add(new SsBolts.Bolt
 			{
 				ta = base.transform,
 				a = Vector3.zero,
-				b = vector * UnityEngine.Random.Range(0.8f, 1.3f) * num,
+				b = dir * UnityEngine.Random.Range(0.8f, 1.3f) * size,
 				tb = base.transform,
-				width = 0.09f * num,
+				width = 0.09f * size,
 				life = 0.14f,
 				jag = 0.25f,
-				seg = 0.1f * num,
+				seg = 0.1f * size,
 				forks = 1
 			});
 		}
