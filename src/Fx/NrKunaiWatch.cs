@@ -11,7 +11,7 @@ namespace NR.Fx
 
 		private void LateUpdate()
 		{
-			if (!(bool)trail) return;
+			if (!trail) return;
 			Vector3 p = transform.position;
 			// Threshold is squared: under about 3mm of movement in a frame counts as stopped, and
 			// emitting is never turned back on here.

@@ -22,7 +22,7 @@ namespace NR.Fx
 			t += Time.deltaTime;
 			if (stopped) return;
 			// release rules: the body is gone, time ran out, or it has slowed down
-			if (!(bool)rb || t > seconds || (t > 0.15f && rb.velocity.magnitude < 7f))
+			if (!rb || t > seconds || (t > 0.15f && rb.velocity.magnitude < 7f))
 			{
 				Stop();
 				return;
@@ -42,7 +42,7 @@ namespace NR.Fx
 			last = p;
 			// Counter resets to zero rather than subtracting 3.2, so leftover distance is dropped
 			// and a fast body gets at most one ring per frame.
-			if (travelled >= 3.2f && (bool)rings)
+			if (travelled >= 3.2f && rings)
 			{
 				travelled = 0;
 				Vector3 v = rb.velocity;
@@ -61,7 +61,7 @@ namespace NR.Fx
 		{
 			// Once stopped the trail never resumes, even if the body speeds up again.
 			stopped = true;
-			if ((bool)puffs) puffs.Stop(false, ParticleSystemStopBehavior.StopEmitting); // let the puffs already out finish
+			if (puffs) puffs.Stop(false, ParticleSystemStopBehavior.StopEmitting); // let the puffs already out finish
 		}
 	}
 }

@@ -36,10 +36,10 @@ public class SxFinalCharge:MonoBehaviour{
  }
  public static SxFinalCharge Near(Vector3 p,float range){
   SxFinalCharge best=null;float b=range;
-  foreach(var f in live)if((bool)f&&!f.released){
+  foreach(var f in live)if(f&&!f.released){
    // A missing ball or arrow counts as 999 away, so only the parts that exist compete with the
    // midpoint.
-   var d=Mathf.Min((bool)f.Ball?(f.Ball.transform.position-p).magnitude:999,(bool)f.Arrow?(f.Arrow.From-p).magnitude:999,(f.mid-p).magnitude);
+   var d=Mathf.Min(f.Ball?(f.Ball.transform.position-p).magnitude:999,f.Arrow?(f.Arrow.From-p).magnitude:999,(f.mid-p).magnitude);
    if(d<b){b=d;best=f;}}
   return best;
  }
@@ -54,7 +54,7 @@ public class SxFinalCharge:MonoBehaviour{
   field=at;
 
   if(ballAndArrow){
-   if((bool)kurama&&(bool)kurama.B[2]){
+   if(kurama&&kurama.B[2]){
     this.kurama=kurama;
     mouth=new GameObject("JJK_sxfx_final_mouth").transform;
     mouth.SetParent(kurama.B[2],false);
@@ -80,15 +80,15 @@ public class SxFinalCharge:MonoBehaviour{
      Ball=SnBeastBall.Make(mouth,4.4f);Ball.Grow(seconds);Diameter=4.4f;
     }
    }
-   if((bool)susanoo&&(bool)susanoo.B[6]){
+   if(susanoo&&susanoo.B[6]){
     Transform stick=susanoo.B[6];
     Arrow=SxBow.Draw(stick.position,at+Vector3.up*1.5f,seconds,26f);
     Arrow.Follow(stick);
     Transform bow=susanoo.PropTransform(BowProp);
     Transform nockT=susanoo.PropTransform(ArrowProp);
     Transform nock=nockT?nockT:susanoo.B[9];
-    if((bool)nock)Arrow.Nock(nock,bow?bow:stick,bow?BowRest:Vector3.zero,()=>Drawn(susanoo));
-    if((bool)nockT)Arrow.OnProp(nockT,ArrowLength);
+    if(nock)Arrow.Nock(nock,bow?bow:stick,bow?BowRest:Vector3.zero,()=>Drawn(susanoo));
+    if(nockT)Arrow.OnProp(nockT,ArrowLength);
    }
   }
   Vector3 span=at-mid;span.y=0;float d=span.magnitude;
@@ -112,11 +112,11 @@ public class SxFinalCharge:MonoBehaviour{
  /// Release runs first, so the flag is set. Cancel then also removes the mouth at once and cancels
  /// the arrow.
  /// </summary>
- public void Cancel(){if(released)return;Release();if((bool)mouth){Destroy(mouth.gameObject);mouth=null;}if((bool)Arrow)Arrow.Cancel();}
+ public void Cancel(){if(released)return;Release();if(mouth){Destroy(mouth.gameObject);mouth=null;}if(Arrow)Arrow.Cancel();}
  public void Release(){
   if(released)return;released=true;live.Remove(this);
-  foreach(var l in lifts)if((bool)l)l.Drop();
-  foreach(var r in rumbles)if((bool)r){foreach(var s in r.GetComponentsInChildren<ParticleSystem>())s.Stop(false,ParticleSystemStopBehavior.StopEmitting);}
+  foreach(var l in lifts)if(l)l.Drop();
+  foreach(var r in rumbles)if(r){foreach(var s in r.GetComponentsInChildren<ParticleSystem>())s.Stop(false,ParticleSystemStopBehavior.StopEmitting);}
   Destroy(gameObject,2f);
  }
  void Update(){
@@ -130,7 +130,7 @@ public class SxFinalCharge:MonoBehaviour{
   // Shrinking the transform's x scale below 0.98 cancels the charge.
   if(transform.localScale.x<0.98f){Cancel();return;}
   float p=Mathf.Clamp01(t/seconds);
-  if(synced&&(bool)Ball)SyncBall();
+  if(synced&&Ball)SyncBall();
   // The timed flicker is used only when the ball is not synced; synced charges flash on pulses
   // instead.
   if(!synced&&t>=nextFlicker){
@@ -146,10 +146,10 @@ public class SxFinalCharge:MonoBehaviour{
  }
  void OnDestroy(){
   live.Remove(this);
-  if(!released){foreach(var l in lifts)if((bool)l)l.Drop();if((bool)Arrow)Arrow.Cancel();}
+  if(!released){foreach(var l in lifts)if(l)l.Drop();if(Arrow)Arrow.Cancel();}
   // After a release the mouth, and the ball under it, outlive the component by 1s. Otherwise they
   // go at once.
-  if((bool)mouth)Destroy(mouth.gameObject,released?1f:0f);
+  if(mouth)Destroy(mouth.gameObject,released?1f:0f);
  }
  void SyncBall(){
   ClipPlayer ap=kurama?kurama.Player:null;
